@@ -1,0 +1,579 @@
+using HarmonyLib;
+using System;
+using System.Collections.Generic;
+using System.Collections;
+using System.Security.Cryptography;
+using UnityEngine;
+using Jotunn.Entities;
+using Jotunn.Extensions;
+using Jotunn.Utils;
+using Jotunn.Managers;
+
+namespace MistsofAvalor
+{
+    public class AvalorRemoveAllCommand : ConsoleCommand
+    {
+        public override string Name => "avalor_remove_all";
+        public override string Help => "Completely removes all Avalor structures (maze and overworld portal).";
+        public override bool IsCheat => true;
+        public override bool IsSecret => false;
+        public override bool IsNetwork => true;
+        public override bool OnlyServer => true;
+
+        public override void Run(string[] args)
+        {
+            Jotunn.Logger.LogInfo("Avalor: Removing all mod assets from the world...");
+
+            // Wipe the labyrinth region.
+            AvalorResetManager.Instance?.WipeSkyZone(AvalorMazeGenerator.MazeCenter, 2000f);
+
+            // Sweep the portal-area decor around the Start Temple.
+            if (ZoneSystem.instance != null && ZoneSystem.instance.GetLocationIcon("StartTemple", out Vector3 tempPos))
+            {
+                if (!ZoneSystem.instance.IsZoneLoaded(tempPos))
+                {
+                    // A dedicated server only loads terrain inside the world origin's
+                    // zones, so the temple is not loaded here and nothing can be swept -
+                    // say so instead of reporting "all removed".
+                    AvalorNet.Print("[Avalor][FAIL] the Start Temple zone is not loaded on this machine (a dedicated server only loads terrain near the world origin), so the portal-area decor could not be swept. The maze itself WAS removed. Run this again from a client standing near the temple to clear the decor.");
+                    // Returning here skips the final "all removed" message, although the maze wipe
+                    // above has already run.
+                    return;
+                }
+                int portalCleared = 0;
+                foreach (Collider c in Physics.OverlapSphere(tempPos, 100f))
+                {
+                    ZNetView nv = c.GetComponentInParent<ZNetView>();
+                    if (nv == null || !nv.IsValid()) continue;
+
+                    string name = Utils.GetPrefabName(nv.gameObject).ToLower();
+                    // Sweep by the decor names, leaving the temple itself, its altar,
+                    // runestones and tombstones alone.
+                    if (name.Contains("bossstone") || name.Contains("starttemple") ||
+                        name.Contains("runestone") || name.Contains("tombstone")) continue;
+                    // Matching is by lowercased substring, so any prefab whose name merely
+                    // contains one of these fragments within 100 units of the temple is destroyed
+                    // too, except the exact name "sign".
+                    if (name.StartsWith("avalor_") || name.Contains("paved_road") ||
+                        name.Contains("stone_floor") || name.Contains("stone_wall") ||
+                        name.Contains("vfx_swamp_mist") || name.Contains("groundtorch") ||
+                        name == "sign" || name.Contains("swamptree") ||
+                        name.Contains("mountaingravestone") || name.Contains("statueevil") ||
+                        name.Contains("giant_skull") || name.Contains("bonefragments") ||
+                        name.Contains("rock_3") || name.Contains("rock_4") ||
+                        name.Contains("pinetree") || name.Contains("pickable_mushroom"))
+                    {
+                        // Ownership is claimed before the destroy so the network scene treats this
+                        // machine as the owner of the object it removes.
+                        nv.ClaimOwnership();
+                        ZNetScene.instance.Destroy(nv.gameObject);
+                        portalCleared++;
+                    }
+                }
+
+                if (MistsofAvalorPlugin.DebugLogging.Value)
+                    Jotunn.Logger.LogInfo($"[Avalor] avalor_remove_all: cleared {portalCleared} portal-area object(s).");
+            }
+
+            AvalorNet.Print("All Avalor assets removed from the world.");
+        }
+    }
+
+    public class AvalorGenerateAllCommand : ConsoleCommand
+    {
+        public override string Name => "avalor_generate_all";
+        public override string Help => "Forces generation of the Avalor Overworld Portal (run this after avalor_remove_all).";
+        public override bool IsCheat => true;
+        public override bool IsSecret => false;
+        public override bool IsNetwork => true;
+        public override bool OnlyServer => true;
+
+        public override void Run(string[] args)
+        {
+            if (ZoneSystem.instance != null && ZoneSystem.instance.GetLocationIcon("StartTemple", out Vector3 tempPos))
+            {
+                if (!ZoneSystem.instance.IsZoneLoaded(tempPos))
+                {
+                    AvalorNet.Print("[Avalor][FAIL] the Start Temple zone is not loaded on this machine (a dedicated server only loads terrain near the world origin). Run avalor_generate_all from a client standing near the temple - the siting needs real physics under it.");
+                    return;
+                }
+                Jotunn.Logger.LogInfo("Avalor Labyrinth: Forcing portal generation...");
+
+                // Spawn a temporary runner that places the portal at the temple.
+                GameObject spawnerObj = new GameObject("AvalorTempSpawner");
+                spawnerObj.transform.position = tempPos;
+                spawnerObj.transform.rotation = Quaternion.identity;
+
+                // FindObjectsOfTypeAll also returns prefabs and assets outside any scene; the
+                // scene.isLoaded test keeps only a live temple instance. If none is found, the
+                // spawner keeps the identity rotation.
+                GameObject[] allObjects = Resources.FindObjectsOfTypeAll<GameObject>();
+                foreach (GameObject obj in allObjects)
+                {
+                    if (obj.name.StartsWith("StartTemple"))
+                    {
+                        // Copy rotation so we know what the rotation should be
+                        if (obj.scene.isLoaded)
+                        {
+                            spawnerObj.transform.rotation = obj.transform.rotation;
+                            break;
+                        }
+                    }
+                }
+
+                // The spawner is added last, after position and rotation are set, so the portal
+                // spawner sees the final transform when it starts.
+                spawnerObj.AddComponent<AvalorPortalSpawner>();
+
+                AvalorNet.Print("Avalor Portal generation initiated. Terrain modifiers have been reset.");
+            }
+            else
+            {
+                AvalorNet.Print("Failed to locate StartTemple!");
+            }
+        }
+    }
+
+    /// <summary>
+    /// Teleports the caller onto the nearest tombstone. Searches the world object table
+    /// for the tombstone prefab; a client that sees none locally asks the server over the
+    /// mod channel and is teleported when the answer arrives.
+    /// </summary>
+    public class AvalorTpGraveCommand : ConsoleCommand
+    {
+        public override string Name => "avalor_tp_grave";
+        public override string Help => "Teleports you onto your nearest tombstone (in the maze or overworld) so you can loot it in place. The surest way to recover a grave.";
+        public override bool IsCheat => true;
+        public override bool IsSecret => false;
+        public override bool IsNetwork => false;
+        public override bool OnlyServer => false;
+
+        public override void Run(string[] args)
+        {
+            Player player = Player.m_localPlayer;
+            if (player == null) { AvalorNet.Print("You must be in-game."); return; }
+
+            Dictionary<ZDOID, ZDO> dict = AvalorMazeGenerator.GetZDODictionary();
+            if (dict == null) { AvalorNet.Print("Could not read the world object table."); return; }
+
+            // Tombstones are matched by the stable hash of the prefab name, which is the form the
+            // world object table stores.
+            int tombHash = StringExtensionMethods.GetStableHashCode("Player_tombstone");
+            Vector3 myPos = player.transform.position;
+
+            Vector3 best = Vector3.zero;
+            float bestDist = float.MaxValue;
+            int totalGraves = 0;
+
+            foreach (KeyValuePair<ZDOID, ZDO> kv in dict)
+            {
+                ZDO zdo = kv.Value;
+                if (zdo == null || zdo.GetPrefab() != tombHash) continue;
+                totalGraves++;
+
+                Vector3 p = zdo.GetPosition();
+                // Squared distance is enough for ranking and avoids a square root per grave.
+                float dist = (p - myPos).sqrMagnitude;
+                if (dist < bestDist)
+                {
+                    bestDist = dist;
+                    best = p;
+                }
+            }
+
+            // The nearest grave is used only when at least one was counted; best stays at zero
+            // otherwise and is never used.
+            if (totalGraves == 0)
+            {
+                // A client's local mirror normally carries nothing beyond the player's own
+                // zone, so ask the server.
+                if (AvalorNet.Role == AvalorNet.NetRole.Client && AvalorMazeGenerator.Instance != null)
+                {
+                    AvalorNet.Print("No grave in local view - asking the server for your nearest tombstone...");
+                    // Query 2 is the grave query; the coroutine below reads the answer under the
+                    // same id.
+                    AvalorNet.SendQuery(2);
+                    // The coroutine runs on the generator instance, so it needs that instance
+                    // alive, which the condition above checks.
+                    AvalorMazeGenerator.Instance.StartCoroutine(TpWhenAnswered(player));
+                    return;
+                }
+                AvalorNet.Print("No tombstones exist in this world.");
+                return;
+            }
+
+            TeleportToGrave(player, best, totalGraves);
+        }
+
+        /// <summary>
+        /// Waits for the server's answer to our grave query and teleports when it lands.
+        /// </summary>
+        private static IEnumerator TpWhenAnswered(Player p)
+        {
+            float waited = 0f;
+            const float wait = 5f;
+            // The loop gives up after about 5 seconds of frame time, while an answer up to 6
+            // seconds old still counts, so an answer that arrived just before the query started
+            // can also be taken.
+            while (waited < wait)
+            {
+                if (AvalorNet.TryGetFreshAnswer(2, 6f, out bool found, out Vector3 fromServer))
+                {
+                    if (!found)
+                        AvalorNet.Print("The server reports no tombstones exist in this world.");
+                    else if (p != null)
+                        TeleportToGrave(p, fromServer, -1);
+                    yield break;
+                }
+                waited += Time.deltaTime;
+                yield return null;
+            }
+            AvalorNet.Print("No answer from the server about your grave - try again.");
+        }
+
+        private static void TeleportToGrave(Player p, Vector3 best, int count)
+        {
+            // Keep the tombstone repatriation from pulling the player back while this
+            // one trip is in flight.
+            Avalor_TombstoneToGraveyard_Patch.SuppressUntil = Time.time + 30f;
+
+            // Put a platform under the landing spot.
+            AvalorSafePlatform.Drop(best, 8f, 12f);
+            // The 1.5 raise sets the player just above the tombstone and the platform dropped
+            // under it.
+            p.TeleportTo(best + new Vector3(0f, 1.5f, 0f), p.transform.rotation, true);
+            string extra = count >= 0 ? $" ({count} grave(s) in the world.)" : " (located by the server.)";
+            Jotunn.Logger.LogInfo($"[Avalor] avalor_tp_grave: teleported player to tombstone at {best:F0}.");
+            AvalorNet.Print($"Teleporting onto your grave at {best:F0}. Press [E] Take All.{extra}");
+        }
+    }
+
+    public class AvalorFixStonesCommand : ConsoleCommand
+    {
+        public override string Name => "avalor_fix_stones";
+        public override string Help => "Restores a missing sacrificial altar and/or its flanking boulders at the Start Temple.";
+        public override bool IsCheat => true;
+        public override bool IsSecret => false;
+        public override bool IsNetwork => true;
+        public override bool OnlyServer => true;
+
+        public override void Run(string[] args)
+        {
+            if (ZoneSystem.instance != null && ZoneSystem.instance.GetLocationIcon("StartTemple", out Vector3 tempPos))
+            {
+                // Same discipline as the remove/generate commands: on a dedicated server
+                // the temple zone is unloaded, so probing here would see "no altar" and
+                // plant a SECOND altar once the temple streams its own in.
+                if (!ZoneSystem.instance.IsZoneLoaded(tempPos))
+                {
+                    AvalorNet.Print("[Avalor][FAIL] the Start Temple zone is not loaded on this machine (a dedicated server only loads terrain near the world origin) - running blind here would duplicate the altar. Run avalor_fix_stones from a client standing near the temple.");
+                    return;
+                }
+                Jotunn.Logger.LogInfo("Avalor Labyrinth: Repairing missing sacrificial stones...");
+
+                bool bossStoneFound = false;
+                // The 30-unit probe must match the radius of the boulder pass below, or an altar
+                // seen by one pass could be missed by the other.
+                foreach (Collider c in Physics.OverlapSphere(tempPos, 30f))
+                {
+                    ZNetView nv = c.GetComponentInParent<ZNetView>();
+                    if (nv != null && Utils.GetPrefabName(nv.gameObject).ToLower().Contains("bossstone"))
+                    {
+                        bossStoneFound = true;
+                        break;
+                    }
+                }
+
+                bool restoredAltar = false;
+                if (!bossStoneFound)
+                {
+                    GameObject bossStonePrefab = ZNetScene.instance.GetPrefab("BossStone_Eikthyr");
+                    if (bossStonePrefab != null)
+                    {
+                        // Copy the temple's rotation.
+                        Quaternion stonesRot = Quaternion.identity;
+                        GameObject[] allObjects = Resources.FindObjectsOfTypeAll<GameObject>();
+                        foreach (GameObject obj in allObjects)
+                        {
+                            if (obj.name.StartsWith("StartTemple") && obj.scene.isLoaded)
+                            {
+                                stonesRot = obj.transform.rotation;
+                                break;
+                            }
+                        }
+
+                        // Set the altar on the ground.
+                        Vector3 altarPos = tempPos;
+                        // If no ground height is found, the altar keeps the temple icon's own
+                        // height.
+                        if (ZoneSystem.instance.GetGroundHeight(altarPos, out float temple_surface))
+                            altarPos.y = temple_surface;
+                        UnityEngine.Object.Instantiate(bossStonePrefab, altarPos, stonesRot);
+                        restoredAltar = true;
+                        Jotunn.Logger.LogInfo("avalor_fix_stones: Restored missing BossStone_Eikthyr altar at StartTemple.");
+                    }
+                    else
+                        Jotunn.Logger.LogWarning("avalor_fix_stones: BossStone_Eikthyr prefab not found - cannot restore missing altar.");
+                }
+
+                // Plant a flanking boulder behind each altar that lacks one.
+                GameObject rockPrefab = ZNetScene.instance.GetPrefab("Rock_3");
+                int restoredCount = 0;
+                if (rockPrefab != null)
+                {
+                    // This scan runs after the altar may have been planted above, so a freshly
+                    // restored altar is found here and gets its boulder in the same run.
+                    foreach (Collider c in Physics.OverlapSphere(tempPos, 30f))
+                    {
+                        ZNetView nv = c.GetComponentInParent<ZNetView>();
+                        if (nv == null || !Utils.GetPrefabName(nv.gameObject).ToLower().Contains("bossstone"))
+                            continue;
+
+                        Transform stoneTr = nv.gameObject.transform;
+                        // The boulder sits 1.5 units behind the altar, against its facing: an
+                        // altar at (10,0,10) facing +Z gets its rock at (10,0,8.5).
+                        Vector3 rockPos = stoneTr.position - stoneTr.forward * 1.5f;
+
+                        bool alreadyHasRock = false;
+                        // A Rock_3 anywhere within 2 units of that spot counts as present, so
+                        // rerunning the command adds no second boulder behind the same altar.
+                        foreach (Collider rc in Physics.OverlapSphere(rockPos, 2f))
+                        {
+                            ZNetView rnv = rc.GetComponentInParent<ZNetView>();
+                            // This compares the exact prefab name, unlike the lowercased substring
+                            // tests elsewhere, so only a plain Rock_3 satisfies the check.
+                            if (rnv != null && Utils.GetPrefabName(rnv.gameObject) == "Rock_3")
+                            {
+                                alreadyHasRock = true;
+                                break;
+                            }
+                        }
+
+                        if (!alreadyHasRock)
+                        {
+                            GameObject r = UnityEngine.Object.Instantiate(rockPrefab, rockPos, stoneTr.rotation);
+                            r.transform.localScale = new Vector3(1.5f, 2.5f, 1.5f);
+                            restoredCount++;
+                        }
+                    }
+                }
+
+                string altarMsg = restoredAltar ? "Sacrificial altar restored. " : "";
+                AvalorNet.Print($"{altarMsg}Successfully restored {restoredCount} flanking boulders!");
+            }
+            else
+            {
+                AvalorNet.Print("Failed to locate StartTemple!");
+            }
+        }
+    }
+
+    /// <summary>
+    /// Player cutaway view of the maze: hide floors and ceilings so walls and decor
+    /// are visible while flying over the labyrinth. Client-local only,
+    /// it just toggles renderers you already receive. Never touches colliders, so it
+    /// can't trap anyone. Reapplied every second while on, so tiles built later are caught.
+    /// </summary>
+    public static class AvalorInspect
+    {
+        private const string CombinedSuffix = "_Combined";
+
+        public static bool CutawayActive { get; private set; }
+        public static bool HideWallsToo { get; private set; }
+
+        public static void SetCutaway(bool on, bool hideWalls)
+        {
+            CutawayActive = on;
+            HideWallsToo = hideWalls;
+            Apply();
+        }
+
+        /// <summary>Walks every renderer and enables/disables floors+ceilings to match.</summary>
+        public static int Apply()
+        {
+            int changed = 0;
+            foreach (MeshRenderer mr in UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None))
+            {
+                if (mr == null) continue;
+                GameObject go = mr.gameObject;
+                // Only renderers whose names end in "_Combined" are touched, and of those only
+                // ones inside the sky maze, so the overworld is never hidden.
+                if (!go.name.EndsWith(CombinedSuffix)) continue; // our chunk pieces only
+                if (!AvalorRegion.InSkyMaze(go.transform.position)) continue; // never the overworld
+
+                bool isWall = go.name.Contains("Wall");
+                // A non-wall piece is hidden whenever the cutaway is on; a wall only when walls
+                // are hidden as well. With the cutaway off, every matched renderer is enabled
+                // again.
+                bool hidden = CutawayActive && (isWall ? HideWallsToo : true);
+                // Only renderers whose state actually changes are written and counted, so the
+                // return value is the number toggled by this pass.
+                if (mr.enabled != !hidden) { mr.enabled = !hidden; changed++; }
+            }
+            return changed;
+        }
+    }
+
+    /// <summary>Reapplies the cutaway periodically while on, so tiles built later are caught.</summary>
+    public class AvalorInspectDriver : MonoBehaviour
+    {
+        private float _timer;
+
+        private void Update()
+        {
+            if (!AvalorInspect.CutawayActive) return;
+            // When the local player is gone the cutaway is switched off and the maze shown again,
+            // so it does not stay active into a later session.
+            if (Player.m_localPlayer == null) { AvalorInspect.SetCutaway(false, false); return; }
+            _timer += Time.deltaTime;
+            // The timer resets to zero rather than subtracting, so passes run roughly once a
+            // second at most and no missed passes are made up.
+            if (_timer < 1f) return;
+            _timer = 0f;
+            AvalorInspect.Apply();
+        }
+    }
+
+    public class AvalorOpenCommand : ConsoleCommand
+    {
+        public override string Name => "avalor_open";
+        public override string Help => "Cutaway view of the maze for inspection. 'avalor_open' hides floors+ceilings and leaves the wall lattice (a floor plan from above - use with fly). 'avalor_open walls' hides the walls too. 'avalor_open off' restores. Local to you only.";
+        public override bool IsCheat => true;
+        public override bool IsSecret => false;
+        public override bool IsNetwork => false;
+        public override bool OnlyServer => false;
+
+        public override void Run(string[] args)
+        {
+            // Arguments are lowercased, so "OFF" and "Walls" work; anything unrecognised acts like
+            // no argument.
+            string mode = args != null && args.Length > 0 ? args[0].ToLower() : "";
+
+            if (mode == "off")
+            {
+                AvalorInspect.SetCutaway(false, false);
+                AvalorNet.Print("Avalor cutaway OFF - maze restored.");
+                return;
+            }
+
+            // "all" is accepted as a synonym for "walls".
+            bool walls = mode == "walls" || mode == "all";
+            // Plain "avalor_open" toggles; "walls" always turns it on.
+            bool on = walls || !AvalorInspect.CutawayActive;
+
+            AvalorInspect.SetCutaway(on, walls);
+
+            if (!on) AvalorNet.Print("Avalor cutaway OFF - maze restored.");
+            else AvalorNet.Print(walls
+                ? "Avalor cutaway ON (walls hidden too) - only props, chests and portals remain. Use 'fly'."
+                : "Avalor cutaway ON - floors and ceilings hidden, wall lattice remains. Use 'fly'. 'avalor_open walls' to strip the walls, 'avalor_open off' to restore.");
+        }
+    }
+
+    /// <summary>
+    /// Teleports the caller to the maze's escape portal, next to the prize chest. Looks it
+    /// up by searching the game's world database for the portal prefabs inside the labyrinth
+    /// region, so it needs no stored coordinates. A client that sees no portal locally asks
+    /// the server.
+    /// </summary>
+    public class AvalorTpEndCommand : ConsoleCommand
+    {
+        public override string Name => "avalor_tp_end";
+        public override string Help => "Teleports you to the labyrinth's escape portal (the deepest point of the maze), next to the prize chest.";
+        public override bool IsCheat => true;
+        public override bool IsSecret => false;
+        public override bool IsNetwork => false;
+        public override bool OnlyServer => false;
+
+        public override void Run(string[] args)
+        {
+            Player player = Player.m_localPlayer;
+            if (player == null) { AvalorNet.Print("You must be in-game."); return; }
+
+            Dictionary<ZDOID, ZDO> dict = AvalorMazeGenerator.GetZDODictionary();
+            if (dict == null) { AvalorNet.Print("Could not read the world object table."); return; }
+
+            // The exit portal prefab, plus the other portal prefab as a fallback.
+            int exitHash = StringExtensionMethods.GetStableHashCode("Avalor_ExitPortal");
+            int startHash = StringExtensionMethods.GetStableHashCode("Avalor_OverworldPortal");
+
+            Vector3 best = Vector3.zero;
+            bool found = false;
+
+            foreach (var entry in dict)
+            {
+                ZDO zdo = entry.Value;
+                if (zdo == null) continue;
+                int prefab = zdo.GetPrefab();
+                // The overworld portal prefab is accepted as well, but the region check below
+                // still requires the position to lie inside the maze.
+                if (prefab != exitHash && prefab != startHash) continue;
+
+                Vector3 pos = zdo.GetPosition();
+                // Must actually be inside the labyrinth region.
+                if (!AvalorRegion.InSkyMaze(pos)) continue;
+
+                best = pos;
+                found = true;
+                // Dictionary order is not defined, so when both portal kinds sit in the maze
+                // either may be chosen.
+                break;   // first portal inside the maze wins
+            }
+
+            if (!found)
+            {
+                // A client's world database has no portals unless they are standing in
+                // the maze, so ask the server.
+                if (AvalorNet.Role == AvalorNet.NetRole.Client && AvalorMazeGenerator.Instance != null)
+                {
+                    AvalorNet.Print("Exit not in local view - asking the server where it is...");
+                    // Query 1 is the exit query; the coroutine below reads the answer under the
+                    // same id.
+                    AvalorNet.SendQuery(1);
+                    AvalorMazeGenerator.Instance.StartCoroutine(TpWhenAnswered(player));
+                    return;
+                }
+                AvalorNet.Print("No maze exit portal found - has the labyrinth been generated? Try avalor_reset.");
+                return;
+            }
+
+            TeleportToExit(player, best);
+        }
+
+        /// <summary>Waits for the server's answer to our exit query and teleports when it lands.</summary>
+        private static System.Collections.IEnumerator TpWhenAnswered(Player p)
+        {
+            float waited = 0f;
+            const float wait = 5f;
+            while (waited < wait)
+            {
+                if (AvalorNet.TryGetFreshAnswer(1, 6f, out bool found, out Vector3 fromServer))
+                {
+                    if (!found)
+                        AvalorNet.Print("The server reports no maze exit exists - has the labyrinth been generated?");
+                    else if (p != null)
+                        TeleportToExit(p, fromServer);
+                    yield break;
+                }
+                waited += Time.deltaTime;
+                yield return null;
+            }
+            AvalorNet.Print("No answer from the server about the maze exit - try again.");
+        }
+
+        private static void TeleportToExit(Player player, Vector3 best)
+        {
+            // Put a platform under the landing spot.
+            AvalorSafePlatform.Drop(best, 10f, 12f);
+
+            // The teleport effect is shown only when the player starts outside the maze.
+            bool blinksVisible = !AvalorRegion.InSkyMaze(player.transform.position);
+            // The landing point is 1.5 up and 6 back along -Z from the portal: a portal at
+            // (100,500,200) lands the player at (100,501.5,194).
+            player.TeleportTo(best + new Vector3(0f, 1.5f, -6f), player.transform.rotation, blinksVisible);
+
+            AvalorNet.Print($"Teleporting to the maze exit at {best:F0}. The blackmetal prize chest is beside it.");
+            Jotunn.Logger.LogInfo($"[Avalor] avalor_tp_end: teleported player to maze exit {best:F0}.");
+        }
+    }
+}
