@@ -581,7 +581,7 @@ namespace MistsofAvalor
                 AvalorNet.Print("[Avalor][FAIL] could not ask the server to rebuild the labyrinth - do NOT fly or teleport into the maze region, there is no floor.");
             }
 
-            Vector3 spawnPoint;
+            Vector3 spawnPoint = Vector3.zero;
             bool searchForTemple = ZoneSystem.instance != null &&
                 ZoneSystem.instance.GetLocationIcon("StartTemple", out spawnPoint);
 
@@ -760,6 +760,37 @@ namespace MistsofAvalor
                 AvalorNet.Print(moved > 0
                     ? $"Recovered {moved} lost grave(s) to the overworld graveyard. Use avalor_tp_grave to reach yours."
                     : "No lost graves found - every grave in the labyrinth and at the graveyard is reachable. (Graves elsewhere in the world are not checked and are never moved. See the log for the full list.)");
+            }
+        }
+    }
+
+    public class AvalorGatherGravesCommand : ConsoleCommand
+    {
+        public override string Name => "avalor_gather_graves";
+        public override string Help => "Moves EVERY player grave in the labyrinth or stranded at the gate to the overworld graveyard, reachable or not - for when a grave cannot be reached where it lies. Graves out in the world are left alone, and no grave's items are touched.";
+        public override bool IsCheat => true;
+        public override bool IsSecret => false;
+        public override bool IsNetwork => false;
+        public override bool OnlyServer => true;
+
+        public override void Run(string[] args)
+        {
+            if (AvalorNet.Role == AvalorNet.NetRole.Client)
+            {
+                // Route to the host: only it owns the grave ZDOs and holds the whole maze.
+                if (AvalorNet.RequestGraveGather())
+                    AvalorNet.Print("Asked the server to gather every Avalor grave to the graveyard - watch the SERVER log for the result (it lists every grave it moved). Then use avalor_tp_grave.");
+                else
+                    AvalorNet.Print("Could not reach the server to request a grave gather.");
+            }
+            else
+            {
+                int moved = AvalorGraveGuard.GatherAll("avalor_gather_graves");
+                // GatherAll also returns 0 when it refused (no graveyard portal, no object table);
+                // the log names which.
+                AvalorNet.Print(moved > 0
+                    ? $"Gathered {moved} grave(s) to the overworld graveyard. Use avalor_tp_grave to reach yours."
+                    : "No grave was moved - every Avalor grave is already at the graveyard, or there is nowhere to move them to. (Graves elsewhere in the world are never moved. See the log for the full list.)");
             }
         }
     }

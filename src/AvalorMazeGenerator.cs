@@ -140,14 +140,14 @@ namespace MistsofAvalor
         }
 
         /// <summary>
-        /// Must stay in step with the sizes and cellSize used in GenerateMaze. Example with Normal
+        /// Must stay in step with the sizes and cellSize used in GenerateMaze. Example with Hard
         /// (40x40): startX = (0 - 20) * 6 = -120, giving MazeCenter + (-120, 1.5, -120).
         /// </summary>
         public static Vector3 ComputeStartLocation()
         {
             int width = 40, depth = 40;
             var c = MistsofAvalorPlugin.ComplexityConfig.Value;
-            if (c == MazeComplexity.Short) { width = 20; depth = 20; }
+            if (c == MazeComplexity.Normal) { width = 20; depth = 20; }
             else if (c == MazeComplexity.Extreme) { width = 60; depth = 60; }
 
             var cellSize = 6f;
@@ -360,10 +360,10 @@ namespace MistsofAvalor
             spawnedZDOs.Clear();
             if (debug) Logger.LogInfo($"[Avalor] Sky-region wipe removed {oldPieces.Count} old ZDO(s) before rebuild.");
 
-            // These sizes must match ComputeStartLocation. Normal is 40x40x2 with 15 arenas.
+            // These sizes must match ComputeStartLocation. Hard is 40x40x2 with 15 arenas.
             int width = 40, depth = 40, floors = 2, arenaCount = 15;
             var complexity = MistsofAvalorPlugin.ComplexityConfig.Value;
-            if (complexity == MazeComplexity.Short) { width = 20; depth = 20; floors = 1; arenaCount = 5; }
+            if (complexity == MazeComplexity.Normal) { width = 20; depth = 20; floors = 1; arenaCount = 5; }
             else if (complexity == MazeComplexity.Extreme) { width = 60; depth = 60; floors = 3; arenaCount = 30; }
             if (debug) Logger.LogInfo($"[Avalor] Config: complexity={MistsofAvalorPlugin.ComplexityConfig.Value} " +
                 $"size={width}x{depth}x{floors} arenas={arenaCount} difficulty={MistsofAvalorPlugin.DifficultyConfig.Value} " +
@@ -974,7 +974,7 @@ namespace MistsofAvalor
             container.m_defaultItems.m_drops.Clear();
 
             float depth01 = Depth01(chestObj.transform.position);
-            AvalorLootManager.PopulateChest(container, diff, lootTier, depth01);
+            AvalorLootManager.PopulateChest(container, diff, lootTier, depth01, null);
         }
 
         // Normalised distance from the start - drives depth01 for loot.

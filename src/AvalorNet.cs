@@ -237,7 +237,7 @@ namespace MistsofAvalor
                                          $"not the server (asked by {sender}) - ignoring. No grave was changed.");
                 return;
             }
-            int moved = AvalorGraveGuard.Sweep($"avalor_recover_graves from {sender}", requestedByPlayer: true);
+            int moved = AvalorGraveGuard.Sweep($"avalor_recover_graves from {sender}", verbose: true);
             Jotunn.Logger.LogInfo($"[Avalor] grave recovery requested by {sender}: {moved} grave(s) recovered.");
         }
 

@@ -344,7 +344,7 @@ namespace MistsofAvalor
 
             // Give the terrain a moment to settle before the pass reports done.
             yield return AvalorTerrainOps.WaitForSettledHeight(
-                transform.position, transform.position.y, mustRise: 0.3f, maxWaitSeconds: 5f);
+                transform.position, transform.position.y, tolerance: 0.3f, timeout: 5f);
             Done = true;
 
             // A compiler arrived while the pass was running: the pass is unclaimed, so the write

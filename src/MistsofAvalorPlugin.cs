@@ -55,7 +55,7 @@ namespace MistsofAvalor
         public static MistsofAvalorPlugin Instance { get; private set; }
 
         /// <summary>
-        /// The Harmony id is the plugin GUID, so UnpatchSelf removes only this mod's patches.
+        /// The Harmony id is the plugin GUID, so UnpatchAll(harmony.Id) removes only this mod's patches.
         /// </summary>
         private readonly Harmony harmony = new Harmony(PluginGUID);
 
@@ -280,7 +280,7 @@ namespace MistsofAvalor
         {
             // This undoes every patch applied through this instance when the plugin object is
             // destroyed.
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
         }
     }
 
