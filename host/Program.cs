@@ -63,6 +63,17 @@ public static class GameHost
         {
             case "wait": Engine.Run(F(w[1])); break;
             case "find": Find(rest); break;
+            case "walk": Walk(new Vector3(F(w[1]), F(w[2]), F(w[3]))); break;
+            case "use": Use(rest); break;
+            case "hit": Strike(Nearest<Character>(w[1]), Me(), F(w[2])); break;
+            case "attack": Strike(Me(), Nearest<Character>(w[1]), F(w[2])); break;
+            case "die": var kill = new HitData(); kill.m_damage.m_damage = 1e6f; Me().Damage(kill); Engine.Run(0.5f); break;
+            case "build": Build(rest); break;
+            case "consume": Me().ConsumeItem(Me().GetInventory(), Item(rest)); Engine.Step(); break;
+            case "equip": Me().EquipItem(Item(rest)); Engine.Step(); break;
+            case "inv": Inv(rest); break;
+            case "hud": foreach (string l in Hud.instance.GetHudLines()) System.Console.WriteLine("  " + l); break;
+            case "recipes": foreach (Recipe r in InventoryGui.instance.GetVisibleRecipes()) System.Console.WriteLine("  " + r.name); break;
             default: Console.instance.TryRunCommand(line); Engine.Step(); break;
         }
     }
@@ -70,6 +81,75 @@ public static class GameHost
     private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
     private static Player Me() => Player.m_localPlayer;
+
+    // Moves the player there in steps of a metre, a frame each, so the trigger volumes on the way fire.
+    private static void Walk(Vector3 to)
+    {
+        Transform t = Me().transform;
+        while (Vector3.Distance(t.position, to) > 0.01f)
+        {
+            Vector3 d = to - t.position;
+            t.position += d.magnitude > 1f ? d.normalized : d;
+            Engine.Step();
+        }
+        Engine.Run(0.5f);
+        System.Console.WriteLine($"player at {t.position:F1}");
+    }
+
+    private static T Nearest<T>(string text) where T : Component
+    {
+        Vector3 from = Me() != null ? Me().transform.position : Vector3.zero;
+        return Object.FindObjectsByType<T>(FindObjectsSortMode.None)
+            .Where(c => c.gameObject != (Me() != null ? Me().gameObject : null)
+                && c.gameObject.name.Replace("(Clone)", "").Contains(text, StringComparison.OrdinalIgnoreCase))
+            .OrderBy(c => Vector3.Distance(c.transform.position, from)).FirstOrDefault();
+    }
+
+    private static void Use(string text)
+    {
+        Transform target = Nearest<Transform>(text);
+        if (target == null) { System.Console.WriteLine($"nothing named '{text}' here"); return; }
+        if (!Me().Interact(target.gameObject, false, false)) System.Console.WriteLine($"{target.name}: nothing happens");
+        Engine.Step();
+    }
+
+    private static void Strike(Character striker, Character victim, float damage)
+    {
+        if (striker == null || victim == null) { System.Console.WriteLine("no such creature here"); return; }
+        var hit = new HitData();
+        hit.m_damage.m_slash = damage;
+        hit.m_point = victim.transform.position;
+        hit.SetAttacker(striker);
+        victim.Damage(hit);
+        Engine.Run(0.2f);
+    }
+
+    private static void Build(string prefabName)
+    {
+        GameObject prefab = ZNetScene.instance.GetPrefab(prefabName);
+        Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
+        if (piece == null) { System.Console.WriteLine($"no piece '{prefabName}'"); return; }
+        bool placed = Me().PlacePiece(piece, Me().transform.position + Me().transform.forward * 2f, Me().transform.rotation, false);
+        System.Console.WriteLine(placed ? $"placed {prefabName}" : $"{prefabName} not placed");
+        Engine.Step();
+    }
+
+    private static ItemDrop.ItemData Item(string text) =>
+        Me().GetInventory().GetAllItems().FirstOrDefault(i => (i.m_dropPrefab != null && i.m_dropPrefab.name == text) || i.m_shared.m_name.Contains(text, StringComparison.OrdinalIgnoreCase));
+
+    private static void Inv(string text)
+    {
+        Inventory inv = Me().GetInventory();
+        if (text.Length > 0)
+        {
+            Transform t = Nearest<Transform>(text);
+            Container c = t != null ? t.GetComponentInChildren<Container>(true) : null;
+            if (c == null) { System.Console.WriteLine($"no container '{text}' here"); return; }
+            inv = c.GetInventory();
+        }
+        foreach (var i in inv.GetAllItems()) System.Console.WriteLine($"  {Localization.instance.Localize(i.m_shared.m_name)} x{i.m_stack}");
+        System.Console.WriteLine($"  ({inv.GetAllItems().Count} item stack(s))");
+    }
 
     // Counts the live world objects whose prefab name holds the text, and the nearest ones.
     public static List<GameObject> FindAll(string text)

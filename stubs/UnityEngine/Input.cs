@@ -50,19 +50,12 @@ namespace UnityEngine
 
         public static void SetAxis(string axisName, float value) => s_axes[axisName] = value;
 
-        public static void ReleaseAll()
-        {
-            foreach (KeyCode k in new List<KeyCode>(s_held)) SetKey(k, false);
-            s_axes.Clear();
-        }
-
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
 
         public static bool GetKeyDown(KeyCode key) => s_downFrame.TryGetValue(key, out int f) && Time.frameCount == f + 1;
 
         public static bool GetKeyUp(KeyCode key) => s_upFrame.TryGetValue(key, out int f) && Time.frameCount == f + 1;
 
-        public static bool GetMouseButton(int button) => GetKey(MouseKey(button));
         public static bool GetMouseButtonDown(int button) => GetKeyDown(MouseKey(button));
         public static bool GetMouseButtonUp(int button) => GetKeyUp(MouseKey(button));
 

@@ -1,9 +1,7 @@
 // Stand-in for UnityEngine: Matrix4x4 (mRC = row R, column C; pure, thread-safe maths)
-using System;
-
 namespace UnityEngine
 {
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         public float m00, m01, m02, m03;
         public float m10, m11, m12, m13;
@@ -23,58 +21,6 @@ namespace UnityEngine
             }
         }
 
-        public static Matrix4x4 zero => new Matrix4x4();
-
-        public float this[int row, int column]
-        {
-            get
-            {
-                switch (row * 4 + column)
-                {
-                    case 0: return m00;
-                    case 1: return m01;
-                    case 2: return m02;
-                    case 3: return m03;
-                    case 4: return m10;
-                    case 5: return m11;
-                    case 6: return m12;
-                    case 7: return m13;
-                    case 8: return m20;
-                    case 9: return m21;
-                    case 10: return m22;
-                    case 11: return m23;
-                    case 12: return m30;
-                    case 13: return m31;
-                    case 14: return m32;
-                    case 15: return m33;
-                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
-                }
-            }
-            set
-            {
-                switch (row * 4 + column)
-                {
-                    case 0: m00 = value; break;
-                    case 1: m01 = value; break;
-                    case 2: m02 = value; break;
-                    case 3: m03 = value; break;
-                    case 4: m10 = value; break;
-                    case 5: m11 = value; break;
-                    case 6: m12 = value; break;
-                    case 7: m13 = value; break;
-                    case 8: m20 = value; break;
-                    case 9: m21 = value; break;
-                    case 10: m22 = value; break;
-                    case 11: m23 = value; break;
-                    case 12: m30 = value; break;
-                    case 13: m31 = value; break;
-                    case 14: m32 = value; break;
-                    case 15: m33 = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
-                }
-            }
-        }
-
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
             Vector3 r = q * Vector3.right;
@@ -87,10 +33,6 @@ namespace UnityEngine
             m.m33 = 1f;
             return m;
         }
-
-        public static Matrix4x4 Translate(Vector3 v) => TRS(v, Quaternion.identity, Vector3.one);
-        public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
-        public static Matrix4x4 Scale(Vector3 s) => TRS(Vector3.zero, Quaternion.identity, s);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -122,101 +64,12 @@ namespace UnityEngine
                 m20 * p.x + m21 * p.y + m22 * p.z + m23);
         }
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector3 v = MultiplyPoint3x4(p);
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            if (w == 0f || w == 1f) return v;
-            return v / w;
-        }
-
         public Vector3 MultiplyVector(Vector3 v)
         {
             return new Vector3(
                 m00 * v.x + m01 * v.y + m02 * v.z,
                 m10 * v.x + m11 * v.y + m12 * v.z,
                 m20 * v.x + m21 * v.y + m22 * v.z);
-        }
-
-        public Matrix4x4 inverse
-        {
-            get
-            {
-                // Gauss-Jordan elimination with partial pivoting.
-                float[,] a = new float[4, 8];
-                for (int i = 0; i < 4; i++)
-                {
-                    for (int j = 0; j < 4; j++) a[i, j] = this[i, j];
-                    a[i, 4 + i] = 1f;
-                }
-                for (int c = 0; c < 4; c++)
-                {
-                    int pivot = c;
-                    for (int r = c + 1; r < 4; r++)
-                    {
-                        if (MathF.Abs(a[r, c]) > MathF.Abs(a[pivot, c])) pivot = r;
-                    }
-                    if (MathF.Abs(a[pivot, c]) < 1e-30f) return zero;
-                    if (pivot != c)
-                    {
-                        for (int j = 0; j < 8; j++)
-                        {
-                            float t = a[c, j];
-                            a[c, j] = a[pivot, j];
-                            a[pivot, j] = t;
-                        }
-                    }
-                    float inv = 1f / a[c, c];
-                    for (int j = 0; j < 8; j++) a[c, j] *= inv;
-                    for (int r = 0; r < 4; r++)
-                    {
-                        if (r == c) continue;
-                        float f = a[r, c];
-                        if (f == 0f) continue;
-                        for (int j = 0; j < 8; j++) a[r, j] -= f * a[c, j];
-                    }
-                }
-                Matrix4x4 m = new Matrix4x4();
-                for (int i = 0; i < 4; i++)
-                {
-                    for (int j = 0; j < 4; j++) m[i, j] = a[i, 4 + j];
-                }
-                return m;
-            }
-        }
-
-        public bool Equals(Matrix4x4 o)
-        {
-            for (int i = 0; i < 16; i++)
-            {
-                if (!this[i / 4, i % 4].Equals(o[i / 4, i % 4])) return false;
-            }
-            return true;
-        }
-
-        public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
-
-        public override int GetHashCode()
-        {
-            HashCode h = new HashCode();
-            for (int i = 0; i < 16; i++) h.Add(this[i / 4, i % 4]);
-            return h.ToHashCode();
-        }
-
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
-
-        public override string ToString()
-        {
-            System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            for (int i = 0; i < 4; i++)
-            {
-                sb.Append(VecFormat.F(this[i, 0], "F5", null)).Append('\t')
-                  .Append(VecFormat.F(this[i, 1], "F5", null)).Append('\t')
-                  .Append(VecFormat.F(this[i, 2], "F5", null)).Append('\t')
-                  .Append(VecFormat.F(this[i, 3], "F5", null)).Append('\n');
-            }
-            return sb.ToString();
         }
     }
 }

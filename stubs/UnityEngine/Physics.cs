@@ -80,8 +80,6 @@ namespace UnityEngine
             }
         }
 
-        public bool convex { get; set; }
-
         internal override bool HasShape => m_sharedMesh != null;
 
         internal override Bounds LocalBounds() => m_sharedMesh != null ? m_sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
@@ -104,12 +102,6 @@ namespace UnityEngine
             get => transform.position;
             set => transform.position = value;
         }
-
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
     }
 
     public struct RaycastHit
@@ -118,7 +110,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public struct LayerMask
@@ -148,11 +139,6 @@ namespace UnityEngine
             return n;
         }
 
-        public int value { get; set; }
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
-
         public static int NameToLayer(string layerName)
         {
             for (int i = 0; i < s_names.Length; i++)
@@ -160,12 +146,6 @@ namespace UnityEngine
                 if (s_names[i] != null && s_names[i] == layerName) return i;
             }
             return -1;
-        }
-
-        public static string LayerToName(int layer)
-        {
-            if (layer < 0 || layer >= s_names.Length) return "";
-            return s_names[layer] ?? "";
         }
 
         public static int GetMask(params string[] layerNames)
@@ -268,12 +248,6 @@ namespace UnityEngine
                 found = true;
             }
             return found;
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers)
-        {
-            return Raycast(origin, direction, out RaycastHit _, maxDistance, layerMask);
         }
 
         // Slab test; a ray starting inside the box does not hit it.

@@ -35,40 +35,6 @@ namespace UnityEngine
             return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         }
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                // Inverse of q = qy * qx * qz: rotation matrix R = Ry * Rx * Rz.
-                Vector3 f = this * Vector3.forward;
-                Vector3 u = this * Vector3.up;
-                Vector3 r = this * Vector3.right;
-                float sx = Mathf.Clamp(-f.y, -1f, 1f);
-                float ex = MathF.Asin(sx);
-                float ey, ez;
-                if (MathF.Abs(sx) < 0.99999f)
-                {
-                    ey = MathF.Atan2(f.x, f.z);
-                    ez = MathF.Atan2(r.y, u.y);
-                }
-                else
-                {
-                    ey = MathF.Atan2(-r.z, r.x);
-                    ez = 0f;
-                }
-                return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
-            }
-        }
-
-        private static float Wrap(float deg)
-        {
-            deg %= 360f;
-            if (deg < 0f) deg += 360f;
-            return deg;
-        }
-
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public static Quaternion Inverse(Quaternion q)
