@@ -33,7 +33,7 @@ public static class World
         s_root.AddComponent<MessageHud>();
         s_root.AddComponent<Hud>();
         s_root.AddComponent<InventoryGui>();
-        Localization localization = Localization.instance;
+        _ = Localization.instance;
         ObjectDB startDB = new GameObject("_StartObjectDB").AddComponent<ObjectDB>();
         VanillaContent.Build();
         Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();

@@ -29,9 +29,9 @@ namespace UnityEngine
             typeof(MonoBehaviour), typeof(ScriptableObject), typeof(Transform),
         };
 
-        // Clones the GameObject (or the GameObject owning the component) with its whole hierarchy. With a
-        // position the root is placed there in world space, otherwise it keeps the original's local values.
-        internal static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation, bool asPrefab)
+        // Clones the GameObject (or the GameObject owning the component) with its whole hierarchy as a new
+        // root. With a position the root is placed there, otherwise it keeps the original's local values.
+        internal static Object Clone(Object original, Vector3? position, Quaternion? rotation, bool asPrefab)
         {
             GameObject src = original as GameObject ?? ((Component)original).m_gameObject;
             Dictionary<object, object> map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
@@ -44,11 +44,6 @@ namespace UnityEngine
             root.m_name = src.m_name + "(Clone)";
             root.m_isPrefabAsset = asPrefab;
             Transform rt = root.m_transform;
-            if (!Object.IsNull(parent))
-            {
-                rt.m_parent = parent;
-                parent.m_children.Add(rt);
-            }
             if (position.HasValue)
             {
                 rt.position = position.Value;

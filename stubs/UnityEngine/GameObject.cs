@@ -43,11 +43,6 @@ namespace UnityEngine
             m_components.Add(m_transform);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
-
         // A GameObject without a Transform yet; the cloner adds the components itself.
         internal GameObject(string name, bool bare)
         {

@@ -134,40 +134,16 @@ namespace UnityEngine
             if (original is GameObject || original is Component)
             {
                 Transform t = original is GameObject g ? g.transform : ((Component)(Object)original).transform;
-                return (T)Cloner.Clone(original, null, t.position, t.rotation, false);
+                return (T)Cloner.Clone(original, t.position, t.rotation, false);
             }
             return (T)Cloner.CloneAsset(original);
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            return Instantiate(original, position, rotation, null);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
             if (original is GameObject || original is Component)
             {
-                return (T)Cloner.Clone(original, parent, position, rotation, false);
-            }
-            return (T)Cloner.CloneAsset(original);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return Instantiate(original, parent, false);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
-        {
-            if (original is GameObject || original is Component)
-            {
-                Transform t = original is GameObject g ? g.transform : ((Component)(Object)original).transform;
-                if (instantiateInWorldSpace)
-                {
-                    return (T)Cloner.Clone(original, parent, t.position, t.rotation, false);
-                }
-                return (T)Cloner.Clone(original, parent, null, null, false);
+                return (T)Cloner.Clone(original, position, rotation, false);
             }
             return (T)Cloner.CloneAsset(original);
         }
@@ -175,7 +151,7 @@ namespace UnityEngine
         // A copy that is a prefab asset from the start: no Awake/OnEnable ever runs on it.
         internal static GameObject InstantiateAsPrefab(GameObject original)
         {
-            return (GameObject)Cloner.Clone(original, null, null, null, true);
+            return (GameObject)Cloner.Clone(original, null, null, true);
         }
     }
 }

@@ -33,7 +33,6 @@ namespace UnityEngine
         public Transform parent
         {
             get { return m_parent; }
-            set { SetParent(value, true); }
         }
 
         public Transform root
@@ -69,11 +68,6 @@ namespace UnityEngine
         public IEnumerator GetEnumerator()
         {
             return m_children.ToArray().GetEnumerator();
-        }
-
-        public void SetParent(Transform parent)
-        {
-            SetParent(parent, true);
         }
 
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -131,12 +125,6 @@ namespace UnityEngine
             set { m_localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value; }
         }
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
         public Vector3 lossyScale
         {
             get { return m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale); }
@@ -177,21 +165,6 @@ namespace UnityEngine
                     * Matrix4x4.TRS(-m_localPosition, Quaternion.identity, Vector3.one);
                 return m_parent == null ? inv : inv * m_parent.worldToLocalMatrix;
             }
-        }
-
-        public Vector3 TransformPoint(Vector3 position)
-        {
-            return localToWorldMatrix.MultiplyPoint3x4(position);
-        }
-
-        public Vector3 InverseTransformPoint(Vector3 position)
-        {
-            return worldToLocalMatrix.MultiplyPoint3x4(position);
-        }
-
-        public Vector3 TransformDirection(Vector3 direction)
-        {
-            return rotation * direction;
         }
     }
 
