@@ -67,12 +67,12 @@ public static class GameHost
             case "use": Use(rest); break;
             case "hit": Strike(Nearest<Character>(w[1]), Me(), F(w[2])); break;
             case "attack": Strike(Me(), Nearest<Character>(w[1]), F(w[2])); break;
-            case "die": var kill = new HitData(); kill.m_damage.m_damage = 1e6f; Me().Damage(kill); Engine.Run(0.5f); break;
+            case "die": var kill = new HitData(); kill.m_damage.m_damage = 1e6f; Me().Damage(kill); Engine.Run(0.5f); Engine.RunUntil(() => Me() != null, 5f); break;
             case "build": Build(rest); break;
             case "consume": Me().ConsumeItem(Me().GetInventory(), Item(rest)); Engine.Step(); break;
             case "equip": Me().EquipItem(Item(rest)); Engine.Step(); break;
             case "inv": Inv(rest); break;
-            case "hud": foreach (string l in Hud.instance.GetHudLines()) System.Console.WriteLine("  " + l); break;
+            case "hud": foreach (string l in Hud.instance.GetHudLines()) System.Console.WriteLine("  " + l); Scene(); break;
             case "recipes": foreach (Recipe r in InventoryGui.instance.GetVisibleRecipes()) System.Console.WriteLine("  " + r.name); break;
             default: Console.instance.TryRunCommand(line); Engine.Step(); break;
         }
@@ -165,6 +165,34 @@ public static class GameHost
         Vector3 from = Me() != null ? Me().transform.position : Vector3.zero;
         System.Console.WriteLine($"find '{text}': {all.Count} object(s)");
         foreach (var g in all.OrderBy(g => Vector3.Distance(g.transform.position, from)).Take(5))
-            System.Console.WriteLine($"  {g.name.Replace("(Clone)", "")} at {g.transform.position:F1} ({Vector3.Distance(g.transform.position, from):F0} m)");
+            System.Console.WriteLine($"  {g.name.Replace("(Clone)", "")} at {g.transform.position:F1} ({Vector3.Distance(g.transform.position, from):F0} m){Look(g)}");
+        foreach (var g in Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None).Where(g => g.transform.parent == null && g.GetComponent<ZNetView>() == null && g.name.Contains(text, StringComparison.OrdinalIgnoreCase)))
+            System.Console.WriteLine($"  {g.name} at {g.transform.position:F1} (local, not networked)");
+    }
+
+    // How an object shows: its meshes, lights, particle systems and the materials its effects draw with.
+    private static string Look(GameObject g)
+    {
+        var meshes = g.GetComponentsInChildren<MeshRenderer>(true);
+        var lights = g.GetComponentsInChildren<Light>(true);
+        var systems = g.GetComponentsInChildren<ParticleSystem>(true);
+        var parts = new List<string>();
+        if (meshes.Length > 0) parts.Add($"meshes {meshes.Count(m => m.enabled && m.gameObject.activeInHierarchy)}/{meshes.Length} shown");
+        var lit = lights.Where(l => l.isActiveAndEnabled).Select(l => $"{l.gameObject.name} {l.intensity:0.00}").ToList();
+        if (lights.Length > 0) parts.Add($"lights {lit.Count}/{lights.Length} on [{string.Join(", ", lit)}]");
+        if (systems.Length > 0) parts.Add($"particles {systems.Count(p => p.isPlaying)}/{systems.Length} playing");
+        var mats = g.GetComponentsInChildren<Renderer>(true).Where(r => (r is ParticleSystemRenderer || r is LineRenderer) && r.sharedMaterial != null)
+            .Select(r => r.sharedMaterial.name).Distinct().ToList();
+        if (mats.Count > 0) parts.Add($"effect materials [{string.Join(", ", mats)}]");
+        return parts.Count > 0 ? "\n    " + string.Join(", ", parts) : "";
+    }
+
+    // The look of the scene: the environment, fog and ambient light, and the environment's particles.
+    private static void Scene()
+    {
+        if (EnvMan.instance == null) return;
+        var ps = (GameObject[])typeof(EnvMan).GetField("m_currentPSystems", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(EnvMan.instance) ?? new GameObject[0];
+        string fog = RenderSettings.fog ? $"on {RenderSettings.fogMode} {RenderSettings.fogDensity:0.0000} {RenderSettings.fogColor:F2}" : "off";
+        System.Console.WriteLine($"  Scene: environment {EnvMan.instance.GetCurrentEnvironment()?.m_name} (forced '{EnvMan.instance.GetForceEnvironment()}'), fog {fog}, ambient {RenderSettings.ambientLight:F2}, environment particles {ps.Count(p => p != null && p.activeSelf)}/{ps.Length} on");
     }
 }

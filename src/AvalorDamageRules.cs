@@ -42,9 +42,9 @@ namespace MistsofAvalor
             try
             {
                 float scale = AvalorDamageRules.Scale;
-                // A scale of 0.999 or more counts as off. With scale 0.5, an 80-damage swing
-                // becomes 40.
-                if (scale >= 0.999f) return; // scale off → leave the swing untouched
+                // Only a scale of 1 counts as off. With scale 0.5, an 80-damage swing becomes 40;
+                // with 2, 160.
+                if (scale == 1f) return; // scale off → leave the swing untouched
                 ZNetView v = __instance != null ? __instance.GetComponent<ZNetView>() : null;
                 // Only the owner of the struck player's ZNetView scales the hit, so it is scaled
                 // once rather than on every peer that receives the RPC.

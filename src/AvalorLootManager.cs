@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BepInEx.Configuration;
 using UnityEngine;
 
 namespace MistsofAvalor
@@ -32,8 +33,8 @@ namespace MistsofAvalor
         };
 
         /// <summary>
-        /// The number of rolls is 2 + tier + round(depth × 3); for tier 2 at depth 0.5 that is 2 +
-        /// 2 + 2 = 6 rolls. Depth is clamped to 0..1.
+        /// The number of rolls is 2 + tier + round(depth × 3) + LootEntryBonus, at least 1; for tier 2
+        /// at depth 0.5 that is 2 + 2 + 2 = 6 rolls. Depth is clamped to 0..1.
         /// </summary>
         public static void PopulateChest(Container container, DifficultyLevel diff, int tier, float depth01, System.Random rnd)
         {
@@ -50,7 +51,7 @@ namespace MistsofAvalor
             int multiplier = GetMultiplier(diff);
             // More rolls than there are distinct items just end in skipped rolls once the set of
             // picked items fills up.
-            int rolls = 2 + tier + Mathf.RoundToInt(depth01 * 3f);
+            int rolls = Mathf.Max(1, 2 + tier + Mathf.RoundToInt(depth01 * 3f) + (MistsofAvalorPlugin.LootEntryBonus?.Value ?? 0));
             List<string> pool = BuildPool(tier, depth01);
             if (pool.Count == 0)
             {
@@ -80,10 +81,10 @@ namespace MistsofAvalor
                 if (item == "Coins")
                 {
                     // Coins come in at 40 to 220 per roll, times the difficulty multiplier, then
-                    // scaled 1 to 3 by depth. 100 coins on Normal at depth 0.5 gives 100 × 2 × 2 =
-                    // 400.
+                    // scaled 1 to 3 by depth and by LootCoinScale (0 adds none). 100 coins on Normal at
+                    // depth 0.5 gives 100 × 2 × 2 = 400.
                     int coins = rnd.Next(CoinsPerRollMin, CoinsPerRollMax + 1) * multiplier;
-                    coins = Mathf.RoundToInt(coins * Mathf.Lerp(1f, 3f, depth01));
+                    coins = Mathf.RoundToInt(coins * Mathf.Lerp(1f, 3f, depth01) * (MistsofAvalorPlugin.LootCoinScale?.Value ?? 1f));
                     AddItemSafe(container, "Coins", coins);
                 }
                 else
@@ -110,35 +111,58 @@ namespace MistsofAvalor
         /// </summary>
         private static List<string> BuildPool(int tier, float depth01)
         {
-            var pool = new List<string>(PoolCommon);
+            var pool = new List<string>(Band(MistsofAvalorPlugin.LootPoolCommon, PoolCommon));
             if (tier >= 2 || depth01 > 0.25f)
             {
-                pool.AddRange(PoolMid);
+                string[] mid = Band(MistsofAvalorPlugin.LootPoolMid, PoolMid);
+                pool.AddRange(mid);
                 if (depth01 > 0.55f)
                 {
-                    pool.AddRange(PoolMid);
+                    pool.AddRange(mid);
                 }
             }
             if (tier >= 3 || depth01 > 0.6f)
             {
-                pool.AddRange(PoolDeep);
+                string[] deep = Band(MistsofAvalorPlugin.LootPoolDeep, PoolDeep);
+                pool.AddRange(deep);
                 if (depth01 > 0.8f)
                 {
-                    pool.AddRange(PoolDeep);
+                    pool.AddRange(deep);
                 }
             }
             return pool;
+        }
+
+        private static readonly HashSet<string> UnknownLogged = new HashSet<string>();
+
+        /// <summary>
+        /// A configured band (comma-separated prefab names) replaces the built-in one when not empty. A name
+        /// the game does not have is skipped and named in the log, once per name.
+        /// </summary>
+        private static string[] Band(ConfigEntry<string> entry, string[] builtIn)
+        {
+            if (entry == null || string.IsNullOrWhiteSpace(entry.Value)) return builtIn;
+            var names = new List<string>();
+            foreach (string raw in entry.Value.Split(','))
+            {
+                string name = raw.Trim();
+                if (name.Length == 0) continue;
+                if (ZNetScene.instance?.GetPrefab(name) != null) names.Add(name);
+                else if (UnknownLogged.Add(entry.Definition.Key + "/" + name))
+                    Jotunn.Logger.LogWarning($"[Avalor] {entry.Definition.Key}: no prefab named '{name}' in this game - skipped.");
+            }
+            return names.ToArray();
         }
 
         private static int Quantity(System.Random rnd, int multi, float depth01, bool bulk)
         {
             // Bulk items give 8 to 24 before scaling; others give 1 to 2 one time in five,
             // otherwise 3 to 5. The amount is then multiplied by difficulty and by 1 to 2 for
-            // depth, with a floor of 1.
+            // depth, then by LootQuantityScale, with a floor of 1.
             int baseAmount = bulk
                 ? rnd.Next(8, 25)
                 : (rnd.NextDouble() < 0.2 ? rnd.Next(1, 3) : rnd.Next(3, 6));
-            float amount = baseAmount * multi * Mathf.Lerp(1f, 2f, depth01);
+            float amount = baseAmount * multi * Mathf.Lerp(1f, 2f, depth01) * (MistsofAvalorPlugin.LootQuantityScale?.Value ?? 1f);
             return Mathf.Max(1, Mathf.RoundToInt(amount));
         }
 

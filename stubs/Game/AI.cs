@@ -76,7 +76,8 @@ public class MonsterAI : BaseAI
     private float m_updateTargetTimer;
     private float m_attackTimer;
 
-    // Chase the target at walking speed and strike it whenever in reach and the swing is ready.
+    // Chase the target at run speed and strike it whenever in reach and the swing is ready; with no
+    // target, walk back to within the random-move range of the spawn point.
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void UpdateAI(float dt)
     {
@@ -88,13 +89,20 @@ public class MonsterAI : BaseAI
             UpdateTarget();
         }
         Character target = m_targetCreature;
-        if (target == null || target.IsDead() || (target is Player p && p.IsTeleporting())) return;
+        if (target == null || target.IsDead() || (target is Player p && p.IsTeleporting()))
+        {
+            if (!m_nview.GetZDO().GetVec3(ZDOVars.s_spawnPoint, out Vector3 spawn)) return;
+            Vector3 toHome = spawn - transform.position;
+            toHome.y = 0f;
+            if (toHome.magnitude > m_randomMoveRange) transform.position += toHome.normalized * Mathf.Min(m_character.m_walkSpeed * dt, toHome.magnitude);
+            return;
+        }
         Vector3 toTarget = target.transform.position - transform.position;
         toTarget.y = 0f;
         if (!IsAlerted() && toTarget.magnitude <= m_alertRange) Alert();
         if (toTarget.magnitude > m_attackRange)
         {
-            float step = Mathf.Min(m_character.m_speed * dt, toTarget.magnitude - m_attackRange * 0.5f);
+            float step = Mathf.Min(m_character.m_runSpeed * dt, toTarget.magnitude - m_attackRange * 0.5f);
             transform.position += toTarget.normalized * step;
             transform.rotation = Quaternion.LookRotation(toTarget.normalized);
             return;
@@ -104,7 +112,8 @@ public class MonsterAI : BaseAI
         Attack(target);
     }
 
-    // The nearest living player: at any distance while hunting, else within sensing range; a leash drops targets.
+    // The nearest living player: at any distance while hunting, else within sensing range; the leash drops a
+    // target beyond m_maxChaseDistance from the spawn point once it can no longer be sensed.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateTarget()
     {
@@ -120,7 +129,7 @@ public class MonsterAI : BaseAI
             bestDistance = distance;
         }
         if (best != null && m_maxChaseDistance > 0f && m_nview.GetZDO().GetVec3(ZDOVars.s_spawnPoint, out Vector3 home)
-            && Vector3.Distance(home, best.transform.position) > m_maxChaseDistance)
+            && Vector3.Distance(home, best.transform.position) > m_maxChaseDistance && !CanSenseTarget(best))
         {
             best = null;
         }

@@ -30,6 +30,17 @@ public class EnvMan : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    // Each frame the environment shown paints the scene's fog and ambient light; here every
+    // environment has the same plain look.
+    private void Update()
+    {
+        RenderSettings.fog = true;
+        RenderSettings.fogMode = FogMode.Exponential;
+        RenderSettings.fogColor = new Color(0.5f, 0.5f, 0.5f, 1f);
+        RenderSettings.fogDensity = 0.002f;
+        RenderSettings.ambientLight = new Color(0.5f, 0.5f, 0.5f, 1f);
+    }
+
     public void SetForceEnvironment(string env)
     {
         if (env == null) env = "";
@@ -77,6 +88,7 @@ public class PlayerProfile
     private string m_playerName = "Tester";
     private bool m_haveCustomSpawnPoint;
     private Vector3 m_customSpawnPoint = Vector3.zero;
+    internal readonly HashSet<Heightmap.Biome> m_knownBiomes = new HashSet<Heightmap.Biome>();
 
     public long GetPlayerID() => m_playerID;
     public string GetName() => m_playerName;
@@ -104,11 +116,26 @@ public class Game : MonoBehaviour
 
     private PlayerProfile m_playerProfile = new PlayerProfile();
     private bool m_shuttingDown;
+    private float m_respawnWait = -1f;
 
     private void Awake()
     {
         instance = this;
     }
+
+    // Once the wait is over, a new local player stands at the bed (the profile's custom spawn
+    // point) or else at the Start Temple.
+    private void Update()
+    {
+        if (m_respawnWait < 0f || (m_respawnWait -= Time.deltaTime) > 0f) return;
+        m_respawnWait = -1f;
+        Vector3 spawn = m_playerProfile.GetCustomSpawnPoint();
+        if (spawn == Vector3.zero && ZoneSystem.instance != null) ZoneSystem.instance.GetLocationIcon("StartTemple", out spawn);
+        if (WorldGenerator.instance != null) spawn.y = Mathf.Max(spawn.y, WorldGenerator.instance.GetHeight(spawn.x, spawn.z));
+        World.SpawnPlayer(spawn);
+    }
+
+    internal void RequestRespawn(float delay) => m_respawnWait = delay;
 
     private void OnDestroy()
     {
@@ -126,9 +153,6 @@ public class Game : MonoBehaviour
 
     public bool IsShuttingDown() => m_shuttingDown;
 
-    // The local player is dead and waits to be brought back.
-    public bool WaitingForRespawn()
-    {
-        return Player.m_localPlayer != null && Player.m_localPlayer.IsDead();
-    }
+    // The local player died and waits to be brought back.
+    public bool WaitingForRespawn() => m_respawnWait >= 0f;
 }

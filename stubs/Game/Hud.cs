@@ -71,7 +71,7 @@ public class Hud : MonoBehaviour
         if (m_rootObject == null) return lines;
         foreach (Text t in m_rootObject.GetComponentsInChildren<Text>())
         {
-            if (!string.IsNullOrEmpty(t.text)) lines.Add(t.gameObject.name + ": " + t.text);
+            if (t.enabled && !string.IsNullOrEmpty(t.text)) lines.Add(t.gameObject.name + ": " + t.text);
         }
         foreach (Image img in m_rootObject.GetComponentsInChildren<Image>())
         {

@@ -121,6 +121,7 @@ public class ZNetScene : MonoBehaviour
     private readonly List<ZNetView> m_synced = new List<ZNetView>();
     private readonly HashSet<ZDOID> m_failed = new HashSet<ZDOID>();
     private readonly List<ZDO> m_scratch = new List<ZDO>();
+    private readonly List<ZDO> m_distantScratch = new List<ZDO>();
     private int m_indexedCount = -1;
 
     private void Awake()
@@ -262,31 +263,23 @@ public class ZNetScene : MonoBehaviour
         return go;
     }
 
+    // Around each reference position whose zone has loaded, the objects the sector query returns
+    // (near and distant rings) are instantiated.
     private void Update()
     {
-        if (ZDOMan.instance == null || ZoneSystem.instance == null) return;
-        int area = ZoneSystem.instance.m_activeArea;
+        if (ZDOMan.instance == null || ZoneSystem.instance == null || ZNet.instance == null) return;
+        SimulationDistance sd = ZNet.instance.GetSyncedSimulationDistance();
         foreach (Vector3 refPos in ZoneSystem.instance.ReferencePositions())
         {
             Vector2s centre = ZoneSystem.GetZone(refPos);
-            for (int dy = -area; dy <= area; dy++)
+            if (!ZoneSystem.instance.IsZoneLoaded(centre)) continue;
+            m_scratch.Clear();
+            m_distantScratch.Clear();
+            ZDOMan.instance.FindSectorObjects(centre, sd, m_scratch, m_distantScratch);
+            m_scratch.AddRange(m_distantScratch);
+            foreach (ZDO zdo in m_scratch)
             {
-                for (int dx = -area; dx <= area; dx++)
-                {
-                    Vector2s zone = new Vector2s(centre.x + dx, centre.y + dy);
-                    if (!ZoneSystem.instance.IsZoneLoaded(zone)) continue;
-                    HashSet<ZDO> set = ZDOMan.instance.GetSectorObjects(zone);
-                    if (set == null) continue;
-                    m_scratch.Clear();
-                    foreach (ZDO zdo in set)
-                    {
-                        if (!HaveInstance(zdo) && !m_failed.Contains(zdo.m_uid)) m_scratch.Add(zdo);
-                    }
-                    foreach (ZDO zdo in m_scratch)
-                    {
-                        if (zdo.IsValid() && !HaveInstance(zdo)) CreateObject(zdo);
-                    }
-                }
+                if (zdo.IsValid() && !HaveInstance(zdo) && !m_failed.Contains(zdo.m_uid)) CreateObject(zdo);
             }
         }
     }

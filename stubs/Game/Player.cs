@@ -22,7 +22,6 @@ public class Player : Humanoid
     private readonly List<Food> m_foods = new List<Food>();
     private float m_maxStamina;
     private float m_stamina;
-    private float m_respawnTimer;
 
     private bool m_teleporting;
     private float m_teleportTimer;
@@ -35,6 +34,10 @@ public class Player : Humanoid
     private BiomeSector m_currentBiomeData;
     private float m_biomeTimer;
     private readonly HashSet<Heightmap.Biome> m_knownBiome = new HashSet<Heightmap.Biome>();
+
+    // The local player's known biomes are kept in the profile, so a respawned player knows them too.
+    private HashSet<Heightmap.Biome> KnownBiomes =>
+        this == m_localPlayer && Game.instance != null ? Game.instance.GetPlayerProfile().m_knownBiomes : m_knownBiome;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void Awake()
@@ -86,12 +89,7 @@ public class Player : Humanoid
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         float dt = Time.deltaTime;
-        if (m_dead)
-        {
-            m_respawnTimer += dt;
-            if (m_respawnTimer >= m_respawnDelay) Respawn();
-            return;
-        }
+        if (m_dead) return;
         UpdateTeleport(dt);
         UpdateFood(dt);
         m_seman.Update(dt);
@@ -213,6 +211,8 @@ public class Player : Humanoid
         m_biomeTimer += dt;
         if (m_biomeTimer <= 1f) return;
         m_biomeTimer = 0f;
+        // Past the world's edge (the sky region) the game's biome lookup fails, once a refresh.
+        if (transform.position.x > WorldGenerator.SkyRegionX) System.Console.WriteLine("GetBiome error");
         BiomeSector sector = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiomeSector(transform.position, false) : null;
         if (sector == null) return;
         m_currentBiomeData = sector;
@@ -224,7 +224,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddKnownBiome(Heightmap.Biome biome)
     {
-        if (m_knownBiome.Add(biome) && this == m_localPlayer && MessageHud.instance != null)
+        if (KnownBiomes.Add(biome) && this == m_localPlayer && MessageHud.instance != null)
         {
             MessageHud.instance.ShowBiomeFoundMsg(biome.ToString());
         }
@@ -238,8 +238,10 @@ public class Player : Humanoid
         CreateTombStone();
         m_foods.Clear();
         m_seman.RemoveAllStatusEffects();
-        m_respawnTimer = 0f;
         Message(MessageHud.MessageType.Center, "You died");
+        // The body is removed; the game brings the local player back as a new player object.
+        if (this == m_localPlayer && Game.instance != null) Game.instance.RequestRespawn(m_respawnDelay);
+        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
     }
 
     private void CreateTombStone()
@@ -252,22 +254,6 @@ public class Player : Humanoid
         grave.GetComponent<Container>().GetInventory().MoveAll(m_inventory);
         TombStone tombStone = grave.GetComponent<TombStone>();
         if (tombStone != null) tombStone.Setup(GetPlayerName(), GetPlayerID());
-    }
-
-    // Back at the bed (the profile's custom spawn point) or else the Start Temple, with full health.
-    private void Respawn()
-    {
-        PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
-        Vector3 spawn = profile != null ? profile.GetCustomSpawnPoint() : Vector3.zero;
-        if (spawn == Vector3.zero && ZoneSystem.instance != null) ZoneSystem.instance.GetLocationIcon("StartTemple", out spawn);
-        if (WorldGenerator.instance != null) spawn.y = Mathf.Max(spawn.y, WorldGenerator.instance.GetHeight(spawn.x, spawn.z));
-        transform.position = spawn;
-        m_dead = false;
-        m_teleporting = false;
-        m_teleportCooldown = 0f;
-        UpdateFood(0f);
-        SetHealth(GetMaxHealth());
-        m_stamina = m_maxStamina;
     }
 }
 

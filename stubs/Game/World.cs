@@ -83,7 +83,8 @@ public static class World
             ZNetScene.instance.IsAreaReady(ZNet.instance.GetReferencePosition()), 1f);
     }
 
-    // Puts a local player from the "Player" prefab at the position and makes it Player.m_localPlayer.
+    // Puts a local player from the "Player" prefab at the position and makes it Player.m_localPlayer
+    // (at the start and on respawn).
     public static Player SpawnPlayer(Vector3 position)
     {
         GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Player") : null;
@@ -95,16 +96,23 @@ public static class World
         GameObject go = Object.Instantiate(prefab, position, Quaternion.identity);
         Player player = go.GetComponent<Player>();
         Player.m_localPlayer = player;
+        // The main camera looks out from the player's eyes and turns with them.
+        GameObject camera = new GameObject("Main Camera");
+        camera.AddComponent<Camera>();
+        camera.transform.SetParent(player.transform, false);
+        camera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         return player;
     }
 
-    // Ends the world: quit messages, then every scene object is destroyed and the singletons go.
+    // Ends the world: quit messages, the local player logs out (its object goes while the game shuts
+    // down), then every scene object is destroyed and the singletons go.
     public static void Stop()
     {
         if (!s_started || s_stopped) return;
         s_stopped = true;
         if (Game.instance != null) Game.instance.Shutdown();
         Engine.Quit();
+        if (Player.m_localPlayer != null) Object.DestroyImmediate(Player.m_localPlayer.gameObject);
         List<GameObject> roots = new List<GameObject>();
         foreach (Object o in Object.s_live.ToArray())
         {

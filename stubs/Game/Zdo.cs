@@ -243,7 +243,9 @@ public class ZDOMan
     }
 
     // Valheim's sector grid covers sectors -256..255 on each axis; everything outside it shares
-    // one bucket, so a query for an outside sector returns that whole bucket.
+    // one bucket, so a query for an outside sector returns that whole bucket: it is the asked-for
+    // sector (all its objects are near) and every sector of the distant ring too (its distant
+    // objects go to the distant list as well).
     internal static bool IsOutsideGrid(Vector2s s)
     {
         return s.x < -256 || s.x > 255 || s.y < -256 || s.y > 255;
@@ -259,8 +261,8 @@ public class ZDOMan
                 if (!IsOutsideGrid(entry.Key)) continue;
                 foreach (ZDO zdo in entry.Value)
                 {
+                    sectorObjects.Add(zdo);
                     if (zdo.Distant && distantSectorObjects != null) distantSectorObjects.Add(zdo);
-                    else sectorObjects.Add(zdo);
                 }
             }
             return;

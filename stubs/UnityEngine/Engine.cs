@@ -37,7 +37,7 @@ namespace UnityEngine
         private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
         private static readonly Dictionary<(Type, string, Type), MethodInfo> s_messages1 = new Dictionary<(Type, string, Type), MethodInfo>();
 
-        // One frame: clock, Start, Update, triggers, coroutines, LateUpdate, Invoke calls, destroys.
+        // One frame: clock, Start, Update, triggers, coroutines, LateUpdate, camera pre-render, Invoke calls, destroys.
         public static void Step()
         {
             Time.s_frameCount++;
@@ -51,6 +51,7 @@ namespace UnityEngine
             Physics.UpdateTriggers();
             RunCoroutines();
             RunUpdates(s_lateUpdaters, "LateUpdate");
+            Camera.FirePreRender();
             RunInvokes();
             RunTimedDestroys();
             FlushDestroys();

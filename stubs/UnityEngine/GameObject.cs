@@ -136,7 +136,7 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             GameObject go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>();
+            go.AddComponent<MeshFilter>().sharedMesh = Mesh.CreateCube();
             go.AddComponent<MeshRenderer>();
             go.AddComponent<BoxCollider>();
             return go;
