@@ -57,6 +57,8 @@ public static class GameHost
         line = line.Trim();
         if (line.Length == 0 || line.StartsWith("#")) return;
         System.Console.WriteLine("> " + line);
+        // A line typed while the player lies dead runs once a new one has respawned.
+        if (Me() == null && Game.instance != null && Game.instance.WaitingForRespawn()) Engine.RunUntil(() => Me() != null, 5f);
         string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         string rest = line.Substring(w[0].Length).Trim();
         switch (w[0])

@@ -542,6 +542,10 @@ namespace MistsofAvalor
                 if (zn.GetZDO() != null)
                 {
                     zn.GetZDO().Set(DecorKey, 1);
+                    // The ground it is seated on, so a later re-write after a terrain compiler
+                    // swap moves it from this and not from the swapped-in ground.
+                    GroundAt(pos, out Vector3 seat);
+                    zn.GetZDO().Set(AvalorTerrainReseat.SeatGroundKey, seat.y);
                     if (alwaysLit) { zn.GetZDO().Set("AvalorAlwaysLit", 1); }
                 }
             }

@@ -21,7 +21,7 @@ namespace MistsofAvalor
         /// last seated on. Later runs measure their delta from this value rather than from whatever
         /// the ground reads at the time.
         /// </summary>
-        private const string SeatGroundKey = "AvalorSeatGround";
+        internal const string SeatGroundKey = "AvalorSeatGround";
 
         // Below this the "move" is measurement noise, not the terrain moving.
         private const float MoveEpsilon = 0.02f;

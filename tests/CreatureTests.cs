@@ -60,6 +60,7 @@ namespace MistsofAvalor.Tests
         [Fact]
         public void DirectorWaitsOutTheGraceThenSpawnsBuffedNamedHuntingCreaturesAroundThePlayer()
         {
+            var dbg = new System.IO.StreamWriter("/tmp/j9/dir.log", true) { AutoFlush = true }; var oldOut = System.Console.Out; System.Console.SetOut(dbg); dbg.WriteLine("==== director test " + DateTime.Now);
             Player p = Setup(true);
             try
             {
@@ -92,7 +93,7 @@ namespace MistsofAvalor.Tests
                     Assert.Equal(AvalorMobModifier.KeyChanceFor(rev, sub), key.m_chance);
                 }
             }
-            finally { Teardown(); }
+            finally { Teardown(); System.Console.SetOut(oldOut); dbg.Dispose(); }
         }
 
         [Fact]

@@ -221,11 +221,15 @@ namespace MistsofAvalor.Tests
                 .Where(q => ZoneSystem.GetZone(q) == zone).OrderByDescending(q => Mathf.Abs(Natural(q) - g.y)).First();
             Assert.True(Mathf.Abs(Natural(p) - g.y) > 0.1f);
             Assert.True(AvalorTerrainSculpt.IsOurs(TerrainComp.FindTerrainCompiler(g)));
+            List<ZDO> graves = Zdos("MountainGraveStone01").Where(z => Vector3.Distance(z.GetPosition(), g) < 30f).ToList();
 
             Object.Instantiate(ZNetScene.instance.GetPrefab("_TerrainCompiler"), ZoneSystem.GetZonePos(zone), Quaternion.identity);
             Assert.Equal(Natural(p), Ground(p), 2);
             Assert.True(Engine.RunUntil(() => Mathf.Abs(Ground(p) - g.y) < 0.05f, 10f), "the clearing was not re-written");
             Assert.True(AvalorTerrainSculpt.IsOurs(TerrainComp.FindTerrainCompiler(g)));
+            Engine.Run(3f);
+            // The graveyard still stands on the pad, not lifted or sunk by the ground's round trip.
+            Assert.All(graves, z => Assert.Equal(g.y, z.GetPosition().y, 1));
         }
     }
 }

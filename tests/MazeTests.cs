@@ -41,9 +41,9 @@ namespace MistsofAvalor.Tests
 
         private static void EnsureMaze()
         {
-            if (Named("Avalor_MazeChunk").Count == 0 || MistsofAvalorPlugin.ComplexityConfig.Value != MazeComplexity.Normal)
-                Build("avalor_remote_reset");
             Stand(Home);
+            Engine.RunUntil(() => !AvalorMazeGenerator.Instance.IsGenerating, 200f);
+            if (Named("Avalor_MazeChunk").Count == 0) Build("avalor_remote_reset");
         }
 
         [Fact]
@@ -159,12 +159,20 @@ namespace MistsofAvalor.Tests
         }
 
         [Fact]
-        public void RemoveAllTakesAPlayerInsideOutBeforeTheWipe()
+        public void RemoveAllTakesAPlayerInsideOutBeforeTheWipeAndWithoutAChannelWipesNothing()
         {
             EnsureMaze();
+            ZRoutedRpc rpc = ZRoutedRpc.instance;
             try
             {
-                Stand(AvalorMazeGenerator.StartLocation);
+                Stand(Inside);
+                ZRoutedRpc.instance = null;
+                Console.instance.TryRunCommand("avalor_remove_all keepterrain");
+                ZRoutedRpc.instance = rpc;
+                Engine.Run(1f);
+                Assert.True(AvalorRegion.InSkyMaze(Me().transform.position));
+                Assert.NotEmpty(Named("Avalor_MazeChunk"));
+
                 GameHost.RunLine("avalor_remove_all keepterrain");
                 Engine.Run(1f);
                 Assert.False(AvalorRegion.InSkyMaze(Me().transform.position));
@@ -172,7 +180,11 @@ namespace MistsofAvalor.Tests
                 Engine.Run(12f);
                 Assert.Empty(Named("Avalor_MazeChunk"));
             }
-            finally { Stand(Home); }
+            finally
+            {
+                ZRoutedRpc.instance = rpc;
+                Stand(Home);
+            }
         }
 
         [Fact]
