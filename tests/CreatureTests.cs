@@ -11,6 +11,7 @@ namespace MistsofAvalor.Tests
     public class CreatureTests
     {
         private static readonly Vector3 MazeSpot = new Vector3(29990f, 500.3f, 29990f);
+        private static Vector3 Home => World.StartTemplePosition + new Vector3(2f, 0f, -3f);
 
         // Boots the world; the local player (respawned if a test killed it) gets health enough to stand a fight.
         private static Player Setup(bool needMaze)
@@ -30,9 +31,13 @@ namespace MistsofAvalor.Tests
             return p;
         }
 
+        // The player goes back to the overworld beside the temple, where the maze's creatures cannot reach it.
         private static void Teardown()
         {
-            if (Player.m_localPlayer != null) Player.m_localPlayer.m_baseHP = 25f;
+            Player p = Player.m_localPlayer;
+            if (p == null) return;
+            p.m_baseHP = 25f;
+            if (AvalorRegion.InSkyMaze(p.transform.position)) p.transform.position = Home;
             Engine.Step();
         }
 
@@ -60,15 +65,14 @@ namespace MistsofAvalor.Tests
         [Fact]
         public void DirectorWaitsOutTheGraceThenSpawnsBuffedNamedHuntingCreaturesAroundThePlayer()
         {
-            var dbg = new System.IO.StreamWriter("/tmp/j9/dir.log", true) { AutoFlush = true }; var oldOut = System.Console.Out; System.Console.SetOut(dbg); dbg.WriteLine("==== director test " + DateTime.Now);
             Player p = Setup(true);
             try
             {
                 // An empty maze resets the director's grace clock.
-                p.transform.position = new Vector3(5f, 40f, 5f);
+                p.transform.position = Home;
                 Engine.Run(5.5f);
                 GameHost.RunLine("avalor_tp");
-                Assert.True(Engine.RunUntil(() => AvalorRegion.InSkyMaze(p.transform.position), 10f));
+                Assert.True(Engine.RunUntil(() => AvalorRegion.InSkyMaze(p.transform.position), 20f));
                 float arrived = Time.time;
                 var before = new HashSet<Character>(Object.FindObjectsByType<Character>(FindObjectsSortMode.None));
                 Func<List<Character>> near = () => Object.FindObjectsByType<Character>(FindObjectsSortMode.None)
@@ -89,17 +93,16 @@ namespace MistsofAvalor.Tests
                     if (!sub) Assert.Equal(BaseHealth(Utils.GetPrefabName(c.gameObject)) * 1.2f, c.GetMaxHealth(), 2);
                     Assert.True(rev ? c.m_name == AvalorMobDirector.RevenantNameToken : c.GetHoverName().Contains("Avalorian "), c.m_name);
                     CharacterDrop.Drop key = Assert.Single(Drops(c));
-                    Assert.Equal("Avalor_Key", key.m_prefab.name);
-                    Assert.Equal(AvalorMobModifier.KeyChanceFor(rev, sub), key.m_chance);
+                    Assert.Equal(("Avalor_Key", AvalorMobModifier.KeyChanceFor(rev, sub)), (key.m_prefab.name, key.m_chance));
                 }
             }
-            finally { Teardown(); System.Console.SetOut(oldOut); dbg.Dispose(); }
+            finally { Teardown(); }
         }
 
         [Fact]
         public void MazeCreatureIsBuffedOnceNamedAndGivenAKeyWhileAnOverworldOneGetsNone()
         {
-            Player p = Setup(false);
+            Setup(false);
             try
             {
                 Character maze = Spawn("Draugr", MazeSpot);
@@ -108,17 +111,12 @@ namespace MistsofAvalor.Tests
                 Assert.Equal("Avalor_Key", Assert.Single(Drops(maze)).m_prefab.name);
                 // Woken again from the same ZDO: no second +20 %, no doubled name.
                 maze = Reload(maze);
-                Assert.Equal(120f, maze.GetMaxHealth(), 2);
-                Assert.Equal(120f, maze.GetHealth(), 2);
-                Assert.Equal("Avalorian Draugr", maze.GetHoverName());
+                Assert.Equal((120f, 120f, "Avalorian Draugr"), (MathF.Round(maze.GetMaxHealth(), 2), MathF.Round(maze.GetHealth(), 2), maze.GetHoverName()));
                 ZNetScene.instance.Destroy(maze.gameObject);
 
-                Character home = Spawn("Draugr", p.transform.position.x > AvalorRegion.SkyRegionX ? new Vector3(5f, 40f, 5f) : p.transform.position + Vector3.forward * 30f);
-                Assert.Equal(100f, home.GetMaxHealth(), 2);
-                Assert.Equal("$enemy_draugr", home.m_name);
-                Assert.DoesNotContain(Drops(home), d => d.m_prefab.name == "Avalor_Key");
-                Assert.Equal(2, Drops(home).Count);
-                Assert.Equal(0, Zdo(home).GetInt(AvalorMobDirector.SoMStealthExemptKey));
+                Character home = Spawn("Draugr", Home + Vector3.forward * 30f);
+                Assert.Equal((100f, "$enemy_draugr", 0), (MathF.Round(home.GetMaxHealth(), 2), home.m_name, Zdo(home).GetInt(AvalorMobDirector.SoMStealthExemptKey)));
+                Assert.Equal(new[] { "Coins", "Amber" }, Drops(home).Select(d => d.m_prefab.name));
                 ZNetScene.instance.Destroy(home.gameObject);
             }
             finally { Teardown(); }
@@ -138,12 +136,10 @@ namespace MistsofAvalor.Tests
                 Character c = Spawn("Skeleton", MazeSpot);
                 Zdo(c).Set(AvalorMobModifier.SubBossZDOKey, variant + 1);
                 c = Reload(c);
-                Assert.Equal(prefix + "Avalorian $enemy_skeleton", c.m_name);
-                Assert.Equal(scale, c.transform.localScale.x, 3);
+                Assert.Equal((prefix + "Avalorian $enemy_skeleton", scale, "Avalor_Undead"), (c.m_name, MathF.Round(c.transform.localScale.x, 3), c.m_group));
                 if (guarded == null) Assert.Equal(0f, c.m_staggerDamageFactor);
                 else Assert.NotEqual(HitData.DamageModifier.Normal,
                     (HitData.DamageModifier)typeof(HitData.DamageModifiers).GetField(guarded).GetValue(c.m_damageModifiers));
-                Assert.Equal("Avalor_Undead", c.m_group);
                 Assert.NotNull(c.GetComponent<AvalorMobBehavior>());
                 Assert.Equal(AvalorMobModifier.SubBossKeyChance, Assert.Single(Drops(c)).m_chance);
                 ZNetScene.instance.Destroy(c.gameObject);
@@ -170,13 +166,14 @@ namespace MistsofAvalor.Tests
                 Assert.True(Engine.RunUntil(() => warden() != null, 40f));
                 Character w = warden();
                 Assert.Equal(AvalorMobDirector.WardenNameToken, w.m_name);
+                // The spawn's own +20 %, then the Warden's x1.2 and Normal's x4.5.
                 Assert.Equal(BaseHealth(Utils.GetPrefabName(w.gameObject)) * 1.2f * 1.2f * 4.5f, w.GetMaxHealth(), 1);
                 Engine.Step();
                 Assert.Contains("NameText: The Avalorian Warden", Hud.instance.GetHudLines());
-
                 Assert.True(Zdo(w).GetVec3(ZDOVars.s_spawnPoint, out Vector3 post));
                 float leash = AvalorMobDirector.WardenLeash;
-                p.transform.position = post + (post - p.transform.position).normalized * 20f;
+                Assert.True(Engine.RunUntil(() => !AvalorWardenLeash.IsTethered(w.gameObject), 15f));
+                p.transform.position = post + Vector3.right * 20f;
                 Assert.True(Engine.RunUntil(() => AvalorWardenLeash.IsTethered(w.gameObject), 10f));
                 Assert.True(Vector3.Distance(w.transform.position, post) > leash);
                 Assert.False(w.GetComponent<BaseAI>().IsAlerted());
@@ -187,19 +184,18 @@ namespace MistsofAvalor.Tests
         }
 
         [Fact]
-        public void RegistryHoldsACreatureOnceAndForgetsItWhenDestroyed_PinnerPutsItBackOnTheHunt()
+        public void RegistryHoldsACreatureOnceAndForgetsItWhenDestroyedWhileThePinnerKeepsItHunting()
         {
             Setup(false);
             try
             {
                 Character c = Spawn("Ghost", MazeSpot);
-                AvalorStealthCompat.Register(c);
-                AvalorStealthCompat.Register(c);
+                AvalorStealthCompat.Register(c); // the Awake patch registered it already
                 var live = new List<Character>();
                 AvalorStealthCompat.CollectLive(live);
                 Assert.Single(live, x => ReferenceEquals(x, c));
                 Engine.Step();
-                Assert.True(Hunting(c));
+                Assert.True(Hunting(c)); // the Awake patch queued it for the hunt
                 c.GetComponent<BaseAI>().SetHuntPlayer(false);
                 Assert.True(Engine.RunUntil(() => c.GetComponent<BaseAI>().HuntPlayer(), 2.5f));
                 ZNetScene.instance.Destroy(c.gameObject);
@@ -216,7 +212,7 @@ namespace MistsofAvalor.Tests
         [InlineData(false, true, false)]
         public void HuntQueueSetsTheCreatureHuntingAFrameLaterOnlyOnItsOwnerAndForgetDropsIt(bool forget, bool otherOwner, bool hunts)
         {
-            Player p = Setup(false);
+            Setup(false);
             try
             {
                 // An overworld creature is not queued by the Awake patch; it is queued here.

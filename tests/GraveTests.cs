@@ -23,6 +23,14 @@ namespace MistsofAvalor.Tests
                     AvalorMobDirector.TryFindExit(out _) && AvalorMazeGenerator.TryGetGraveyardPortal(out _), 60f));
             }
             Avalor_TombstoneToGraveyard_Patch.SuppressUntil = 0f;
+            // An empty graveyard: every grave left from before goes.
+            foreach (ZDO grave in Graves())
+            {
+                GameObject live = ZNetScene.instance.FindInstance(grave.m_uid);
+                if (live != null) ZNetScene.instance.Destroy(live);
+                else ZDOMan.instance.DestroyZDO(grave);
+            }
+            Engine.Step();
             return Player.m_localPlayer;
         }
 
@@ -37,13 +45,13 @@ namespace MistsofAvalor.Tests
 
         private static float Flat(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
 
-        // The player, carrying coins, dies where it stands; returns the new grave.
-        private static ZDO DieAt(Vector3 at, int coins = 7)
+        // The player, carrying 7 coins, dies where it stands; returns the new grave.
+        private static ZDO DieAt(Vector3 at)
         {
             Player me = Player.m_localPlayer;
             me.transform.position = at;
             ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_stack = coins;
+            item.m_stack = 7;
             me.GetInventory().AddItem(item);
             HashSet<ZDOID> before = new HashSet<ZDOID>(Graves().Select(z => z.m_uid));
             GameHost.RunLine("die");
@@ -57,7 +65,7 @@ namespace MistsofAvalor.Tests
         public void MazeDeathLeavesTheTombstoneOnTheGraveyardPadWithItsItems()
         {
             Ready();
-            ZDO grave = DieAt(InMaze, 7);
+            ZDO grave = DieAt(InMaze);
             Engine.Run(1f);
 
             Vector3 at = grave.GetPosition();
@@ -100,7 +108,7 @@ namespace MistsofAvalor.Tests
         [Theory]
         [InlineData(false)]   // more than 2 m under the ground by the gate
         [InlineData(true)]    // in the sky region
-        public void RecoverGravesBringsALostGraveBackToThePad(bool sky)
+        public void SweepBringsALostGraveBackToThePad(bool sky)
         {
             Ready();
             ZDO grave = DieAt(Gate() + new Vector3(4f, 0f, 4f));
@@ -109,7 +117,7 @@ namespace MistsofAvalor.Tests
             Engine.Step();
             Assert.Equal(lost, grave.GetPosition());
 
-            Assert.True(AvalorGraveGuard.Sweep("test") >= 1);
+            Assert.Equal(1, AvalorGraveGuard.Sweep("test"));
             Vector3 at = grave.GetPosition();
             Assert.True(Flat(at, Gate()) <= 28f);
             Assert.True(ZoneSystem.instance.GetGroundHeight(at, out float ground) && at.y >= ground - 2f);

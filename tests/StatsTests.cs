@@ -25,7 +25,7 @@ namespace MistsofAvalor.Tests
             return Player.m_localPlayer;
         }
 
-        // The export as the ledger writes it now (with export: true), or as the driver last wrote it.
+        // The export as the ledger writes it now, or (write: false) as the driver last wrote it.
         private static JsonElement Export(bool write = true)
         {
             if (write) AvalorStats.WriteExport();
