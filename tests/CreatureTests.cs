@@ -31,13 +31,13 @@ namespace MistsofAvalor.Tests
             return p;
         }
 
-        // The player goes back to the overworld beside the temple, where the maze's creatures cannot reach it.
+        // The player goes back beside the temple, and the director's next tick clears the creatures it left.
         private static void Teardown()
         {
             Player p = Player.m_localPlayer;
             if (p == null) return;
             p.m_baseHP = 25f;
-            if (AvalorRegion.InSkyMaze(p.transform.position)) p.transform.position = Home;
+            if (AvalorRegion.InSkyMaze(p.transform.position)) { p.transform.position = Home; Engine.Run(5.5f); }
             Engine.Step();
         }
 
