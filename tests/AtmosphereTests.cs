@@ -193,9 +193,10 @@ namespace MistsofAvalor.Tests
         {
             EnterMaze();
             GameHost.RunLine("avalor_open off");
+            // The chunks of a maze built just now may still be combining their meshes.
+            Assert.True(Engine.RunUntil(() => Chunks().Any(r => r.gameObject.name.Contains("Wall"))
+                && Chunks().Any(r => !r.gameObject.name.Contains("Wall")), 30f));
             MeshRenderer[] chunks = Chunks();
-            Assert.Contains(chunks, r => r.gameObject.name.Contains("Wall"));
-            Assert.Contains(chunks, r => !r.gameObject.name.Contains("Wall"));
             GameHost.RunLine("avalor_open");
             Assert.All(chunks, r => Assert.Equal(r.gameObject.name.Contains("Wall"), r.enabled));
             // A chunk mesh built while the cutaway is on is hidden within a second.

@@ -54,8 +54,14 @@ namespace MistsofAvalor.Tests
             DieIn(InMaze);
             Assert.True(AvalorMobDirector.TryFindExit(out Vector3 exit));
             Engine.Run(2.5f);   // past the teleport cooldown after the respawn
-            Ready().transform.position = exit;
-            Assert.True(Engine.RunUntil(() => Player.m_localPlayer.transform.position.x < 25000f, 10f));
+            float scale = MistsofAvalorPlugin.EnemyDamageScale.Value;
+            MistsofAvalorPlugin.EnemyDamageScale.Value = 0.1f;   // a Warden at the exit must not kill the player on the way out
+            try
+            {
+                Ready().transform.position = exit;
+                Assert.True(Engine.RunUntil(() => Player.m_localPlayer.transform.position.x < 25000f, 10f));
+            }
+            finally { MistsofAvalorPlugin.EnemyDamageScale.Value = scale; }
             Engine.Run(61f);
 
             JsonElement after = Export(write: false);
