@@ -8,15 +8,17 @@ using Xunit;
 
 namespace MistsofAvalor.Tests
 {
-    public class AtmosphereTests
+    public class AtmosphereTests : IDisposable
     {
         private static Player Me => Player.m_localPlayer;
 
-        // Into the maze through avalor_tp (generating it if need be), standing at its start.
-        private static void EnterMaze()
+        private Sturdy _sturdy;
+
+        // Into the maze through avalor_tp (generating it if need be), standing at its start, with health enough
+        // that the creatures hunting a player who stays past the grace cannot kill it (and take it out) mid-test.
+        private void EnterMaze()
         {
-            TestWorld.Boot();
-            Engine.RunUntil(() => Me != null, 30f);
+            _sturdy = new Sturdy();
             if (!AvalorRegion.InSkyMaze(Me.transform.position))
             {
                 GameHost.RunLine("wait 3");
@@ -25,6 +27,8 @@ namespace MistsofAvalor.Tests
             }
             Engine.Run(1.1f);
         }
+
+        public void Dispose() => _sturdy?.Dispose();
 
         private static void LeaveMaze()
         {

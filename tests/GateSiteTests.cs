@@ -38,6 +38,7 @@ namespace MistsofAvalor.Tests
         // The player stands at (x, z) on the ground, facing +z (the aim of avalor_spawn_portal).
         private static void Stand(float x, float z)
         {
+            Assert.True(Engine.RunUntil(() => Player.m_localPlayer != null, 10f));   // a respawn may be pending
             Transform t = Player.m_localPlayer.transform;
             t.position = new Vector3(x, Natural(new Vector3(x, 0f, z)), z);
             t.rotation = Quaternion.identity;

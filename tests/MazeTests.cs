@@ -84,6 +84,7 @@ namespace MistsofAvalor.Tests
 
             try
             {
+                using var sturdy = new Sturdy();   // the creatures of a long stay in the maze must not kill the player
                 Stand(AvalorMazeGenerator.StartLocation + new Vector3(30f, 0f, 30f));
                 GameHost.RunLine("avalor_reset");
                 Assert.True(Engine.RunUntil(() => ZDOMan.instance.GetZDO(exit) == null, 15f));

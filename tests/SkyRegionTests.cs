@@ -90,8 +90,9 @@ namespace MistsofAvalor.Tests
         public void InTheMazeTheBiomeIsUpdatedQuietlyAndNoCardShows()
         {
             TestWorld.Boot();
+            Assert.True(Engine.RunUntil(() => Player.m_localPlayer != null, 10f));
             Player p = Player.m_localPlayer;
-            Vector3 home = p.transform.position;
+            Vector3 home = World.StartTemplePosition + Vector3.up;   // out of the maze, wherever an earlier test left it
             var known = Game.instance.GetPlayerProfile().m_knownBiomes;
             string output;
             try

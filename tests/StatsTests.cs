@@ -54,14 +54,11 @@ namespace MistsofAvalor.Tests
             DieIn(InMaze);
             Assert.True(AvalorMobDirector.TryFindExit(out Vector3 exit));
             Engine.Run(2.5f);   // past the teleport cooldown after the respawn
-            float scale = MistsofAvalorPlugin.EnemyDamageScale.Value;
-            MistsofAvalorPlugin.EnemyDamageScale.Value = 0.1f;   // a Warden at the exit must not kill the player on the way out
-            try
+            using (new Sturdy())   // a Warden at the exit must not kill the player on the way out
             {
                 Ready().transform.position = exit;
                 Assert.True(Engine.RunUntil(() => Player.m_localPlayer.transform.position.x < 25000f, 10f));
             }
-            finally { MistsofAvalorPlugin.EnemyDamageScale.Value = scale; }
             Engine.Run(61f);
 
             JsonElement after = Export(write: false);
@@ -95,8 +92,12 @@ namespace MistsofAvalor.Tests
                 .Where(c => c.gameObject.name.StartsWith("Draugr(")).OrderBy(c => Vector3.Distance(c.transform.position, InMaze)).First();
             string killer = Localization.instance.Localize(draugr.m_name);
             Player me = Player.m_localPlayer;
-            for (int i = 0; i < 5 && !me.IsDead(); i++) GameHost.RunLine("hit Draugr 1000");
-            Engine.RunUntil(() => Player.m_localPlayer != null && Player.m_localPlayer != me, 5f);
+            try
+            {
+                for (int i = 0; i < 5 && !me.IsDead(); i++) GameHost.RunLine("hit Draugr 1000");
+                Engine.RunUntil(() => Player.m_localPlayer != null && Player.m_localPlayer != me, 5f);
+            }
+            finally { ZNetScene.instance.Destroy(draugr.gameObject); }   // left at the maze's start it hunts later tests
 
             JsonElement after = Export();
             Assert.Equal(Total(before, "deaths_in_maze") + 1, Total(after, "deaths_in_maze"));

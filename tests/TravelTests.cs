@@ -8,9 +8,13 @@ using Xunit;
 namespace MistsofAvalor.Tests
 {
     // Job 5: travel in and out of the labyrinth (gates, avalor_tp, avalor_tp_end, arrival watch, Recall Rune).
-    public class TravelTests
+    public class TravelTests : IDisposable
     {
         private static Player Me => Player.m_localPlayer;
+
+        private Sturdy _sturdy;
+
+        public void Dispose() => _sturdy?.Dispose();
 
         private static int Clears => Traverse.Create(typeof(AvalorStats)).Field<int>("s_totalMazesCleared").Value;
 
@@ -27,10 +31,11 @@ namespace MistsofAvalor.Tests
 
         private static string V(Vector3 v) => FormattableString.Invariant($"{v.x} {v.y} {v.z}");
 
-        // A maze and the gate site stand, and the player waits at the StartTemple with the teleport cooldown over.
-        private static void AtHome()
+        // A maze and the gate site stand, and the player waits at the StartTemple with the teleport cooldown over,
+        // with health enough that no creature in the maze (a Warden at the exit, a leftover) kills it mid-trip.
+        private void AtHome()
         {
-            TestWorld.Boot();
+            _sturdy = new Sturdy();
             Engine.RunUntil(() => !AvalorMazeGenerator.Instance.IsGenerating, 30f);
             if (!AvalorMazeGenerator.MazeExistsInWorld() || GameHost.FindAll("Avalor_OverworldPortal").Count == 0)
             {

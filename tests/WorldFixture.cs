@@ -19,10 +19,39 @@ namespace MistsofAvalor.Tests
                 if (Dir != null) return;
                 Dir = Path.Combine(Path.GetTempPath(), "avalor-tests-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(Dir);
+                // The game loop runs on a test thread of the pool, unlike the game's own main thread: without spare
+                // workers the chunks' mesh combines wait for the pool to grow while simulated time runs on.
+                System.Threading.ThreadPool.GetMinThreads(out int workers, out int io);
+                System.Threading.ThreadPool.SetMinThreads(Math.Max(workers, 16), io);
                 BepInEx.Paths.ConfigPath = Path.Combine(Dir, "config");
                 GameHost.Boot(false);
                 GameHost.RunLine("devcommands");
             }
+        }
+    }
+
+    // For a test that is not about creatures: while it lasts, the local player (waited for, a respawn may be
+    // pending) has health enough that the creatures hunting in the maze cannot kill it.
+    public sealed class Sturdy : IDisposable
+    {
+        private readonly Player _player;
+        private readonly float _baseHP;
+
+        public Sturdy()
+        {
+            TestWorld.Boot();
+            Assert.True(UnityEngine.Engine.RunUntil(() => Player.m_localPlayer != null, 10f));
+            _player = Player.m_localPlayer;
+            _baseHP = _player.m_baseHP;
+            _player.m_baseHP = 100000f;
+            UnityEngine.Engine.Step();
+            _player.SetHealth(_player.GetMaxHealth());
+        }
+
+        public void Dispose()
+        {
+            _player.m_baseHP = _baseHP;
+            UnityEngine.Engine.Step();
         }
     }
 }
