@@ -172,7 +172,8 @@ namespace MistsofAvalor.Tests
                 Assert.Contains("NameText: The Avalorian Warden", Hud.instance.GetHudLines());
                 Assert.True(Zdo(w).GetVec3(ZDOVars.s_spawnPoint, out Vector3 post));
                 float leash = AvalorMobDirector.WardenLeash;
-                Assert.True(Engine.RunUntil(() => !AvalorWardenLeash.IsTethered(w.gameObject), 15f));
+                // A Warden left standing by an earlier trip is found at once: the player lands by the exit first.
+                Assert.True(Engine.RunUntil(() => !p.IsTeleporting() && !AvalorWardenLeash.IsTethered(w.gameObject), 15f));
                 p.transform.position = post + Vector3.right * 20f;
                 Assert.True(Engine.RunUntil(() => AvalorWardenLeash.IsTethered(w.gameObject), 10f));
                 Assert.True(Vector3.Distance(w.transform.position, post) > leash);
