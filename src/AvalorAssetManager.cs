@@ -826,13 +826,17 @@ public class AvalorAssetManager
                 Jotunn.Logger.LogError("[Avalor][FAIL] CreateVaultChest: 'Avalor_Chest' could not be cloned, so the vault's reward chest falls back to the plain one.");
                 return;
             }
-            // The renderers are disabled, not removed. The authored body is added only afterwards,
-            // so it is the only renderer left enabled.
-            foreach (MeshRenderer mr in clone.GetComponentsInChildren<MeshRenderer>(true))
+            // The renderers are disabled, not removed, and only once the authored body is added,
+            // so it is the only renderer left enabled; without it the chest keeps the plain look.
+            MeshRenderer[] plain = clone.GetComponentsInChildren<MeshRenderer>(true);
+            GameObject vis = FitAuthoredVisual(clone, "vault", new Vector3(1.7f, 1.05f, 1.45f), new Vector3(0f, 0.52f, 0f), 0f);
+            if (vis != null)
             {
-                mr.enabled = false;
+                foreach (MeshRenderer mr in plain)
+                {
+                    mr.enabled = false;
+                }
             }
-            FitAuthoredVisual(clone, "vault", new Vector3(1.7f, 1.05f, 1.45f), new Vector3(0f, 0.52f, 0f), 0f);
             PrefabManager.Instance.AddPrefab(new CustomPrefab(clone, false));
         }
         catch (Exception e) { Jotunn.Logger.LogError("[Avalor][FAIL] CreateVaultChest failed: " + e); }

@@ -45,6 +45,8 @@ namespace MistsofAvalor
 
             if (EnvMan.instance == null || Player.m_localPlayer == null)
             {
+                // No player (died, respawn pending): release what was forced, as on leaving.
+                if (forcing && EnvMan.instance != null) EnvMan.instance.SetForceEnvironment("");
                 forcing = false;
                 return;
             }

@@ -63,6 +63,17 @@ namespace MistsofAvalor.Tests
         }
 
         [Fact]
+        public void ADeathInsideTheMazeReleasesTheCryptEnvironmentOnceTheRespawnStandsOutside()
+        {
+            EnterMaze();
+            Assert.Equal("Crypt", EnvMan.instance.GetForceEnvironment());
+            GameHost.RunLine("die");
+            Assert.True(Engine.RunUntil(() => Me != null && !AvalorRegion.InSkyMaze(Me.transform.position), 10f));
+            Engine.Run(1.1f);
+            Assert.Equal("", EnvMan.instance.GetForceEnvironment());
+        }
+
+        [Fact]
         public void MistNoneTurnsTheFogAndTheEnvironmentParticlesOffInsideAndBackOnAfter()
         {
             EnterMaze();

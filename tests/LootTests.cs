@@ -74,11 +74,9 @@ namespace MistsofAvalor.Tests
             public void Dispose() => Set(1f, 0, 1f, "", "", "");
         }
 
-        [Fact]
-        public void MazeChestsHoldTheirRollAndVaultsTheRecallRune()
+        // The chests of the maze, generated first if there are none.
+        private static List<Container> MazeChests()
         {
-            Me();
-            using var _ = new Loot();
             List<Container> Chests() => Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Where(c => c.transform.position.x > 25000f
                 && (c.name.StartsWith("Avalor_Chest") || c.name.StartsWith("Avalor_VaultChest"))).ToList();
             if (Chests().Count == 0)
@@ -87,11 +85,28 @@ namespace MistsofAvalor.Tests
                 Assert.True(Engine.RunUntil(() => !AvalorMazeGenerator.Instance.IsGenerating, 200f));
                 Engine.Step();
             }
-            var chests = Chests();
+            return Chests();
+        }
+
+        [Fact]
+        public void MazeChestsHoldTheirRollAndVaultsTheRecallRune()
+        {
+            Me();
+            using var _ = new Loot();
+            var chests = MazeChests();
             Assert.NotEmpty(chests);
             Assert.All(chests, c => Assert.NotEmpty(c.GetInventory().GetAllItems()));
             Assert.All(chests.Where(c => c.name.StartsWith("Avalor_VaultChest")),
                 c => Assert.Equal(1, Items(c.GetInventory()).GetValueOrDefault("Avalor_RecallRune")));
+        }
+
+        [Fact]
+        public void WithoutTheKitBundleAVaultChestKeepsThePlainChestShown()
+        {
+            Me();
+            var vaults = MazeChests().Where(c => c.name.StartsWith("Avalor_VaultChest")).ToList();
+            Assert.NotEmpty(vaults);
+            Assert.All(vaults, c => Assert.Contains(c.GetComponentsInChildren<MeshRenderer>(true), r => r.enabled));
         }
 
         [Theory]
