@@ -51,6 +51,7 @@ namespace MistsofAvalor
         /// </summary>
         private static bool s_storeFailed;
         private static string _dir;
+        private static string s_worldName;
         /// <summary>
         /// Set before the delete is tried, so the legacy file is handled at most once per process,
         /// even when the delete fails.
@@ -288,7 +289,7 @@ namespace MistsofAvalor
             s_legacyChecked = true;
             try
             {
-                string legacy = Path.Combine(Dir(), LegacyExportFileName);
+                string legacy = Path.Combine(BepInEx.Paths.ConfigPath, LegacyExportFileName);
                 if (!File.Exists(legacy))
                 {
                     return;
@@ -342,6 +343,12 @@ namespace MistsofAvalor
             try
             {
                 string path = StorePath();
+                // Cleared before the file is looked for, so the file (or, with none, a fresh ledger)
+                // replaces the in-memory lifetime data of an earlier world instead of merging with it.
+                // The per-maze counters are left untouched.
+                s_players.Clear();
+                s_defeatedPlayers.Clear();
+                s_totalMazesCleared = s_totalDeathsInMaze = s_totalWardensKilled = 0;
                 if (!File.Exists(path))
                 {
                     Jotunn.Logger.LogInfo("[Avalor][stats] no stats store yet - starting a fresh "
@@ -349,11 +356,6 @@ namespace MistsofAvalor
                     return;
                 }
 
-                // Cleared before parsing, so the file replaces the in-memory lifetime data instead
-                // of merging with it. The per-maze counters are left untouched.
-                s_players.Clear();
-                s_defeatedPlayers.Clear();
-                s_totalMazesCleared = s_totalDeathsInMaze = s_totalWardensKilled = 0;
                 int skipped = 0;
                 foreach (string raw in File.ReadAllLines(path, Encoding.UTF8))
                 {
@@ -481,10 +483,11 @@ namespace MistsofAvalor
         }
 
         // One file per world; with no world name the store falls back to an
-        // unnamed file.
+        // unnamed file. The last world name seen is kept for the final save, which runs after the
+        // network instance is gone.
         private static string StorePath()
         {
-            string name = ZNet.instance != null ? ZNet.instance.GetWorldName() : null;
+            string name = ZNet.instance != null ? (s_worldName = ZNet.instance.GetWorldName()) : s_worldName;
             // Before a world name is known, every world shares this one unnamed file.
             if (string.IsNullOrEmpty(name))
             {

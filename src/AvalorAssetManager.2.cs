@@ -874,10 +874,11 @@ namespace MistsofAvalor
                 if (wnt0 != null) UnityEngine.Object.DestroyImmediate(wnt0);
                 var fp = prefab.GetComponent<Fireplace>();
                 if (fp != null) UnityEngine.Object.DestroyImmediate(fp);
-                foreach (ParticleSystem ps in prefab.GetComponentsInChildren<ParticleSystem>(true))
-                    UnityEngine.Object.DestroyImmediate(ps);
+                // Renderers first: a ParticleSystem can't be destroyed while its renderer remains.
                 foreach (ParticleSystemRenderer pr in prefab.GetComponentsInChildren<ParticleSystemRenderer>(true))
                     UnityEngine.Object.DestroyImmediate(pr);
+                foreach (ParticleSystem ps in prefab.GetComponentsInChildren<ParticleSystem>(true))
+                    UnityEngine.Object.DestroyImmediate(ps);
                 // Without LightFlicker/LightLod the lights just hold their authored state.
                 foreach (LightFlicker lf in prefab.GetComponentsInChildren<LightFlicker>(true))
                     UnityEngine.Object.DestroyImmediate(lf);

@@ -1027,13 +1027,14 @@ public class AvalorAssetManager
             {
                 UnityEngine.Object.DestroyImmediate(fireplace);
             }
-            foreach (ParticleSystem ps in torch.GetComponentsInChildren<ParticleSystem>(true))
-            {
-                UnityEngine.Object.DestroyImmediate(ps);
-            }
+            // Renderers first: a ParticleSystem can't be destroyed while its renderer remains.
             foreach (ParticleSystemRenderer psr in torch.GetComponentsInChildren<ParticleSystemRenderer>(true))
             {
                 UnityEngine.Object.DestroyImmediate(psr);
+            }
+            foreach (ParticleSystem ps in torch.GetComponentsInChildren<ParticleSystem>(true))
+            {
+                UnityEngine.Object.DestroyImmediate(ps);
             }
             foreach (LightFlicker flicker in torch.GetComponentsInChildren<LightFlicker>(true))
             {

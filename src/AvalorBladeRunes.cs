@@ -55,8 +55,8 @@ namespace MistsofAvalor
 
         void Start()
         {
-            // Uses the largest mesh under this part, inactive ones included. With none, the
-            // component disables itself.
+            // Uses the largest mesh on this part or its direct children, inactive ones included. With
+            // none, the component disables itself.
             MeshFilter mf = LargestMeshHere();
             if (mf == null) { enabled = false; return; }
             if (_atlasTex == null) _atlasTex = AvalorRuneTexture.GenerateRuneAtlas(Color.white);
@@ -169,7 +169,8 @@ namespace MistsofAvalor
             float size = 0f;
             foreach (MeshFilter mf in GetComponentsInChildren<MeshFilter>(true))
             {
-                if (mf.sharedMesh == null) continue;
+                // A mesh further down belongs to the deeper part that parents it, which carries its own stream.
+                if (mf.sharedMesh == null || (mf.transform != transform && mf.transform.parent != transform)) continue;
                 float m = mf.sharedMesh.bounds.size.magnitude;
                 if (m > size) { size = m; best = mf; }
             }

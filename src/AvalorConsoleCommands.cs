@@ -282,7 +282,7 @@ namespace MistsofAvalor
         public override bool IsCheat => true;
         public override bool IsSecret => false;
         public override bool IsNetwork => true;
-        public override bool OnlyServer => true;
+        public override bool OnlyServer => false;
 
         // How far the site has to reach past the pad it was built from, so the clearing's sloping
         // rim, the leveller's shoulder and the avenue's swell get caught as well.
@@ -563,7 +563,7 @@ namespace MistsofAvalor
         public override bool IsCheat => true;
         public override bool IsSecret => false;
         public override bool IsNetwork => true;
-        public override bool OnlyServer => true;
+        public override bool OnlyServer => false;
 
         public override void Run(string[] args)
         {
@@ -741,7 +741,7 @@ namespace MistsofAvalor
         public override bool IsCheat => true;
         public override bool IsSecret => false;
         public override bool IsNetwork => false;
-        public override bool OnlyServer => true;
+        public override bool OnlyServer => false;
 
         public override void Run(string[] args)
         {
@@ -771,7 +771,7 @@ namespace MistsofAvalor
         public override bool IsCheat => true;
         public override bool IsSecret => false;
         public override bool IsNetwork => false;
-        public override bool OnlyServer => true;
+        public override bool OnlyServer => false;
 
         public override void Run(string[] args)
         {

@@ -26,7 +26,13 @@ namespace MistsofAvalor
             if (timer < 1f && !shouldForce) return;
             timer = 0f;
             // Without a player or EnvMan, only the flag is dropped; no release call is made.
-            if (EnvMan.instance == null || Player.m_localPlayer == null) { forcing = false; return; }
+            if (EnvMan.instance == null || Player.m_localPlayer == null)
+            {
+                // No player (died, respawn pending): release what was forced, as on leaving.
+                if (forcing && EnvMan.instance != null) EnvMan.instance.SetForceEnvironment("");
+                forcing = false;
+                return;
+            }
 
             if (inside)
             {

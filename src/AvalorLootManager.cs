@@ -32,6 +32,8 @@ namespace MistsofAvalor
             "ProustitePowder", "CelestialFeather", "VoltureEgg", "BonemawSerpentScale", "MorgenHeart", "Jade"
         };
 
+        private static readonly System.Random SharedRandom = new System.Random();
+
         /// <summary>
         /// The number of rolls is 2 + tier + round(depth × 3) + LootEntryBonus, at least 1; for tier 2
         /// at depth 0.5 that is 2 + 2 + 2 = 6 rolls. Depth is clamped to 0..1.
@@ -44,7 +46,8 @@ namespace MistsofAvalor
             }
             if (rnd == null)
             {
-                rnd = new System.Random();
+                // One shared generator: a new one per chest is seeded from the clock and repeats within a tick.
+                rnd = SharedRandom;
             }
 
             depth01 = Mathf.Clamp01(depth01);

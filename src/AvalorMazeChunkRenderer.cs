@@ -164,9 +164,9 @@ namespace MistsofAvalor
                                 else if ((abm & 8) == 0) yaw = -90f;
                             }
                         }
-                        // The ramp's centre sits half a cell (3 units) below the cell floor, and
-                        // its pitch is applied before the yaw.
-                        floorMats[fvar].Add(Matrix4x4.TRS(cell + new Vector3(0f, -half, 0f),
+                        // The ramp's centre sits half a floor (2 units) below the cell floor, so its
+                        // ends meet both floors, and its pitch is applied before the yaw.
+                        floorMats[fvar].Add(Matrix4x4.TRS(cell + new Vector3(0f, -FloorHeight / 2f, 0f),
                             Quaternion.Euler(0f, yaw, 0f) * Quaternion.Euler(-angle, 0f, 0f),
                             new Vector3(1f, 1f, length / CellSize)));
                     }

@@ -1000,7 +1000,7 @@ namespace MistsofAvalor
             // The shrine stands on the cell floor, behind the portal.
             GameObject shrinePrefab = ZNetScene.instance?.GetPrefab("Avalor_EndShrine");
             if (shrinePrefab != null)
-                InstantiatePiece(shrinePrefab, new Vector3(exitPos.x, exitFloorY, exitPos.z + 2.4f), Quaternion.identity);
+                InstantiatePiece(shrinePrefab, new Vector3(exitPos.x, center.y + exitFloorY, exitPos.z + 2.4f), Quaternion.identity);
 
             // Exit portal; the overworld portal is the fallback when the exit portal is not registered.
             GameObject exitPortalPrefab = ZNetScene.instance?.GetPrefab("Avalor_ExitPortal");
@@ -1047,7 +1047,7 @@ namespace MistsofAvalor
             }
             else
             {
-                prizePos = new Vector3(exitPos.x + 1.6f, exitFloorY + ChestSeat, exitPos.z); // fallback: a floor spot beside the portal
+                prizePos = new Vector3(exitPos.x + 1.6f, center.y + exitFloorY + ChestSeat, exitPos.z); // fallback: a floor spot beside the portal
                 Logger.LogWarning("[Avalor][FAIL] exit cell reports no open side - prize chest placed in-cell as a fallback. It shares the portal's cell but is still reachable.");
             }
             GameObject placed = InstantiatePiece(prizeChestPrefab, prizePos, Quaternion.Euler(0, 90, 0));
@@ -1106,7 +1106,12 @@ namespace MistsofAvalor
                 ZDO z = ZDOMan.instance.GetZDO(id);
                 // Removes only labyrinth-band objects above y = 505, which is 5 m above
                 // MazeCenter.
-                if (z != null && z.GetPosition().x > 25000f && z.GetPosition().y > 505f) ZDOMan.instance.DestroyZDO(z);
+                if (z != null && z.GetPosition().x > 25000f && z.GetPosition().y > 505f)
+                {
+                    // Ownership is taken first: a destroy of a ZDO this machine does not own is ignored.
+                    if (!z.IsOwner()) z.SetOwner(ZDOMan.GetSessionID());
+                    ZDOMan.instance.DestroyZDO(z);
+                }
                 destroyCount++;
                 if (destroyCount >= 50)
                 {

@@ -236,9 +236,8 @@ namespace MistsofAvalor
         void RecoverActiveMobs()
         {
             var candidates = AvalorMazeGenerator.GetZDODictionary();
-            // A null dictionary leaves the list empty, but the flag is already set, so recovery
-            // next runs only after OnMazeWiped.
-            if (candidates == null) return;   // grid cache not built yet - next arrival recovers
+            // A null dictionary leaves the list empty and clears the flag, so the next pass tries again.
+            if (candidates == null) { _recoveredThisMaze = false; return; }
 
             int recovered = 0;
             foreach (var kv in candidates)

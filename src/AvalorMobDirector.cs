@@ -220,7 +220,8 @@ namespace MistsofAvalor
         private void RecoverActiveMobs()
         {
             var dict = AvalorMazeGenerator.GetZDODictionary();
-            if (dict == null) return;
+            // With no object table yet the flag is cleared, so the next pass tries again.
+            if (dict == null) { _recoveredThisMaze = false; return; }
 
             int recovered = 0;
             foreach (var kvp in dict)
@@ -272,7 +273,7 @@ namespace MistsofAvalor
         }
 
         // One-shot recovery flag: RecoverActiveMobs runs once, the first time
-        // ManageMobs holds a non-empty player list with no tracked mobs.
+        // ManageMobs holds a non-empty player list with no tracked mobs (again when it found no object table).
         private bool _recoveredThisMaze = false;
       
         /// <summary>

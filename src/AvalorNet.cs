@@ -311,6 +311,12 @@ namespace MistsofAvalor
                                          $"server (asked by {sender}) - ignoring. The labyrinth is unchanged.");
                 return;
             }
+            if (!FromAdmin(sender))
+            {
+                Jotunn.Logger.LogWarning($"[Avalor][FAIL] maze reset: {sender} is not an admin of this server - " +
+                                         "ignoring. The labyrinth is unchanged.");
+                return;
+            }
             if (AvalorResetManager.Instance == null)
             {
                 Jotunn.Logger.LogWarning($"[Avalor][FAIL] maze reset requested by {sender}, but there is no reset " +
@@ -320,6 +326,14 @@ namespace MistsofAvalor
             Jotunn.Logger.LogInfo($"[Avalor] maze reset requested by {sender} (remote={remote}) - running it on the " +
                                   "SERVER, where the ZDOs are owned.");
             AvalorResetManager.Instance.ForceResetMaze(remote);
+        }
+
+        // The server's own request passes; a peer's only when its host is on the server's admin list.
+        private static bool FromAdmin(long sender)
+        {
+            if (sender == ZDOMan.GetSessionID()) return true;
+            ZNetPeer peer = ZNet.instance.GetPeer(sender);
+            return peer != null && ZNet.instance.IsAdmin(peer.m_socket.GetHostName());
         }
 
         /// <summary>Issue the reset from the client (routed to the server).</summary>
@@ -342,6 +356,12 @@ namespace MistsofAvalor
             {
                 Jotunn.Logger.LogWarning($"[Avalor][FAIL] maze wipe: WipeMaze arrived on a machine that is not the " +
                                          $"server (asked by {sender}) - ignoring. The labyrinth is unchanged.");
+                return;
+            }
+            if (!FromAdmin(sender))
+            {
+                Jotunn.Logger.LogWarning($"[Avalor][FAIL] maze wipe: {sender} is not an admin of this server - " +
+                                         "ignoring. The labyrinth is unchanged.");
                 return;
             }
             if (AvalorResetManager.Instance == null)

@@ -23,6 +23,7 @@ namespace MistsofAvalor
         private Color _baseAmbient;
         private float _baseDensity;
         private bool _baseFogEnabled;
+        private bool _fogForced;
 
         private void LateUpdate()
         {
@@ -43,6 +44,8 @@ namespace MistsofAvalor
             // recorded as the baseline.
             if (t <= 0f)
             {
+                // Just left the gloom: the fog flag it forced on goes back before the new baseline.
+                if (_fogForced) { RenderSettings.fog = _baseFogEnabled; _fogForced = false; }
                 // Capture the baseline wherever we are so leaving returns here
                 // rather than to whatever biome we happen to stand in now.
                 _baseFog = RenderSettings.fogColor;
@@ -70,6 +73,7 @@ namespace MistsofAvalor
             // baseline. Without this, our fogColor write is invisible and the lerp
             // does nothing.
             RenderSettings.fog = true;
+            _fogForced = true;
             RenderSettings.fogColor = Color.Lerp(_baseFog, GloomFog, t);
             // When fog was off at the baseline, density starts from 0 so the edge of the zone does
             // not suddenly fog up.

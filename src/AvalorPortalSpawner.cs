@@ -189,6 +189,7 @@ namespace MistsofAvalor
                 }
 
                 Vector3 pathDir;
+                bool raisedPad = false;
                 if (_manual)
                 {
                     // The admin placed it by hand and the avenue spans from the Start Temple, not from this gate.
@@ -210,17 +211,19 @@ namespace MistsofAvalor
                         spawnPos = transform.position - transform.forward * 78f;
                         GroundAt(spawnPos, out spawnPos);
                         pathDir = FlatDir(transform.position, spawnPos);
-                        // 30.5 is WaterLevel plus 0.5 m.
+                        // 30.5 is WaterLevel plus 0.5 m; the matched height below is held to it too.
                         if (spawnPos.y < 30.5f) { spawnPos.y = 30.5f; }
+                        raisedPad = true;
                         Jotunn.Logger.LogWarning("[Avalor][FAIL] Portal placement search failed; used raised fallback pad.");
                     }
                 }
 
                 float natural = spawnPos.y;
                 // The natural height is kept only for the log line below; the gate is seated at
-                // the matched height. found.Pos is the exact vector that was scored, so this
+                // the matched height (no lower than 30.5 on the fallback pad). found.Pos is the exact vector that was scored, so this
                 // lookup hits the memo filled during the search instead of sampling again.
                 spawnPos.y = TargetHeight(spawnPos);
+                if (raisedPad && spawnPos.y < 30.5f) { spawnPos.y = 30.5f; }
                 if (MistsofAvalorPlugin.DebugLogging.Value)
                 {
                     Jotunn.Logger.LogInfo(string.Format("[Avalor] Portal placed at {0:F0} (natural {1:F1} -> matched ", spawnPos, natural) +

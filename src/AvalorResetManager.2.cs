@@ -159,7 +159,7 @@ namespace MistsofAvalor
 
         /// <summary>
         /// Removes every ZDO in the sky region (optionally within `radius` of `center`) except
-        /// player bodies and tombstones, then destroys any loaded non-player network objects
+        /// player bodies and tombstones, then destroys any loaded network objects but players and graves
         /// left in the same area. `radius = 0` means "the whole region".
         /// </summary>
         public void WipeSkyZone(Vector3 center, float radius)
@@ -225,9 +225,8 @@ namespace MistsofAvalor
             int loosened = 0;
             foreach (var view in FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
             {
-                // Player objects are skipped here as well; this pass checks no prefab, so
-                // tombstones in range are not exempt.
-                if (view == null || view.GetComponent<Player>() != null) continue;
+                // Player objects and tombstones are skipped here as well, as in the dictionary pass.
+                if (view == null || view.GetComponent<Player>() != null || view.GetComponent<TombStone>() != null) continue;
 
                 Vector3 p = view.transform.position;
                 if (!AvalorRegion.InSkyMaze(p)) continue;

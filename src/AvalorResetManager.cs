@@ -298,8 +298,9 @@ namespace MistsofAvalor
                 // A null view counts as protected, so it is skipped, never destroyed.
                 if (AvalorResetManager.NeverWiped(znv))
                 {
-                    // Never destroy a grave or a player.
-                    if (znv.GetComponentInChildren<TombStone>(true)) graveKept++;
+                    // Never destroy a grave or a player. A grave is counted here only when there was
+                    // no dictionary pass to count it.
+                    if (zdos == null && znv.GetComponentInChildren<TombStone>(true)) graveKept++;
                     continue;
                 }
 

@@ -21,13 +21,17 @@ public class AvalorSpikeAnim : MonoBehaviour
         }
     }
 
+    // Set while a pop-up runs: a second RPC then does nothing, so it cannot take the raised spike as its start.
+    private bool animating;
+
     private void RPC_TriggerSpikeAnim(long sender)
     {
-        StartCoroutine(AnimateSpikes());
+        if (!animating) StartCoroutine(AnimateSpikes());
     }
 
     private IEnumerator AnimateSpikes()
     {
+        animating = true;
         Vector3 start = transform.position;
         Vector3 end = start + new Vector3(0, 2f, 0); // Pop up 2 meters
 
@@ -46,5 +50,6 @@ public class AvalorSpikeAnim : MonoBehaviour
         // The spike snaps straight back to the position it started from, with no lowering
         // animation.
         transform.position = start; // Reset
+        animating = false;
     }
 }

@@ -169,21 +169,24 @@ namespace MistsofAvalor
                         continue;
 
                     int i = z * (size + 1) + x;
-                    // Only height edits count towards touched. The return value and the save below
-                    // depend on that count.
+                    // A vertex with a height or a paint edit counts once towards touched. The return
+                    // value and the save below depend on that count.
+                    bool edited = false;
                     if (modified[i] || level[i] != 0f || smooth[i] != 0f)
                     {
                         modified[i] = false;
                         level[i] = 0f;
                         smooth[i] = 0f;
-                        touched++;
+                        edited = true;
                     }
 
                     if (modPaint != null && paintMask != null && modPaint[i])
                     {
                         modPaint[i] = false;
                         paintMask[i] = new Color(0f, 0f, 0f, 0f);
+                        edited = true;
                     }
+                    if (edited) touched++;
                 }
             }
 

@@ -18,7 +18,7 @@ namespace MistsofAvalor
         public override bool IsCheat => true;
         public override bool IsSecret => false;
         public override bool IsNetwork => true;
-        public override bool OnlyServer => true;
+        public override bool OnlyServer => false;
 
         public override void Run(string[] args)
         {
@@ -278,9 +278,8 @@ namespace MistsofAvalor
 
                 best = pos;
                 found = true;
-                // Dictionary order is not defined, so when both portal kinds sit in the maze
-                // either may be chosen.
-                break;   // first portal inside the maze wins
+                // The exit portal ends the search; an overworld portal is only kept until an exit turns up.
+                if (prefab == exitHash) break;
             }
 
             if (!found)

@@ -213,6 +213,25 @@ namespace MistsofAvalor.Tests
         }
 
         [Fact]
+        public void ARestoreTakesOutPaintWhereThatIsTheOnlyEdit()
+        {
+            TestWorld.Boot();
+            Stand(Temple.x, Temple.z - 3f);
+            Heightmap hm = Heightmap.GetAllHeightmaps().First(h => h.transform.position.x < 25000f && TerrainComp.FindTerrainCompiler(h.transform.position) == null);
+            TerrainComp comp = hm.GetAndCreateTerrainCompiler();
+            int verts = (hm.m_width + 1) * (hm.m_width + 1), i = verts / 2;
+            Assert.True(AvalorTerrainAccess.TryArrays(comp, verts, "test", out AvalorTerrainAccess.Arrays a));
+            a.ModifiedPaint[i] = true;
+            a.PaintMask[i] = new Color(1f, 0f, 0f, 1f);
+            Assert.True(AvalorTerrainAccess.TrySave(comp, "test"));
+
+            AvalorTerrainRestore.Result r = AvalorTerrainRestore.Restore(new List<AvalorTerrainRestore.Patch>
+                { new AvalorTerrainRestore.Patch(hm.transform.position, 3f) });
+            Assert.Equal(1, r.Zones);
+            Assert.Equal(1, r.Vertices);
+        }
+
+        [Fact]
         public void ReplacedTerrainCompilerInASculptedZoneGetsTheSiteRewritten()
         {
             Vector3 g = AutoSite().GetPosition();

@@ -215,6 +215,23 @@ namespace MistsofAvalor.Tests
             inv.RemoveItem("Avalor Crypt Key", 999);
         }
 
+        [Fact]
+        public void ASpikeFiredAgainWhileItIsUpStillSettlesWhereItStood()
+        {
+            Me();
+            GameObject spike = Spawn("Avalor_SpikeTrap", Away);
+            try
+            {
+                ZNetView view = spike.GetComponent<ZNetView>();
+                view.InvokeRPC(ZNetView.Everybody, "TriggerSpikeAnim");
+                Engine.Run(1f);
+                view.InvokeRPC(ZNetView.Everybody, "TriggerSpikeAnim");
+                Engine.Run(4f);
+                Assert.Equal(Away.y, spike.transform.position.y, 2);
+            }
+            finally { ZNetScene.instance.Destroy(spike); }
+        }
+
         // The plate takes 0.6 of the current health on Normal; poison never leaves fewer than 6.
         [Theory]
         [InlineData("Avalor_SpikeTrap", 20f, 8f)]

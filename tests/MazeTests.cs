@@ -96,6 +96,53 @@ namespace MistsofAvalor.Tests
             finally { Stand(Home); }
         }
 
+        [Fact]
+        public void TheEndShrineStandsOnTheExitCellsFloorBehindThePortal()
+        {
+            TestWorld.Boot();
+            GameObject shrine = Jotunn.Managers.PrefabManager.Instance.CreateClonedPrefab("Avalor_EndShrine", "Avalor_RecallRune");
+            ZNetScene.instance.m_prefabs.Add(shrine);
+            try
+            {
+                Build("avalor_remote_reset");
+                Vector3 exit = Assert.Single(Named("Avalor_ExitPortal")).GetPosition();
+                Vector3 at = Assert.Single(Named("Avalor_EndShrine")).GetPosition();
+                Assert.True(Vector3.Distance(exit + new Vector3(0f, -0.5f, 2.4f), at) < 0.01f, $"shrine at {at}, exit at {exit}");
+            }
+            finally
+            {
+                ZNetScene.instance.m_prefabs.Remove(shrine);
+                ZNetScene.instance.m_namedPrefabs.Remove("Avalor_EndShrine".GetStableHashCode());
+            }
+        }
+
+        // A connected peer asks the server for a reset or a wipe: refused unless its host is on the admin list.
+        [Fact]
+        public void AResetOrWipeFromAPeerRunsOnlyWhenThePeerIsAnAdmin()
+        {
+            EnsureMaze();
+            ZDOID exit = Assert.Single(Named("Avalor_ExitPortal")).m_uid;
+            var peer = new ZNetPeer { m_uid = 4242L, m_socket = new ZSocketStandIn("steam-4242") };
+            ZNet.instance.m_peers.Add(peer);
+            try
+            {
+                ZRoutedRpc.instance.InvokeAsPeer(peer.m_uid, AvalorNet.ResetMazeRPC, true);
+                ZRoutedRpc.instance.InvokeAsPeer(peer.m_uid, AvalorNet.WipeMazeRPC);
+                Engine.Run(15f);
+                Assert.NotNull(ZDOMan.instance.GetZDO(exit));
+
+                ZNet.instance.m_adminList.Add("steam-4242");
+                ZRoutedRpc.instance.InvokeAsPeer(peer.m_uid, AvalorNet.ResetMazeRPC, true);
+                Assert.True(Engine.RunUntil(() => ZDOMan.instance.GetZDO(exit) == null, 15f));
+                Assert.True(Engine.RunUntil(() => !AvalorMazeGenerator.Instance.IsGenerating, 60f));
+            }
+            finally
+            {
+                ZNet.instance.m_peers.Remove(peer);
+                ZNet.instance.m_adminList.Remove("steam-4242");
+            }
+        }
+
         // The carve, as the chunk ZDOs carry it and AvalorMazeGrid decodes it: the size MazeComplexity gives,
         // walls that agree from both sides, stairs between storeys, and every cell reachable from the entrance.
         [Theory]

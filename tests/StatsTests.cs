@@ -122,6 +122,39 @@ namespace MistsofAvalor.Tests
             Assert.Equal(before.GetProperty("totals").ToString(), after.GetProperty("totals").ToString());
         }
 
+        // The world closes (the network goes first, then the driver's final save) and another world opens.
+        [Fact]
+        public void TheLedgerFollowsItsWorldThroughTheFinalSaveAndIntoANewWorld()
+        {
+            Ready();
+            string world = ZNet.instance.GetWorldName();
+            string store = Path.Combine(Folder, "avalor_stats_store_" + world + ".tsv");
+            AvalorStats.RecordMazeDeath(9001L, "Asa", "Draugr");
+            ZNet net = ZNet.instance;
+            try
+            {
+                ZNet.instance = null;
+                Engine.Step();
+            }
+            finally { ZNet.instance = net; }
+            Assert.Contains("P\t9001\tAsa\t0\t1", File.ReadAllText(store));
+
+            try
+            {
+                ZNet.instance.SetWorldName("another-world");
+                AvalorStats.Load();
+                JsonElement fresh = Export();
+                Assert.Equal(0, Total(fresh, "deaths_in_maze"));
+                Assert.False(fresh.GetProperty("players").TryGetProperty("9001", out _));
+            }
+            finally
+            {
+                ZNet.instance.SetWorldName(world);
+                AvalorStats.Load();
+            }
+            Assert.True(Export().GetProperty("players").TryGetProperty("9001", out _));
+        }
+
         [Fact]
         public void AStoreWithABadLineWarnsAndLoadsTheRest()
         {

@@ -266,6 +266,15 @@ public class ZRoutedRpc
         Route(targetPeerID, ZDOID.None, methodName, parameters);
     }
 
+    // A request as a connected peer's machine sends it to this server: the handler sees that peer as the sender.
+    internal void InvokeAsPeer(long sender, string methodName, params object[] parameters)
+    {
+        ZPackage pkg = new ZPackage();
+        foreach (object p in parameters) pkg.WriteObject(p);
+        pkg.SetPos(0);
+        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out ZRpcHandler handler)) handler.Invoke(sender, pkg);
+    }
+
     // Delivers to this process when it is addressed (everybody, or its own uid); a peer listed in
     // ZNet has no process here, so what is addressed to it alone goes nowhere.
     internal void Route(long target, ZDOID targetZDO, string methodName, object[] parameters)
@@ -298,8 +307,22 @@ public class ZRoutedRpc
     }
 }
 
+// The connection to a peer; here only the host name the admin list is matched against.
+public interface ISocket
+{
+    string GetHostName();
+}
+
+internal sealed class ZSocketStandIn : ISocket
+{
+    private readonly string m_host;
+    public ZSocketStandIn(string host) { m_host = host; }
+    public string GetHostName() => m_host;
+}
+
 public class ZNetPeer
 {
+    public ISocket m_socket;
     public long m_uid;
     public Vector3 m_refPos;
     public ZDOID m_characterID = ZDOID.None;
@@ -321,13 +344,14 @@ public class ZNet : MonoBehaviour
     // The uid this process plays under, as server and as its own player's peer.
     internal const long LocalSessionID = 2718281828459L;
 
-    public static ZNet instance { get; private set; }
+    public static ZNet instance { get; internal set; }
 
     private bool m_isServer = true;
     private bool m_isDedicated;
     private string m_worldName = "avalor_world";
     private Vector3 m_referencePosition = Vector3.zero;
-    private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    internal readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    internal readonly List<string> m_adminList = new List<string>();
     private ZDOMan m_zdoMan;
     private ZRoutedRpc m_routedRpc;
 
@@ -359,6 +383,8 @@ public class ZNet : MonoBehaviour
 
     public string GetWorldName() => m_worldName;
     public void SetWorldName(string name) => m_worldName = name;
+
+    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
 
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
 
