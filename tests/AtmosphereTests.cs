@@ -141,14 +141,12 @@ namespace MistsofAvalor.Tests
             EnterMaze();
             var go = new GameObject("Demister");
             go.AddComponent<Demister>();
-            var log = new StringWriter();
-            TextWriter old = System.Console.Out;
-            System.Console.SetOut(log);
-            bool fogAtFrameEnd;
-            try { Engine.Run(0.2f); fogAtFrameEnd = RenderSettings.fog; }
-            finally { System.Console.SetOut(old); UnityEngine.Object.Destroy(go); }
+            bool fogAtFrameEnd = false;
+            string log;
+            try { log = TestWorld.Printed(() => { Engine.Run(0.2f); fogAtFrameEnd = RenderSettings.fog; }); }
+            finally { UnityEngine.Object.Destroy(go); }
             Assert.True(fogAtFrameEnd);
-            Assert.Single(log.ToString().Split('\n'), l => l.Contains("something else is clearing the labyrinth's fog"));
+            Assert.Single(log.Split('\n'), l => l.Contains("something else is clearing the labyrinth's fog"));
         }
 
         private static string CompassLine() => Hud.instance.GetHudLines().FirstOrDefault(l => l.StartsWith("Label: The Way Out"));

@@ -25,15 +25,7 @@ namespace MistsofAvalor.Tests
 
         private static float Natural(Vector3 p) => WorldGenerator.instance.GetHeight(p.x, p.z);
 
-        private static string Run(string line)
-        {
-            TextWriter old = System.Console.Out;
-            var sw = new StringWriter();
-            System.Console.SetOut(sw);
-            try { GameHost.RunLine(line); }
-            finally { System.Console.SetOut(old); }
-            return sw.ToString();
-        }
+        private static string Run(string line) => TestWorld.Printed(() => GameHost.RunLine(line));
 
         // The player stands at (x, z) on the ground, facing +z (the aim of avalor_spawn_portal).
         private static void Stand(float x, float z)

@@ -168,12 +168,7 @@ namespace MistsofAvalor.Tests
 
             GameHost.RunLine("use Player_tombstone");
             Assert.Null(AvalorMazeGenerator.GetZDODictionary().GetValueOrDefault(grave.m_uid));
-            var log = new System.IO.StringWriter();
-            System.IO.TextWriter stdout = System.Console.Out;
-            System.Console.SetOut(log);
-            try { DieAt(InMaze); }
-            finally { System.Console.SetOut(stdout); }
-            Assert.DoesNotContain("grave relocated", log.ToString());
+            Assert.DoesNotContain("grave relocated", TestWorld.Printed(() => DieAt(InMaze)));
         }
     }
 }

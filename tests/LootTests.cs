@@ -25,16 +25,6 @@ namespace MistsofAvalor.Tests
             return me;
         }
 
-        private static string Printed(Action act)
-        {
-            TextWriter old = System.Console.Out;
-            var sw = new StringWriter();
-            System.Console.SetOut(sw);
-            try { act(); }
-            finally { System.Console.SetOut(old); }
-            return sw.ToString();
-        }
-
         private static GameObject Spawn(string prefab, Vector3 at) => Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
 
         private static Dictionary<string, int> Items(Inventory inv) => inv.GetAllItems()
@@ -156,7 +146,7 @@ namespace MistsofAvalor.Tests
             string bad = "NoSuchThing" + Guid.NewGuid().ToString("N").Substring(0, 6);
             Dictionary<string, int> items = null;
             string log;
-            using (new Loot(common: "Iron," + bad)) log = Printed(() => items = Roll(1, 0f));
+            using (new Loot(common: "Iron," + bad)) log = TestWorld.Printed(() => items = Roll(1, 0f));
             Assert.Equal(new[] { "Iron" }, items.Keys);
             Assert.Contains($"LootPoolCommon: no prefab named '{bad}'", log);
         }
@@ -203,12 +193,12 @@ namespace MistsofAvalor.Tests
             GameObject gate = Spawn("Avalor_Gate", me.transform.position + new Vector3(0f, 0f, 3f));
             AvalorGate lockGate = gate.GetComponentInChildren<AvalorGate>();
 
-            Assert.Contains("Requires Avalor Crypt Key!", Printed(() => Assert.False(lockGate.Interact(me, false, false))));
+            Assert.Contains("Requires Avalor Crypt Key!", TestWorld.Printed(() => Assert.False(lockGate.Interact(me, false, false))));
             inv.AddItem(ZNetScene.instance.GetPrefab("Avalor_Key"), 2);
             Assert.False(lockGate.Interact(me, true, false));
             Engine.Step();
             Assert.True(gate != null);
-            Assert.Contains("Crypt Gate unlocked.", Printed(() => Assert.True(lockGate.Interact(me, false, false))));
+            Assert.Contains("Crypt Gate unlocked.", TestWorld.Printed(() => Assert.True(lockGate.Interact(me, false, false))));
             Engine.Step();
             Assert.True(gate == null);
             Assert.Equal(1, Items(inv)["Avalor_Key"]);

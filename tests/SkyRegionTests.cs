@@ -13,16 +13,6 @@ namespace MistsofAvalor.Tests
     {
         private static string DiagPath => Path.Combine(BepInEx.Paths.ConfigPath, "MistsofAvalor", "Avalor_diag.log");
 
-        private static string Capture(Action action)
-        {
-            var old = System.Console.Out;
-            var sw = new StringWriter();
-            System.Console.SetOut(sw);
-            try { action(); }
-            finally { System.Console.SetOut(old); }
-            return sw.ToString();
-        }
-
         // What the diagnostic log gained while the action ran.
         private static string DiagDuring(Action action)
         {
@@ -97,7 +87,7 @@ namespace MistsofAvalor.Tests
             string output;
             try
             {
-                output = Capture(() =>
+                output = TestWorld.Printed(() =>
                 {
                     p.transform.position = new Vector3(40000f, 40f, -40000f);
                     Engine.Run(1.5f);
@@ -117,7 +107,7 @@ namespace MistsofAvalor.Tests
             Assert.DoesNotContain(Heightmap.Biome.AshLands, known);
 
             // Outside the maze a new biome is recorded and its card shows.
-            Assert.Contains("[Biome] Mistlands", Capture(() => p.AddKnownBiome(Heightmap.Biome.Mistlands)));
+            Assert.Contains("[Biome] Mistlands", TestWorld.Printed(() => p.AddKnownBiome(Heightmap.Biome.Mistlands)));
             Assert.Contains(Heightmap.Biome.Mistlands, known);
         }
 

@@ -162,13 +162,7 @@ namespace MistsofAvalor.Tests
             string store = Path.Combine(Folder, "avalor_stats_store_" + ZNet.instance.GetWorldName() + ".tsv");
             File.WriteAllText(store, "# store\nT\tmazes_cleared\t4\nT\tdeaths_in_maze\tmany\nT\twardens_killed\t2\n" +
                 "P\t77\tAsa\t3\t9\nK\tThe Avalorian Warden\t5\n");
-            var log = new StringWriter();
-            TextWriter stdout = System.Console.Out;
-            System.Console.SetOut(log);
-            try { AvalorStats.Load(); }
-            finally { System.Console.SetOut(stdout); }
-
-            Assert.Contains("1 unreadable line(s)", log.ToString());
+            Assert.Contains("1 unreadable line(s)", TestWorld.Printed(AvalorStats.Load));
             JsonElement e = Export();
             Assert.Equal(4, Total(e, "mazes_cleared"));
             Assert.Equal(0, Total(e, "deaths_in_maze"));

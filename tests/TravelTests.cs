@@ -18,16 +18,7 @@ namespace MistsofAvalor.Tests
 
         private static int Clears => Traverse.Create(typeof(AvalorStats)).Field<int>("s_totalMazesCleared").Value;
 
-        private static string Line(string line) => Capture(() => GameHost.RunLine(line));
-
-        private static string Capture(Action act)
-        {
-            var was = System.Console.Out;
-            var sw = new StringWriter();
-            System.Console.SetOut(sw);
-            try { act(); } finally { System.Console.SetOut(was); }
-            return sw.ToString();
-        }
+        private static string Line(string line) => TestWorld.Printed(() => GameHost.RunLine(line));
 
         private static string V(Vector3 v) => FormattableString.Invariant($"{v.x} {v.y} {v.z}");
 
@@ -161,7 +152,7 @@ namespace MistsofAvalor.Tests
             {
                 Assert.True(Me.TeleportTo(target, Me.transform.rotation, true));
                 AvalorArrivalWatch.Begin(Me, target, "test trip", true);
-                log = Capture(() => Engine.Run(91f));
+                log = TestWorld.Printed(() => Engine.Run(91f));
             }
             finally { ZoneSystem.instance.m_zonePrefab = zonePrefab; }
             Assert.Contains("test trip: still on the loading screen after 12s", log);

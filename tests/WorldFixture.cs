@@ -28,6 +28,17 @@ namespace MistsofAvalor.Tests
                 GameHost.RunLine("devcommands");
             }
         }
+
+        // What the action printed to standard output: console text, centre messages, log lines.
+        public static string Printed(Action act)
+        {
+            TextWriter old = System.Console.Out;
+            var sw = new StringWriter();
+            System.Console.SetOut(sw);
+            try { act(); }
+            finally { System.Console.SetOut(old); }
+            return sw.ToString();
+        }
     }
 
     // For a test that is not about creatures: while it lasts, the local player (waited for, a respawn may be

@@ -267,17 +267,12 @@ public class ZRoutedRpc
     }
 
     // A request as a connected peer's machine sends it to this server: the handler sees that peer as the sender.
-    internal void InvokeAsPeer(long sender, string methodName, params object[] parameters)
-    {
-        ZPackage pkg = new ZPackage();
-        foreach (object p in parameters) pkg.WriteObject(p);
-        pkg.SetPos(0);
-        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out ZRpcHandler handler)) handler.Invoke(sender, pkg);
-    }
+    internal void InvokeAsPeer(long sender, string methodName, params object[] parameters) =>
+        Route(m_id, ZDOID.None, methodName, parameters, sender);
 
     // Delivers to this process when it is addressed (everybody, or its own uid); a peer listed in
     // ZNet has no process here, so what is addressed to it alone goes nowhere.
-    internal void Route(long target, ZDOID targetZDO, string methodName, object[] parameters)
+    internal void Route(long target, ZDOID targetZDO, string methodName, object[] parameters, long? sender = null)
     {
         ZPackage pkg = new ZPackage();
         if (parameters != null)
@@ -291,13 +286,13 @@ public class ZRoutedRpc
         {
             if (targetZDO.IsNone())
             {
-                if (m_functions.TryGetValue(hash, out ZRpcHandler handler)) handler.Invoke(m_id, pkg);
+                if (m_functions.TryGetValue(hash, out ZRpcHandler handler)) handler.Invoke(sender ?? m_id, pkg);
             }
             else if (ZNetScene.instance != null && ZDOMan.instance != null)
             {
                 ZDO zdo = ZDOMan.instance.GetZDO(targetZDO);
                 ZNetView view = zdo != null ? ZNetScene.instance.FindInstance(zdo) : null;
-                if (view != null) view.HandleRPC(m_id, hash, pkg);
+                if (view != null) view.HandleRPC(sender ?? m_id, hash, pkg);
             }
         }
         catch (Exception e)
