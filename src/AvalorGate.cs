@@ -14,8 +14,7 @@ public class AvalorGate : MonoBehaviour, Interactable
 
         string keyName = "Avalor Crypt Key";
         bool hasKey = false;
-        var items = user.GetInventory().GetAllItems();
-        foreach (var item in items)
+        foreach (var item in user.GetInventory().GetAllItems())
         {
             // Matching is by the item's shared name, as an exact, case-sensitive string.
             if (item.m_shared.m_name == keyName) { hasKey = true; break; }

@@ -129,16 +129,16 @@ namespace MistsofAvalor
                             // Same order as the f, x, z loop: the byte for (f, x, z) sits at
                             // (f*width + x)*depth + z. With width = depth = 5, cell (2, 3) one
                             // floor below floor 1 is at (0*5 + 2)*5 + 3 = 13.
-                            int aboveIdx = ((f - 1) * width + x) * depth + z;
-                            if (aboveIdx >= 0 && aboveIdx < blob.Length)
+                            int belowIdx = ((f - 1) * width + x) * depth + z;
+                            if (belowIdx >= 0 && belowIdx < blob.Length)
                             {
-                                byte abm = blob[aboveIdx];
+                                byte belowBits = blob[belowIdx];
                                 // The sides are tested in the order bit 2, 1, 4, 8, and the first
                                 // open one sets the yaw. If all four are closed, the yaw stays 0.
-                                if ((abm & 2) == 0) yaw = 0f;
-                                else if ((abm & 1) == 0) yaw = 180f;
-                                else if ((abm & 4) == 0) yaw = 90f;
-                                else if ((abm & 8) == 0) yaw = -90f;
+                                if ((belowBits & 2) == 0) yaw = 0f;
+                                else if ((belowBits & 1) == 0) yaw = 180f;
+                                else if ((belowBits & 4) == 0) yaw = 90f;
+                                else if ((belowBits & 8) == 0) yaw = -90f;
                             }
                         }
                         // The stair is placed one floor below the cell that carries the stair bit,
@@ -154,14 +154,14 @@ namespace MistsofAvalor
                         float yaw = 0f;
                         if (f > 0)
                         {
-                            int aboveIdx = ((f - 1) * width + x) * depth + z;
-                            if (aboveIdx >= 0 && aboveIdx < blob.Length)
+                            int belowIdx = ((f - 1) * width + x) * depth + z;
+                            if (belowIdx >= 0 && belowIdx < blob.Length)
                             {
-                                byte abm = blob[aboveIdx];
-                                if ((abm & 2) == 0) yaw = 0f;
-                                else if ((abm & 1) == 0) yaw = 180f;
-                                else if ((abm & 4) == 0) yaw = 90f;
-                                else if ((abm & 8) == 0) yaw = -90f;
+                                byte belowBits = blob[belowIdx];
+                                if ((belowBits & 2) == 0) yaw = 0f;
+                                else if ((belowBits & 1) == 0) yaw = 180f;
+                                else if ((belowBits & 4) == 0) yaw = 90f;
+                                else if ((belowBits & 8) == 0) yaw = -90f;
                             }
                         }
                         // The ramp's centre sits half a floor (2 units) below the cell floor, so its

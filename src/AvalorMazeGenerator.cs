@@ -54,7 +54,7 @@ namespace MistsofAvalor
                     if (z == null) continue;
                     // A piece counts only if it both lies in the labyrinth band (x > 25000) and
                     // carries the AvalorMazePiece tag that InstantiatePiece writes.
-                    if (z.GetPosition().x > 25000f && z.GetInt("AvalorMazePiece", 0) == 1) return true;
+                    if (z.GetPosition().x > AvalorRegion.SkyRegionX && z.GetInt("AvalorMazePiece", 0) == 1) return true;
                 }
             }
             return false;
@@ -103,7 +103,7 @@ namespace MistsofAvalor
                 Vector3 p = z.GetPosition();
                 // 25000 is the same x threshold that marks labyrinth pieces everywhere else in
                 // this class.
-                if (p.x >= 25000f) continue; // labyrinth-internal portals are never the exit
+                if (p.x >= AvalorRegion.SkyRegionX) continue; // labyrinth-internal portals are never the exit
                 // With no start temple known, every candidate scores 0. The first match wins and
                 // the loop stops at once.
                 float d = haveGraveyard ? Vector3.Distance(p, graveyard) : 0f;
@@ -130,7 +130,7 @@ namespace MistsofAvalor
                 {
                     ZDO z = kvp.Value;
                     if (z == null) continue;
-                    if (z.GetPosition().x > 25000f && z.GetInt("AvalorMazePiece", 0) == 1) spawnedZDOs.Add(z.m_uid);
+                    if (z.GetPosition().x > AvalorRegion.SkyRegionX && z.GetInt("AvalorMazePiece", 0) == 1) spawnedZDOs.Add(z.m_uid);
                 }
             }
 
@@ -150,7 +150,7 @@ namespace MistsofAvalor
             if (c == MazeComplexity.Normal) { width = 20; depth = 20; }
             else if (c == MazeComplexity.Extreme) { width = 60; depth = 60; }
 
-            var cellSize = 6f;
+            var cellSize = AvalorMazeGrid.CellSize;
             var startX = (0 - width / 2f) * cellSize;
             var startZ = (0 - depth / 2f) * cellSize;
             // The 0.5 + 1 lift gives the same 1.5 m height above the start cell that GenerateMaze
@@ -302,7 +302,7 @@ namespace MistsofAvalor
             List<ZDO> oldPieces = new List<ZDO>();
             // Players and their tombstones inside the footprint are spared, so the wipe never
             // deletes a character or its dropped items.
-            int selfHash = "Player".GetStableHashCode(), tombHash = "Player_tombstone".GetStableHashCode();
+            int playerHash = "Player".GetStableHashCode(), tombHash = "Player_tombstone".GetStableHashCode();
             {
                 var objectsByID = GetZDODictionary();
                 if (objectsByID != null)
@@ -314,9 +314,9 @@ namespace MistsofAvalor
                         Vector3 zp = z.GetPosition();
                         // Only objects in the labyrinth band and within SkyWipeRadius of the
                         // centre are wiped.
-                        if (zp.x <= 25000f || Vector3.Distance(zp, center) > SkyWipeRadius) continue;
+                        if (zp.x <= AvalorRegion.SkyRegionX || Vector3.Distance(zp, center) > SkyWipeRadius) continue;
                         int prefab = z.GetPrefab();
-                        if (prefab == selfHash || prefab == tombHash) continue; // corpse/body drops survive
+                        if (prefab == playerHash || prefab == tombHash) continue; // corpse/body drops survive
                         oldPieces.Add(z);
                     }
                 }
@@ -369,8 +369,8 @@ namespace MistsofAvalor
                 $"size={width}x{depth}x{floors} arenas={arenaCount} difficulty={MistsofAvalorPlugin.DifficultyConfig.Value} " +
                 $"clutter={MistsofAvalorPlugin.ClutterConfig.Value} lighting={MistsofAvalorPlugin.LightingConfig.Value} mist={MistsofAvalorPlugin.MistConfig.Value}");
 
-            float cellSize = 6f;
-            float floorHeight = 4.0f;
+            float cellSize = AvalorMazeGrid.CellSize;
+            float floorHeight = AvalorMazeGrid.FloorHeight;
 
             // Maze extent: Depth01 scales distance-from-start over this span for loot.
             mazeSpan = new Vector2(width * cellSize, depth * cellSize).magnitude;
@@ -442,16 +442,16 @@ namespace MistsofAvalor
                 {
                     for (int z = 1; z < depth - 1; z++)
                     {
-                        // Despite the name, this counts closed walls. A value of 3 or more means
+                        // This counts closed walls. A value of 3 or more means
                         // the cell is a dead end.
-                        int openings = 0;
-                        if (grid[x, y, z].wallTop) openings++;
-                        if (grid[x, y, z].wallBottom) openings++;
-                        if (grid[x, y, z].wallLeft) openings++;
-                        if (grid[x, y, z].wallRight) openings++;
+                        int closedWalls = 0;
+                        if (grid[x, y, z].wallTop) closedWalls++;
+                        if (grid[x, y, z].wallBottom) closedWalls++;
+                        if (grid[x, y, z].wallLeft) closedWalls++;
+                        if (grid[x, y, z].wallRight) closedWalls++;
 
                         // If it is a dead-end cell (3 closed walls)
-                        if (openings >= 3 && rnd.NextDouble() < 0.35) 
+                        if (closedWalls >= 3 && rnd.NextDouble() < 0.35) 
                         {
                             // Punch a loop through one of the remaining 3 closed walls
                             List<Vector3Int> candidates = new List<Vector3Int>();
@@ -494,9 +494,9 @@ namespace MistsofAvalor
                 }
 
                 // World coordinates of the arena center.
-                float startArenaX = (ax + (aWidth - 1) / 2f - width / 2f) * cellSize;
-                float startArenaZ = (az + (aWidth - 1) / 2f - depth / 2f) * cellSize;
-                Vector3 arenaPos = center + new Vector3(startArenaX, ay * floorHeight, startArenaZ);
+                float arenaCenterX = (ax + (aWidth - 1) / 2f - width / 2f) * cellSize;
+                float arenaCenterZ = (az + (aWidth - 1) / 2f - depth / 2f) * cellSize;
+                Vector3 arenaPos = center + new Vector3(arenaCenterX, ay * floorHeight, arenaCenterZ);
 
                 GameObject lairChestPrefab = ZNetScene.instance?.GetPrefab("Avalor_Chest");
 
@@ -657,9 +657,9 @@ namespace MistsofAvalor
                 }
 
                 // World coordinates of the center of this chunk.
-                float chunkStartX = (cx * chunkWidth + (chunkWidth - 1) / 2f - width / 2f) * cellSize;
-                float chunkStartZ = (cz * chunkDepth + (chunkDepth - 1) / 2f - depth / 2f) * cellSize;
-                Vector3 chunkPos = center + new Vector3(chunkStartX, 0, chunkStartZ);
+                float chunkCenterX = (cx * chunkWidth + (chunkWidth - 1) / 2f - width / 2f) * cellSize;
+                float chunkCenterZ = (cz * chunkDepth + (chunkDepth - 1) / 2f - depth / 2f) * cellSize;
+                Vector3 chunkPos = center + new Vector3(chunkCenterX, 0, chunkCenterZ);
 
                 if (chunkPrefab != null)
                 {
@@ -723,7 +723,7 @@ namespace MistsofAvalor
                           genCtx.wallHangPrefabs.Length < wallHangNames.Length || genCtx.wallShieldPrefabs.Length < wallShieldNames.Length))
                 Logger.LogWarning("[Avalor] Some clutter prefabs failed to resolve - check the Avalor_Clutter_* clones in ClonePrefabs.");
 
-            float leanCfg = 0.35f;
+            float torchChance = 0.35f;
             int mistCount = 0;
             int chainCount = 0;
             int vaults = 0;
@@ -784,7 +784,7 @@ namespace MistsofAvalor
                             }
                         }
 
-                        // 2. Generated Local Ground Clutter (Decals & Pickables)
+                        // Generated Local Ground Clutter (Decals & Pickables)
                         ClutterDensity cLevel = MistsofAvalorPlugin.ClutterConfig.Value;
                         int propPasses;
                         double propChance;
@@ -805,14 +805,14 @@ namespace MistsofAvalor
                                     (float)(genCtx.rnd.NextDouble() * (cellSize - 3f) - (cellSize / 2f - 1.5f)),
                                     ref genCtx, ref cellCtx);
 
-                        // 3. Generated Wall Clutter & Torches
-                        int wallOpenings = 0;
+                        // Generated Wall Clutter & Torches
+                        int closedWalls = 0;
                         // Each closed wall may get a torch set 0.8 m in from the wall plane, and
                         // may get wall clutter. The bottom wall never gets a torch.
                         if (cell.wallRight)
                         {
-                            wallOpenings++;
-                            if (genCtx.rnd.NextDouble() < leanCfg)
+                            closedWalls++;
+                            if (genCtx.rnd.NextDouble() < torchChance)
                             {
                                 Vector3 torchPos = cellCtx.cellPos + new Vector3(genCtx.offset - 0.8f, FloorSurface, 0);
                                 Quaternion torchRot = Quaternion.Euler(0, -90, 0);
@@ -822,8 +822,8 @@ namespace MistsofAvalor
                         }
                         if (cell.wallTop)
                         {
-                            wallOpenings++;
-                            if (genCtx.rnd.NextDouble() < leanCfg)
+                            closedWalls++;
+                            if (genCtx.rnd.NextDouble() < torchChance)
                             {
                                 Vector3 torchPos = cellCtx.cellPos + new Vector3(0, FloorSurface, genCtx.offset - 0.8f);
                                 Quaternion torchRot = Quaternion.Euler(0, 180, 0);
@@ -833,13 +833,13 @@ namespace MistsofAvalor
                         }
                         if (cell.wallBottom)
                         {
-                            wallOpenings++;
+                            closedWalls++;
                             PopulateWallClutter(Vector3.forward, Quaternion.LookRotation(Vector3.forward, Vector3.up), ref genCtx, ref cellCtx);
                         }
                         if (cell.wallLeft)
                         {
-                            wallOpenings++;
-                            if (genCtx.rnd.NextDouble() < leanCfg)
+                            closedWalls++;
+                            if (genCtx.rnd.NextDouble() < torchChance)
                             {
                                 Vector3 torchPos = cellCtx.cellPos + new Vector3(-genCtx.offset + 0.8f, FloorSurface, 0);
                                 Quaternion torchRot = Quaternion.Euler(0, 90, 0);
@@ -851,12 +851,12 @@ namespace MistsofAvalor
                         // Gated vault: gate, archway and vault chest in a dead-end cell - never at a stair,
                         // start, exit or prize cell.
                         bool isStairs = !cell.wallFloor || !cell.wallCeiling;
-                        bool isOriginal = Vector3.Distance(cellCtx.cellPos, StartLocation) < 30f;
+                        bool isNearStart = Vector3.Distance(cellCtx.cellPos, StartLocation) < 30f;
                         bool isExit = (x == exitCell.x && y == exitCell.y && z == exitCell.z);
                         bool isPrize = (x == prizeCell.x && y == prizeCell.y && z == prizeCell.z);
-                        // wallOpenings counts closed walls here too, so 3 or more means a dead end
+                        // As above, 3 or more closed walls means a dead end
                         // with one open side.
-                        if (wallOpenings >= 3 && !isStairs && !isOriginal && !isExit && !isPrize && gatePrefab != null && vaultChestPrefab != null && genCtx.rnd.NextDouble() < 0.4)
+                        if (closedWalls >= 3 && !isStairs && !isNearStart && !isExit && !isPrize && gatePrefab != null && vaultChestPrefab != null && genCtx.rnd.NextDouble() < 0.4)
                         {
                             Vector3 archPos = cellCtx.cellPos;
                             Quaternion archRot = Quaternion.identity;
@@ -932,15 +932,15 @@ namespace MistsofAvalor
             if (prefab == null) return null;
             // Only pieces with a ZNetView and ZDO are tagged and tracked. Plain objects are
             // neither.
-            GameObject obj = Instantiate(prefab, position, rotation);
-            ZNetView netView = obj.GetComponent<ZNetView>();
+            GameObject piece = Instantiate(prefab, position, rotation);
+            ZNetView netView = piece.GetComponent<ZNetView>();
             if (netView != null && netView.GetZDO() != null)
             {
                 // Tag the ZDO so maze pieces can be found again after a reload.
                 netView.GetZDO().Set("AvalorMazePiece", 1);
                 spawnedZDOs.Add(netView.GetZDO().m_uid);
             }
-            return obj;
+            return piece;
         }
 
         private void PlaceGreatswordPrize(GameObject chestObj)
@@ -990,8 +990,8 @@ namespace MistsofAvalor
 
         private IEnumerator PlaceExitAndPrize(Vector3 center, Vector3Int exitCell, Vector3Int prizeCell, int width, int depth, float cellSize, float floorHeight)
         {
-            float eX = (float)(exitCell.x - width / 2f) * cellSize;
-            float eZ = (float)(exitCell.z - depth / 2f) * cellSize;
+            float eX = (exitCell.x - width / 2f) * cellSize;
+            float eZ = (exitCell.z - depth / 2f) * cellSize;
             // Floor index times 4 m gives the height of the exit cell's floor above the centre.
             float exitFloorY = exitCell.y * floorHeight; // the exit cell's own floor level
 
@@ -1041,8 +1041,8 @@ namespace MistsofAvalor
             // 1.6 m beside the portal.
             if (prizeCell != exitCell)
             {
-                float pX = (float)(prizeCell.x - width / 2f) * cellSize;
-                float pZ = (float)(prizeCell.z - depth / 2f) * cellSize;
+                float pX = (prizeCell.x - width / 2f) * cellSize;
+                float pZ = (prizeCell.z - depth / 2f) * cellSize;
                 prizePos = center + new Vector3(pX, prizeCell.y * floorHeight + ChestSeat, pZ);
             }
             else
@@ -1106,7 +1106,7 @@ namespace MistsofAvalor
                 ZDO z = ZDOMan.instance.GetZDO(id);
                 // Removes only labyrinth-band objects above y = 505, which is 5 m above
                 // MazeCenter.
-                if (z != null && z.GetPosition().x > 25000f && z.GetPosition().y > 505f)
+                if (z != null && z.GetPosition().x > AvalorRegion.SkyRegionX && z.GetPosition().y > 505f)
                 {
                     // Ownership is taken first: a destroy of a ZDO this machine does not own is ignored.
                     if (!z.IsOwner()) z.SetOwner(ZDOMan.GetSessionID());

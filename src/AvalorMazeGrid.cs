@@ -59,12 +59,12 @@ public static class AvalorMazeGrid
         _cells.Clear();
         _chunkCount = 0;
         Vector3 center = AvalorMazeGenerator.MazeCenter;
-        int TARGET = StringExtensionMethods.GetStableHashCode("Avalor_MazeChunk");
+        int chunkPrefabHash = StringExtensionMethods.GetStableHashCode("Avalor_MazeChunk");
 
         foreach (KeyValuePair<ZDOID, ZDO> kvp in dict)
         {
             ZDO zdo = kvp.Value;
-            if (zdo == null || zdo.GetPrefab() != TARGET) continue;
+            if (zdo == null || zdo.GetPrefab() != chunkPrefabHash) continue;
 
             byte[] grid = zdo.GetByteArray("Avalor_ChunkData");
             if (grid == null || grid.Length == 0) continue;

@@ -34,7 +34,7 @@ namespace MistsofAvalor
 
                 // This is current health, not max health. With 50 health on Normal, 0.6 gives 30
                 // damage.
-                float maxHealth = p.GetHealth();
+                float currentHealth = p.GetHealth();
                 float damageFraction = 0.4f;
                 if (MistsofAvalorPlugin.DifficultyConfig != null)
                 {
@@ -42,12 +42,12 @@ namespace MistsofAvalor
                     else if (MistsofAvalorPlugin.DifficultyConfig.Value == DifficultyLevel.Hardcore) damageFraction = 0.85f;
                 }
 
-                float dmg = maxHealth * damageFraction;
+                float dmg = currentHealth * damageFraction;
 
                 if (IsPoison)
                 {
                     // Poison always leaves the player at least PoisonSurvivalFloor health.
-                    dmg = Mathf.Max(0f, Mathf.Min(dmg, maxHealth - PoisonSurvivalFloor));
+                    dmg = Mathf.Max(0f, Mathf.Min(dmg, currentHealth - PoisonSurvivalFloor));
                     hit.m_damage.m_poison = dmg;
                     var poisonPrefab = ZNetScene.instance?.GetPrefab("vfx_Blob_hit");
                     if (poisonPrefab != null)

@@ -8,7 +8,7 @@ namespace MistsofAvalor
     public static class AvalorRegion
     {
         /// <summary>
-        /// The wipe and vegetation code hardcode 25000f as well. Keep all three equal.
+        /// The x border of the sky region. Every sky-region test in the build reads it.
         /// </summary>
         public const float SkyRegionX = 25000f;
 
