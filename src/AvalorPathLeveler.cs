@@ -45,7 +45,7 @@ namespace MistsofAvalor
             AvalorTerrainOps.EmitOp(transform.position, false, 0f, SmoothRadius, PaintRadius, TerrainModifier.PaintType.Dirt);
             AvalorTerrainOps.CommitPass(gameObject, PassVersion);
 
-            yield return AvalorTerrainOps.WaitForSettledHeight(transform.position, transform.position.y, 0.3f, 15f, groundY, 1f);
+            yield return AvalorTerrainOps.WaitForSettledHeight(transform.position, transform.position.y, 0.3f, 15f, groundY, AvalorTerrainOps.SmoothMaxDelta);
         }
 
         private bool ClearingNearby()

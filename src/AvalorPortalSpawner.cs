@@ -237,7 +237,7 @@ namespace MistsofAvalor
                 dirToStart.y = 0f;
                 float portalDist = dirToStart.magnitude;
                 float startD = 8f;    // first stepping stone
-                float stoneFence = 12f;
+                float stoneFence = StoneRingProtectRadius;
                 if (_avenue)
                 {
                     float gapCenter;
@@ -356,14 +356,14 @@ namespace MistsofAvalor
                     if (ghostTorch != null)
                     {
                         const int torchSide = 2;
-                        float s = 2.6f;
+                        float sideOffset = 2.6f;
                         for (float td = torchStartD; td < portalDist - 3f; td += TorchSpacing)
                         {
                             Vector3 stepPos = transform.position + dirToPortal * td;
                             // Torches come in pairs 2.6 m either side of the axis every 10 m,
                             // facing across the path; torchSide counts both.
-                            SpawnDecor(ghostTorch, TorchSeat(stepPos + sidePerp * s), torchFacing, true);
-                            SpawnDecor(ghostTorch, TorchSeat(stepPos - sidePerp * s), torchFacing, true);
+                            SpawnDecor(ghostTorch, TorchSeat(stepPos + sidePerp * sideOffset), torchFacing, true);
+                            SpawnDecor(ghostTorch, TorchSeat(stepPos - sidePerp * sideOffset), torchFacing, true);
                             spooky += torchSide;
                         }
                     }
@@ -517,8 +517,7 @@ namespace MistsofAvalor
 
                 if (_manual)
                 {
-                    string pst = _avenue ? "yes" : "no";
-                    Jotunn.Logger.LogInfo(string.Format("[Avalor] avalor_spawn_portal: site finished at {0:F0} ", spawnPos) + "(avenue: " + pst + ").");
+                    Jotunn.Logger.LogInfo(string.Format("[Avalor] avalor_spawn_portal: site finished at {0:F0} ", spawnPos) + "(avenue: " + (_avenue ? "yes" : "no") + ").");
                     AvalorNet.Print(string.Format("Avalor gate placed at {0:F0} - clearing levelled, graveyard dressed", spawnPos) +
                         (_avenue ? " and the processional path laid back to the stones." : " (no path - too far from the Start Temple)."));
                 }
@@ -769,10 +768,10 @@ namespace MistsofAvalor
                     // Bearings within 12° of a ring stone are skipped, so the gate never sits
                     // straight behind a stone as seen from the centre.
                     if (BearingHitsStone(center, theta)) { continue; }
-                    foreach (float wRaw in dists)
+                    foreach (float rawD in dists)
                     {
-                        float w = Mathf.Clamp(wRaw, PortalMinDist, PortalMaxDist);
-                        Vector3 cand = center + new Vector3(Mathf.Cos(theta), 0f, Mathf.Sin(theta)) * w;
+                        float d = Mathf.Clamp(rawD, PortalMinDist, PortalMaxDist);
+                        Vector3 cand = center + new Vector3(Mathf.Cos(theta), 0f, Mathf.Sin(theta)) * d;
                         GroundAt(cand, out cand);
                         float s = ScoreSpot(cand);
                         if (s < bestScore) { bestScore = s; best = cand; }
@@ -810,16 +809,16 @@ namespace MistsofAvalor
         {
             float penalty = 0f;
 
-            float portal = pos.y;
+            float portalY = pos.y;
             // 31.2 equals WaterLevel + DryMargin, so a site must stand at least 1.2 m above the
             // water to avoid this penalty.
-            if (portal < 31.2f) { penalty += 1000f + (31.2f - portal) * 50f; }
+            if (portalY < 31.2f) { penalty += 1000f + (31.2f - portalY) * 50f; }
 
             float groundFlatness = Flatness(pos, FlatSampleR);
             if (groundFlatness > FlatThreshold) { penalty += 100f + (groundFlatness - FlatThreshold) * 20f; }
 
             float target = TargetHeight(pos);
-            float deviation = Mathf.Abs(portal - target);
+            float deviation = Mathf.Abs(portalY - target);
             // Deviation is the worst gap between the target height and the ground, taken at the
             // centre and on rings of 14, 21 and 28 m.
             deviation = Mathf.Max(deviation, WorstDeviation(pos, target, 14f, LevelClampSamples));

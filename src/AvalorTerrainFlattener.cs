@@ -204,13 +204,13 @@ namespace MistsofAvalor
                         _shape = result.Shape;
                     }
 
-                    // Move the lifted objects onto the written surface; a missed material
+                    // Move the lifted objects onto the written surface; a moved modifier
                     // re-measures the site.
                     if (!result.Failed)
                     {
-                        int missedMaterial;
-                        reseated = AvalorTerrainReseat.Reseat(lifted, out missedMaterial);
-                        if (missedMaterial > 0)
+                        int movedModifiers;
+                        reseated = AvalorTerrainReseat.Reseat(lifted, out movedModifiers);
+                        if (movedModifiers > 0)
                         {
                             RefineNow(site);
                         }
@@ -414,10 +414,10 @@ namespace MistsofAvalor
                         bool watchWhole = false;
                         if (!result.Failed)
                         {
-                            int watchMissedMaterial;
+                            int watchMovedModifiers;
                             watchReseated = AvalorTerrainReseat.Reseat(
-                                watchLifted, out watchMissedMaterial);
-                            if (watchMissedMaterial > 0)
+                                watchLifted, out watchMovedModifiers);
+                            if (watchMovedModifiers > 0)
                             {
                                 RefineNow(site);
                             }
@@ -628,25 +628,25 @@ namespace MistsofAvalor
                 bool wasResculpt = _resculpt;
                 _resculpt = false;
                 // The site is rebuilt every round, so avenue keys and the temple icon are re-read.
-                AvalorTerrainSculpt.Site bounded = BuildSite();
+                AvalorTerrainSculpt.Site site = BuildSite();
                 List<Vector2s> zones = new List<Vector2s>();
-                AvalorTerrainSculpt.CollectZones(bounded, zones);
+                AvalorTerrainSculpt.CollectZones(site, zones);
                 List<AvalorTerrainReseat.Record> lifted =
-                    AvalorTerrainReseat.Collect(bounded, zones);
+                    AvalorTerrainReseat.Collect(site, zones);
 
                 // Writer first, then a single re-seat of the lifted set against the new grade.
-                AvalorTerrainSculpt.Result result = AvalorTerrainSculpt.Sculpt(bounded, this, _shape);
+                AvalorTerrainSculpt.Result result = AvalorTerrainSculpt.Sculpt(site, this, _shape);
                 if (!result.Failed && result.Shape != null && result.Shape.HasProfile)
                 {
                     _shape = result.Shape;
                 }
                 if (!result.Failed)
                 {
-                    int missedMaterial;
-                    AvalorTerrainReseat.Reseat(lifted, out missedMaterial);
-                    if (missedMaterial > 0)
+                    int movedModifiers;
+                    AvalorTerrainReseat.Reseat(lifted, out movedModifiers);
+                    if (movedModifiers > 0)
                     {
-                        RefineNow(bounded);
+                        RefineNow(site);
                     }
                 }
 
@@ -654,7 +654,7 @@ namespace MistsofAvalor
                 // still unclaimed.
                 if (attempt == 1 || wasResculpt || AvalorTerrainOps.NeedsPass(gameObject, PassVersion))
                 {
-                    yield return AvalorTerrainSculpt.Paint(bounded);
+                    yield return AvalorTerrainSculpt.Paint(site);
                 }
 
                 // Let the terrain refresh, then verify the written surface.
@@ -741,7 +741,7 @@ namespace MistsofAvalor
                     "keys carry one. Ground inside the temple may be cut or filled with the rest of " +
                     "the site, which is what leaves a stone floating.");
             }
-            AvalorTerrainSculpt.Site base0 = new AvalorTerrainSculpt.Site
+            AvalorTerrainSculpt.Site site = new AvalorTerrainSculpt.Site
             {
                 Centre = transform.position,
                 PadRadius = LevelRadius,
@@ -772,24 +772,24 @@ namespace MistsofAvalor
                 }
                 else
                 {
-                    base0.HasAvenue = true;
-                    base0.Dir = dir.normalized;
-                    base0.SStart = s0;
-                    base0.SEnd = s1;
+                    site.HasAvenue = true;
+                    site.Dir = dir.normalized;
+                    site.SStart = s0;
+                    site.SEnd = s1;
                     // Use the temple recorded with the avenue, falling back to the icon's position.
-                    base0.Temple = zdo.GetVec3(AvenueTempleKey, base0.Temple);
+                    site.Temple = zdo.GetVec3(AvenueTempleKey, site.Temple);
                     // Safe to force true, because WriteAvenue records the temple together with the
                     // avenue keys.
-                    base0.HasTemple = true;
+                    site.HasTemple = true;
                 }
             }
 
             // A gate closer to the temple than the pad, fence and fade need is reported: the
             // temple's protected ground then cuts into the clearing.
-            if (base0.HasTemple)
+            if (site.HasTemple)
             {
-                float tdx = base0.Centre.x - base0.Temple.x;
-                float tdz = base0.Centre.z - base0.Temple.z;
+                float tdx = site.Centre.x - site.Temple.x;
+                float tdz = site.Centre.z - site.Temple.z;
                 float templeDistance = Mathf.Sqrt(tdx * tdx + tdz * tdz);
                 // Worked number: MinTempleDistance 55 = pad 28 + temple fence 16 + fade 11. A gate
                 // nearer than that lets the fade reach into the level pad.
@@ -807,7 +807,7 @@ namespace MistsofAvalor
                         "the ground there.");
                 }
             }
-            return base0;
+            return site;
         }
     }
 }

@@ -36,12 +36,12 @@ namespace MistsofAvalor
     {
       new AvalorTerrainOpPrefabs.Shape(false, 0f, 0f, PadPaintRadius, TerrainModifier.PaintType.Dirt),
       new AvalorTerrainOpPrefabs.Shape(false, 0f, 0f, 5f, TerrainModifier.PaintType.Dirt),
-      new AvalorTerrainOpPrefabs.Shape(false, 0f, 0f, 3f, TerrainModifier.PaintType.Paved),
+      new AvalorTerrainOpPrefabs.Shape(false, 0f, 0f, AvalorTerrainSculpt.CrownPaintRadius, TerrainModifier.PaintType.Paved),
       new AvalorTerrainOpPrefabs.Shape(true, OpLevelRadius, OpSmoothRadius, PadPaintRadius, TerrainModifier.PaintType.Dirt),
       new AvalorTerrainOpPrefabs.Shape(true, OpLevelRadius, OpSmoothRadius, 0f, TerrainModifier.PaintType.Dirt),
       new AvalorTerrainOpPrefabs.Shape(false, 0f, OpSmoothRadius, PadPaintRadius, TerrainModifier.PaintType.Dirt),
       new AvalorTerrainOpPrefabs.Shape(false, 0f, OpSmoothRadius, 0f, TerrainModifier.PaintType.Dirt),
-      new AvalorTerrainOpPrefabs.Shape(false, 0f, 16f, 5f, TerrainModifier.PaintType.Dirt),
+      new AvalorTerrainOpPrefabs.Shape(false, 0f, AvalorPathLeveler.SmoothRadius, AvalorPathLeveler.PaintRadius, TerrainModifier.PaintType.Dirt),
     };
 
     private static readonly HashSet<string> _reportedMissing = new HashSet<string>();

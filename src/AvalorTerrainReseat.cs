@@ -298,9 +298,9 @@ namespace MistsofAvalor
 
         private static bool PrefabIsGroundDressing(int prefabHash)
         {
-            bool yes;
-            if (_prefabVerdict.TryGetValue(prefabHash, out yes))
-                return yes;
+            bool cached;
+            if (_prefabVerdict.TryGetValue(prefabHash, out cached))
+                return cached;
 
             GameObject prefab = ZNetScene.instance.GetPrefab(prefabHash);
             if (prefab == null)

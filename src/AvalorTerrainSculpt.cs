@@ -320,8 +320,7 @@ namespace MistsofAvalor
                     {
                         continue;
                     }
-                    // Same values as VertexShaped and VertexErase.
-                    flags[vy * size + vx] = s ? (byte)2 : (byte)1;
+                    flags[vy * size + vx] = s ? VertexShaped : VertexErase;
                     any = true;
                     if (s)
                     {
@@ -384,13 +383,13 @@ namespace MistsofAvalor
             {
                 for (int i = 0; i < flags.Length; i++)
                 {
-                    if (flags[i] == 0)
+                    if (flags[i] == VertexOutside)
                     {
                         continue;
                     }
                     // Erase-only vertices lose only their smoothing; their level deltas are kept.
                     // Shaped vertices lose both, and WriteZone sets them again.
-                    if (flags[i] == 1)
+                    if (flags[i] == VertexErase)
                     {
                         if (arrays.SmoothDelta[i] != 0f)
                         {
@@ -426,7 +425,7 @@ namespace MistsofAvalor
             float scale = hm.m_scale;
             int half = hm.m_width / 2;
             int size = hm.m_width + 1;
-            int delta = 0;
+            int changed = 0;
             List<float> natural;
             if (!AvalorTerrainAccess.TryBaseHeights(hm, out natural))
             {
@@ -438,7 +437,7 @@ namespace MistsofAvalor
                 for (int vx = 0; vx < size; vx++)
                 {
                     int i = vy * size + vx;
-                    if (w.Flags[i] != 2)
+                    if (w.Flags[i] != VertexShaped)
                     {
                         continue;
                     }
@@ -476,14 +475,14 @@ namespace MistsofAvalor
                         arrays.LevelDelta[i] = wantLevel;
                         arrays.SmoothDelta[i] = 0f;
                         arrays.ModifiedHeight[i] = wantModified;
-                        delta++;
+                        changed++;
                     }
                 }
             }
 
             // Nothing changed, so the save is skipped. The compiler is still registered as written
             // by this owner.
-            if (!w.Dirty && delta == 0)
+            if (!w.Dirty && changed == 0)
             {
                 Remember(w.Comp, owner);
                 return true;
@@ -494,7 +493,7 @@ namespace MistsofAvalor
                 return false;
             }
             hm.Poke(0, false);
-            r.Vertices += delta;
+            r.Vertices += changed;
             Remember(w.Comp, owner);
             return true;
         }
@@ -641,11 +640,11 @@ namespace MistsofAvalor
                     }
                     // Any op whose disc would reach into the temple's protected radius is dropped
                     // whole.
-                    if (InsideTempleFence(site, at, 8f))
+                    if (InsideTempleFence(site, at, AvalorTerrainOps.PadPaintRadius))
                     {
                         continue;
                     }
-                    EmitPaint(at, 8f, TerrainModifier.PaintType.Dirt);
+                    EmitPaint(at, AvalorTerrainOps.PadPaintRadius, TerrainModifier.PaintType.Dirt);
                     if (++emitted % PaintOpsPerYield == 0)
                     {
                         // Paint is spread over frames, ten ops at a time. Ownership is claimed
@@ -677,14 +676,14 @@ namespace MistsofAvalor
                 // Paving stops 3m short of the gate, measured straight from the temple in the
                 // horizontal plane.
                 float toGate = Mathf.Sqrt(gateX * gateX + gateZ * gateZ) - 3f;
-                for (float s = site.SStart; s <= toGate; s += 2f)
+                for (float s = site.SStart; s <= toGate; s += CrownPaintStep)
                 {
                     Vector3 at = site.Temple + site.Dir * s;
-                    if (InsideTempleFence(site, at, 3f))
+                    if (InsideTempleFence(site, at, CrownPaintRadius))
                     {
                         continue;
                     }
-                    EmitPaint(at, 3f, TerrainModifier.PaintType.Paved);
+                    EmitPaint(at, CrownPaintRadius, TerrainModifier.PaintType.Paved);
                     if (++emitted % PaintOpsPerYield == 0)
                     {
                         yield return null;
