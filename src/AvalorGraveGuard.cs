@@ -35,9 +35,7 @@ namespace MistsofAvalor
         internal static bool TryGroundHeight(Vector3 p, out float height)
         {
             if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(p, out height)) { return true; }
-            // The object cast makes this a plain reference check rather than Unity's overloaded
-            // null test.
-            if ((object)WorldGenerator.instance != null)
+            if (WorldGenerator.instance != null)
             {
                 height = WorldGenerator.instance.GetHeight(p.x, p.z);
                 return true;

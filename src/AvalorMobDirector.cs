@@ -27,7 +27,7 @@ namespace MistsofAvalor
         internal static float WardenLeash =>
             MistsofAvalorPlugin.WardenLeash != null ? MistsofAvalorPlugin.WardenLeash.Value : 8f;
         // The Warden guards its post; only a short wander off it.
-        private static float WardenPatrolRange => Mathf.Clamp(WardenLeash * 0.35f, 1.5f, 4f);
+        private static float WardenPatrolRange => Mathf.Clamp(WardenLeash * 0.35f, 1.5f, WardenPatrolCap);
         // Avalorian Revenant (hunter) — an elite spawn-pool member wearing a
         // custom name and the Avalorian display colour on the boss bar.
         public const string RevenantNameToken = "$enemy_avalor_revenant";
@@ -359,7 +359,7 @@ namespace MistsofAvalor
             var dict = AvalorMazeGenerator.GetZDODictionary();
             if (dict == null) return false;
 
-            int stableHashCode = "Avalor_ExitPortal".GetStableHashCode();
+            int exitPortalHash = "Avalor_ExitPortal".GetStableHashCode();
             int overworldPortalHash = "Avalor_OverworldPortal".GetStableHashCode();
             foreach (var kvp in dict)
             {
@@ -367,7 +367,7 @@ namespace MistsofAvalor
                 if (zdo == null) continue;
                 int prefab = zdo.GetPrefab();
                 // Either prefab counts as the exit. The first match in dictionary order wins.
-                if (prefab != stableHashCode && prefab != overworldPortalHash) continue;
+                if (prefab != exitPortalHash && prefab != overworldPortalHash) continue;
 
                 Vector3 p = zdo.GetPosition();
                 if (!AvalorRegion.InSkyMaze(p)) continue;
@@ -467,14 +467,14 @@ namespace MistsofAvalor
             }
 
             // The int Range upper bound is exclusive, so every index 0..Length-1 can be picked.
-            string endBossPre = EndBossVariants[UnityEngine.Random.Range(0, EndBossVariants.Length)];
-            GameObject endBossPrefab = ZNetScene.instance?.GetPrefab(endBossPre);
+            string endBossPrefabName = EndBossVariants[UnityEngine.Random.Range(0, EndBossVariants.Length)];
+            GameObject endBossPrefab = ZNetScene.instance?.GetPrefab(endBossPrefabName);
             if (endBossPrefab == null)
             {
                 // HashSet.Add returns false on repeats. The set is static, so each missing prefab
                 // name is warned about once per process, across maze wipes.
-                if (_reportedMissingPrefabs.Add(endBossPre))
-                    Jotunn.Logger.LogWarning($"[Avalor][FAIL] end-boss prefab '{endBossPre}' not found - no Warden will guard this maze while that variant keeps being rolled.");
+                if (_reportedMissingPrefabs.Add(endBossPrefabName))
+                    Jotunn.Logger.LogWarning($"[Avalor][FAIL] end-boss prefab '{endBossPrefabName}' not found - no Warden will guard this maze while that variant keeps being rolled.");
                 return;
             }
 
@@ -505,7 +505,7 @@ namespace MistsofAvalor
             }
 
             if (MistsofAvalorPlugin.DebugLogging.Value)
-                Jotunn.Logger.LogInfo($"[Avalor] the Avalorian Warden rises at the exit as '{endBossPre}' " +
+                Jotunn.Logger.LogInfo($"[Avalor] the Avalorian Warden rises at the exit as '{endBossPrefabName}' " +
                                      $"({c.GetMaxHealth():F0} hp) at {go.transform.position:F0}.");
         }
 
@@ -525,14 +525,14 @@ namespace MistsofAvalor
             if (!AvalorMazeGrid.TryFindOpenNeighbour(exit, out post))
             {
                 Jotunn.Logger.LogWarning("[Avalor][FAIL] the exit cell reports no open side - the Warden is being placed on the portal's own tile. It will guard the way out, but it will be standing in the doorway.");
-                return exitCenter + Vector3.up * 0.5f;
+                return exitCenter + Vector3.up * WardenSeat;
             }
             Vector3 inward = exitCenter - post;
             inward.y = 0f;
             // The post is shifted 2 units from the open neighbour toward the exit cell centre. The
             // 0.01 threshold (0.1 units) avoids normalising a near-zero vector.
-            if (inward.sqrMagnitude > 0.01f) post += inward.normalized * 2f;
-            return post + Vector3.up * 0.5f;
+            if (inward.sqrMagnitude > 0.01f) post += inward.normalized * WardenStandOff;
+            return post + Vector3.up * WardenSeat;
         }
 
         private static long NearestPlayerUid(List<AvalorNet.PlayerPresence> players, Vector3 pos)
@@ -562,14 +562,14 @@ namespace MistsofAvalor
             c.SetLevel(3);
             c.SetMaxHealth(c.GetMaxHealth() * 1.2f);
 
-            float flatWarden;
+            float healthMult;
             switch (diff)
             {
-                case DifficultyLevel.Easy:     flatWarden = 3.0f; break;
-                case DifficultyLevel.Hardcore: flatWarden = 7.0f; break;
-                default:                       flatWarden = 4.5f; break;
+                case DifficultyLevel.Easy:     healthMult = 3.0f; break;
+                case DifficultyLevel.Hardcore: healthMult = 7.0f; break;
+                default:                       healthMult = 4.5f; break;
             }
-            c.SetMaxHealth(c.GetMaxHealth() * flatWarden);
+            c.SetMaxHealth(c.GetMaxHealth() * healthMult);
             // The Warden starts at the new full health rather than at its old current value.
             c.SetHealth(c.GetMaxHealth());
 
@@ -711,15 +711,15 @@ namespace MistsofAvalor
             // Separate roster for the rare hunting variant.
             string[] revenantVariants = RevenantVariantsFor(MistsofAvalorPlugin.DifficultyConfig.Value);
 
-            string mobPre = isRevenant
+            string mobPrefabName = isRevenant
                 ? revenantVariants[UnityEngine.Random.Range(0, revenantVariants.Length)]
                 : variants[UnityEngine.Random.Range(0, variants.Count)];
 
-            GameObject prefab = ZNetScene.instance.GetPrefab(mobPre);
+            GameObject prefab = ZNetScene.instance.GetPrefab(mobPrefabName);
             if (prefab == null)
             {
-                if (_reportedMissingPrefabs.Add(mobPre))
-                    Jotunn.Logger.LogWarning($"[Avalor][FAIL] spawn-pool prefab '{mobPre}' does not exist - every roll of it spawns NOTHING. Fix the variant list.");
+                if (_reportedMissingPrefabs.Add(mobPrefabName))
+                    Jotunn.Logger.LogWarning($"[Avalor][FAIL] spawn-pool prefab '{mobPrefabName}' does not exist - every roll of it spawns NOTHING. Fix the variant list.");
                 return;
             }
 
@@ -739,9 +739,9 @@ namespace MistsofAvalor
             MarkAsAvalorMob(mob, mobChar);
             if (isRevenant)
             {
-                var zdo = mob.GetComponent<ZNetView>();
-                if (zdo != null && zdo.IsValid() && zdo.GetZDO() != null)
-                    zdo.GetZDO().Set(RevenantZDOKey, 1);
+                var revenantView = mob.GetComponent<ZNetView>();
+                if (revenantView != null && revenantView.IsValid() && revenantView.GetZDO() != null)
+                    revenantView.GetZDO().Set(RevenantZDOKey, 1);
                 if (mobChar != null)
                 {
                     mobChar.m_name = RevenantNameToken;
@@ -753,7 +753,7 @@ namespace MistsofAvalor
                 AvalorMobModifier.EnsureKeyDrop(mob, AvalorMobModifier.BossKeyChance);
 
                 if (MistsofAvalorPlugin.DebugLogging.Value)
-                    Jotunn.Logger.LogInfo($"[Avalor] Avalorian Revenant ('{mobPre}') spawned at {mazeSpawnPos:F0}.");
+                    Jotunn.Logger.LogInfo($"[Avalor] Avalorian Revenant ('{mobPrefabName}') spawned at {mazeSpawnPos:F0}.");
             }
             MakeItHunt(mob);
 
@@ -767,7 +767,7 @@ namespace MistsofAvalor
             {
                 _spawnDiagLogged = true;
                 bool persistent = mobNetView.GetZDO().Persistent;
-                string detail = $"[Avalor] first director spawn '{mobPre}': persistent={persistent} " +
+                string detail = $"[Avalor] first director spawn '{mobPrefabName}': persistent={persistent} " +
                                 $"owner={mobNetView.GetZDO().GetOwner()} (this session={ZDOMan.GetSessionID()})";
                 if (persistent)
                     Jotunn.Logger.LogInfo(detail);

@@ -159,8 +159,8 @@ namespace MistsofAvalor
         /// </summary>
         public static void ApplyLocalMutations(GameObject mob, int variant, DifficultyLevel diff)
         {
-            Character size = mob.GetComponent<Character>();
-            if (size == null) return;
+            Character character = mob.GetComponent<Character>();
+            if (character == null) return;
 
             float scaleFactor = 1f;
             string prefix = null;
@@ -171,49 +171,49 @@ namespace MistsofAvalor
             {
                 case 0: // Giant/Alpha (Big)
                     scaleFactor = 1.2f;
-                    size.m_staggerDamageFactor = 0f; // Boss unstaggerable
+                    character.m_staggerDamageFactor = 0f; // Boss unstaggerable
                     prefix = "Goliath ";
                     break;
                 case 1: // Venomous (Poison immune)
                     scaleFactor = 1.1f;
-                    size.m_damageModifiers.m_poison = HitData.DamageModifier.Immune;
+                    character.m_damageModifiers.m_poison = HitData.DamageModifier.Immune;
                     prefix = "Venomous ";
                     break;
                 case 2: // Glacial (Frost immune)
                     scaleFactor = 1.1f;
-                    size.m_damageModifiers.m_frost = HitData.DamageModifier.Immune;
+                    character.m_damageModifiers.m_frost = HitData.DamageModifier.Immune;
                     prefix = "Glacial ";
                     break;
                 case 3: // Vampiric (Resist all phys)
                     scaleFactor = 1.05f;
-                    size.m_damageModifiers.m_blunt = HitData.DamageModifier.Resistant;
-                    size.m_damageModifiers.m_slash = HitData.DamageModifier.Resistant;
-                    size.m_damageModifiers.m_pierce = HitData.DamageModifier.Resistant;
+                    character.m_damageModifiers.m_blunt = HitData.DamageModifier.Resistant;
+                    character.m_damageModifiers.m_slash = HitData.DamageModifier.Resistant;
+                    character.m_damageModifiers.m_pierce = HitData.DamageModifier.Resistant;
                     prefix = "Vampiric ";
                     break;
                 case 4: // Spark (Lightning immune + Speed 1.3)
                     scaleFactor = 1.1f;
-                    size.m_damageModifiers.m_lightning = HitData.DamageModifier.Immune;
+                    character.m_damageModifiers.m_lightning = HitData.DamageModifier.Immune;
                     // This stacks with the difficulty multiplier below, so a Hardcore Spark runs
                     // at 1.3 × 1.35 ≈ 1.76 times its base speed.
-                    size.m_runSpeed *= 1.3f;
-                    size.m_speed *= 1.3f;
+                    character.m_runSpeed *= 1.3f;
+                    character.m_speed *= 1.3f;
                     prefix = "Lightning ";
                     break;
             }
 
             mob.transform.localScale *= scaleFactor;
-            AvalorianName.Apply(size);
+            AvalorianName.Apply(character);
             // AvalorianName.Apply runs first so the prefix goes in front of its result. The
             // StartsWith check keeps a second call from doubling the prefix.
-            if (prefix != null && !size.m_name.StartsWith(prefix, StringComparison.Ordinal)) size.m_name = prefix + size.m_name;
+            if (prefix != null && !character.m_name.StartsWith(prefix, StringComparison.Ordinal)) character.m_name = prefix + character.m_name;
 
-            size.m_faction = Character.Faction.Undead; // Group Avalor_Undead
-            size.m_group = "Avalor_Undead";
+            character.m_faction = Character.Faction.Undead; // Group Avalor_Undead
+            character.m_group = "Avalor_Undead";
 
             // Apply Speed multipliers based on difficulty
-            if (diff == DifficultyLevel.Normal) { size.m_speed *= 1.15f; size.m_walkSpeed *= 1.15f; size.m_runSpeed *= 1.15f; }
-            else if (diff == DifficultyLevel.Hardcore) { size.m_speed *= 1.35f; size.m_walkSpeed *= 1.35f; size.m_runSpeed *= 1.35f; }
+            if (diff == DifficultyLevel.Normal) { character.m_speed *= 1.15f; character.m_walkSpeed *= 1.15f; character.m_runSpeed *= 1.15f; }
+            else if (diff == DifficultyLevel.Hardcore) { character.m_speed *= 1.35f; character.m_walkSpeed *= 1.35f; character.m_runSpeed *= 1.35f; }
 
             // Added only once. Its Start runs after this method returns, so it captures the speeds
             // already multiplied above.
