@@ -200,9 +200,9 @@ namespace MistsofAvalor
                 Vector3 pos = z.GetPosition();
                 // Anything at x 25000 or beyond is skipped here, as in every scan in this file, so
                 // only overworld gates are candidates.
-                if (pos.x >= 25000f) continue;
+                if (pos.x >= AvalorRegion.SkyRegionX) continue;
 
-                bool ours = z.GetInt("AvalorGate", 0) == 1;
+                bool ours = z.GetInt(AvalorNet.GateKey, 0) == 1;
                 // An unflagged gate is kept when it stands more than 150m from a known temple. One
                 // 200m out survives 'replace'; with no temple known, every unflagged overworld
                 // gate is taken.
@@ -407,7 +407,7 @@ namespace MistsofAvalor
                 ZDO z = kvp.Value;
                 if (z == null) continue;
                 Vector3 pos = z.GetPosition();
-                if (pos.x >= 25000f) continue;     // already sent away: part of the maze, not the world
+                if (pos.x >= AvalorRegion.SkyRegionX) continue;     // already sent away: part of the maze, not the world
                 int prefab = z.GetPrefab();
 
                 if (prefab == clearHash)
@@ -479,7 +479,7 @@ namespace MistsofAvalor
                 ZDO z = kvp.Value;
                 if (z == null) continue;
                 Vector3 pos = z.GetPosition();
-                if (pos.x >= 25000f) continue;
+                if (pos.x >= AvalorRegion.SkyRegionX) continue;
 
                 float dx = pos.x - centre.x, dz = pos.z - centre.z;
                 if (dx * dx + dz * dz > r2) continue;
@@ -572,7 +572,7 @@ namespace MistsofAvalor
             {
                 // The maze is requested before the temple lookup, so it is asked for even when the
                 // gate is refused below.
-                ZRoutedRpc.instance.InvokeRoutedRPC("weldevex.mistsofavalor.EnsureMaze");
+                ZRoutedRpc.instance.InvokeRoutedRPC(AvalorNet.EnsureMazeRPC);
                 Jotunn.Logger.LogInfo("[Avalor] avalor_generate_all: asked the server to forge the labyrinth if it is missing.");
             }
             else
@@ -582,10 +582,10 @@ namespace MistsofAvalor
             }
 
             Vector3 spawnPoint = Vector3.zero;
-            bool searchForTemple = ZoneSystem.instance != null &&
+            bool haveTemple = ZoneSystem.instance != null &&
                 ZoneSystem.instance.GetLocationIcon("StartTemple", out spawnPoint);
 
-            if (searchForTemple)
+            if (haveTemple)
             {
                 // Refuse rather than forge anything if the temple's zone is not loaded: the siting
                 // needs real terrain under it. A dedicated server rarely has this zone present.
@@ -668,7 +668,7 @@ namespace MistsofAvalor
                 AvalorNet.Print(n == 0
                     ? "No grave in local view - asking the server for your nearest tombstone..."
                     : "Checking with the server for your nearest tombstone...");
-                AvalorNet.SendQuery(2);
+                AvalorNet.SendQuery(AvalorNet.QueryNearestGrave);
                 AvalorMazeGenerator.Instance.StartCoroutine(TpWhenAnswered(p, best, n));
                 return;
             }
@@ -684,13 +684,13 @@ namespace MistsofAvalor
             while (t < 5f)
             {
                 // The query id 2 here has to match the one sent by SendQuery above.
-                if (AvalorNet.TryGetFreshAnswer(2, 6f, out bool anyRel, out Vector3 rel))
+                if (AvalorNet.TryGetFreshAnswer(AvalorNet.QueryNearestGrave, 6f, out bool found, out Vector3 fromServer))
                 {
-                    if (anyRel)
+                    if (found)
                     {
                         // Passing -1 as the count marks the position as server-located, which
                         // changes the note printed.
-                        if (p != null) TeleportToGrave(p, rel, -1);
+                        if (p != null) TeleportToGrave(p, fromServer, -1);
                     }
                     else if (localCount > 0)
                     {

@@ -628,7 +628,7 @@ namespace MistsofAvalor
                     continue;
                 }
                 var at = c.GetPosition();
-                if (at.x >= 25000f)
+                if (at.x >= AvalorRegion.SkyRegionX)
                 {
                     continue;                           // inside the sky zone - never a depot
                 }
@@ -671,7 +671,7 @@ namespace MistsofAvalor
                     continue;
                 }
                 var p = c.GetPosition();
-                if (p.x >= 25000f)
+                if (p.x >= AvalorRegion.SkyRegionX)
                 {
                     continue;                           // inside the sky zone - never an overworld portal
                 }

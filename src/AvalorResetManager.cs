@@ -113,7 +113,7 @@ namespace MistsofAvalor
                 Jotunn.Logger.LogInfo($"[Avalor] maze reset with players inside - broadcasting evacuation first " +
                     $"(decided by {AvalorNet.Role}, remote={remote}).");
                 // Target 0L addresses every peer, so each client evacuates its own player.
-                ZRoutedRpc.instance.InvokeRoutedRPC(0L, "weldevex.mistsofavalor.Evacuate");
+                ZRoutedRpc.instance.InvokeRoutedRPC(0L, AvalorNet.EvacuateRPC);
                 StartCoroutine(WipeAfterEvacuation(remote));
                 return;
             }
@@ -204,7 +204,7 @@ namespace MistsofAvalor
                 }
                 Jotunn.Logger.LogInfo($"[Avalor] {what} with players inside - broadcasting evacuation first " +
                     $"(decided by {AvalorNet.Role}).");
-                ZRoutedRpc.instance.InvokeRoutedRPC(0L, "weldevex.mistsofavalor.Evacuate");
+                ZRoutedRpc.instance.InvokeRoutedRPC(0L, AvalorNet.EvacuateRPC);
                 // Same timing as WipeAfterEvacuation: 3.5 s, then up to 7 one-second polls.
                 yield return new WaitForSeconds(3.5f);
                 for (float waited = 3.5f; waited < 10f && AvalorNet.AnyPlayersInMaze(400f); waited += 1f)
@@ -250,8 +250,7 @@ namespace MistsofAvalor
                     ZDO z = kvp.Value;
                     if (z == null) continue;
                     Vector3 pos = z.GetPosition();
-                    // 25000 matches AvalorRegion.SkyRegionX.
-                    if (pos.x <= 25000f) continue; // only the sky region
+                    if (pos.x <= AvalorRegion.SkyRegionX) continue; // only the sky region
                     if (useRadius && Vector3.Distance(pos, center) > radius) continue;
 
                     int prefabHash = z.GetPrefab();
@@ -286,13 +285,13 @@ namespace MistsofAvalor
             }
 
             // 2. Destroy any loaded stragglers left in the sky region.
-            int wreckDone = 0;
+            int stragglersDestroyed = 0;
             // The second pass catches loaded objects the ZDO pass did not reach.
             foreach (ZNetView znv in UnityEngine.Object.FindObjectsByType<ZNetView>(UnityEngine.FindObjectsSortMode.None))
             {
                 if (znv == null) continue;
                 Vector3 pos = znv.transform.position;
-                if (pos.x <= 25000f) continue; // whole sky region (see the ZDO pass above)
+                if (pos.x <= AvalorRegion.SkyRegionX) continue; // whole sky region (see the ZDO pass above)
                 if (useRadius && Vector3.Distance(pos, center) > radius) continue;
 
                 // A null view counts as protected, so it is skipped, never destroyed.
@@ -305,13 +304,13 @@ namespace MistsofAvalor
                 }
 
                 ZNetScene.instance.Destroy(znv.gameObject);
-                wreckDone++;
+                stragglersDestroyed++;
             }
 
             if (MistsofAvalorPlugin.DebugLogging != null && MistsofAvalorPlugin.DebugLogging.Value)
             {
                 Jotunn.Logger.LogInfo($"[Avalor] WipeSkyZone cleared {zdosToDestroy.Count} ZDO(s) + " +
-                    $"{wreckDone} loaded straggler(s) in the sky region; {graveKept} grave(s) spared.");
+                    $"{stragglersDestroyed} loaded straggler(s) in the sky region; {graveKept} grave(s) spared.");
             }
 
             // Spared graves are relocated, but only on the server.

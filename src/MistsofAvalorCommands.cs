@@ -55,8 +55,7 @@ namespace MistsofAvalor
                     {
                         // Copy the temple's rotation.
                         Quaternion stonesRot = Quaternion.identity;
-                        GameObject[] allObjects = Resources.FindObjectsOfTypeAll<GameObject>();
-                        foreach (GameObject obj in allObjects)
+                        foreach (GameObject obj in Resources.FindObjectsOfTypeAll<GameObject>())
                         {
                             if (obj.name.StartsWith("StartTemple") && obj.scene.isLoaded)
                             {
@@ -291,7 +290,7 @@ namespace MistsofAvalor
                     AvalorNet.Print("Exit not in local view - asking the server where it is...");
                     // Query 1 is the exit query; the coroutine below reads the answer under the
                     // same id.
-                    AvalorNet.SendQuery(1);
+                    AvalorNet.SendQuery(AvalorNet.QueryExit);
                     AvalorMazeGenerator.Instance.StartCoroutine(TpWhenAnswered(player));
                     return;
                 }
@@ -309,7 +308,7 @@ namespace MistsofAvalor
             const float wait = 5f;
             while (waited < wait)
             {
-                if (AvalorNet.TryGetFreshAnswer(1, 6f, out bool found, out Vector3 fromServer))
+                if (AvalorNet.TryGetFreshAnswer(AvalorNet.QueryExit, 6f, out bool found, out Vector3 fromServer))
                 {
                     if (!found)
                         AvalorNet.Print("The server reports no maze exit exists - has the labyrinth been generated?");
