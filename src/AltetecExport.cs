@@ -24,10 +24,9 @@ namespace MistsofAvalor
         private const string LegacyExportFileName = "altetec_maze.json";
 
         /// <summary>
-        /// Exported as intervals.write_seconds, but WriteForever waits its own literal 60 seconds,
-        /// so change both together or the exported interval misstates the real one.
+        /// Exported as intervals.write_seconds, and WriteForever waits this long between writes.
         /// </summary>
-        private const float WriteInterval = 60f;
+        internal const float WriteInterval = 60f;
 
         // ---- lifetime totals ---------------------------------------------
         private static int s_totalMazesCleared;      // altetec: mazes_cleared
@@ -101,14 +100,14 @@ namespace MistsofAvalor
             Row(playerId, playerName).DeathsInMaze++;
             // A null or empty killer is counted under a fixed fallback name, which then appears as
             // its own key in defeated_players.
-            string victim = string.IsNullOrEmpty(killerName) ? "the labyrinth itself" : killerName;
+            string killer = string.IsNullOrEmpty(killerName) ? "the labyrinth itself" : killerName;
             int have;
             // TryGetValue leaves have at 0 for a new key, so the first death by a killer stores 1.
-            s_defeatedPlayers.TryGetValue(victim, out have);
-            s_defeatedPlayers[victim] = have + 1;
+            s_defeatedPlayers.TryGetValue(killer, out have);
+            s_defeatedPlayers[killer] = have + 1;
             s_dirty = true;
             Jotunn.Logger.LogInfo("[Avalor][stats] " + playerName + " died in the labyrinth (killed by "
-                + victim + "). " + string.Format("This maze: {0}. All time: {1}.", s_mazeDeaths, s_totalDeathsInMaze));
+                + killer + "). " + string.Format("This maze: {0}. All time: {1}.", s_mazeDeaths, s_totalDeathsInMaze));
         }
 
         internal static void RecordMazeCleared(long playerId, string playerName)
@@ -494,8 +493,7 @@ namespace MistsofAvalor
                 return Path.Combine(Dir(), "avalor_stats_store.tsv");
             }
             StringBuilder safe = new StringBuilder(name.Length);
-            string legacy = name;
-            foreach (char ch in legacy)
+            foreach (char ch in name)
             {
                 // Characters invalid in file names become '_'. On Windows "a:b" and "a/b"
                 // therefore both map to avalor_stats_store_a_b.tsv and share one store.
@@ -685,7 +683,7 @@ namespace MistsofAvalor
             // save has failed.
             while (true)
             {
-                yield return new WaitForSeconds(60f);
+                yield return new WaitForSeconds(AvalorStats.WriteInterval);
 
                 AvalorStats.WriteExport();
                 AvalorStats.Save();

@@ -386,18 +386,17 @@ public class AvalorAssetManager
                 if (src == "dvergrprops_crate_long") { clone.transform.localScale = Vector3.one * 0.8f; }
                 if (src.StartsWith("Pickable_")) { clone.transform.localScale = Vector3.one * 1.3f; }
                 // Remove particle / vfx / sparkle children so the static props do not sparkle.
-                List<GameObject> stips = new List<GameObject>();
-                Transform[] stt = clone.GetComponentsInChildren<Transform>(true);
-                foreach (Transform t in stt)
+                List<GameObject> fxChildren = new List<GameObject>();
+                foreach (Transform t in clone.GetComponentsInChildren<Transform>(true))
                 {
                     if (t == null || t == clone.transform) continue;
                     // Compared lower-case, so "Particle" or "VFX" also match.
                     string n = t.name.ToLower();
-                    if (n.Contains("particle") || n.Contains("vfx") || n.Contains("sparkle")) stips.Add(t.gameObject);
+                    if (n.Contains("particle") || n.Contains("vfx") || n.Contains("sparkle")) fxChildren.Add(t.gameObject);
                 }
                 // Matches are collected first and destroyed afterwards. A matched child whose
                 // matched parent was already destroyed compares equal to null and is skipped.
-                foreach (GameObject go in stips) if (go != null) UnityEngine.Object.DestroyImmediate(go);
+                foreach (GameObject go in fxChildren) if (go != null) UnityEngine.Object.DestroyImmediate(go);
                 PrefabManager.Instance.AddPrefab(new CustomPrefab(clone, false));
             }
             catch (Exception e) { Jotunn.Logger.LogWarning("[Avalor][FAIL] failed to build clutter clone for '" + src + "' - that prop will simply be missing from every labyrinth this session: " + e.Message); }
@@ -639,14 +638,14 @@ public class AvalorAssetManager
     {
         try
         {
-            GameObject tent = PrefabManager.Instance.CreateClonedPrefab("Avalor_RuinWall", "stone_wall_4x2");
-            if (tent == null)
+            GameObject ruinWall = PrefabManager.Instance.CreateClonedPrefab("Avalor_RuinWall", "stone_wall_4x2");
+            if (ruinWall == null)
             {
                 Jotunn.Logger.LogError("[Avalor][FAIL] could not clone stone_wall_4x2 - Avalor_RuinWall will not exist, so the portal clearing is dressed with no ruins at all and AvalorSafePlatform loses one of its material donors. The vanilla donor prefab has been renamed or removed.");
                 return;
             }
             // Show the 'worn' damage state (or 'new' if there is none) before WearNTear is removed.
-            WearNTear wnt = tent.GetComponent<WearNTear>();
+            WearNTear wnt = ruinWall.GetComponent<WearNTear>();
             if (wnt != null)
             {
                 if (wnt.m_worn != null)
@@ -668,17 +667,17 @@ public class AvalorAssetManager
                 }
                 UnityEngine.Object.DestroyImmediate(wnt);
             }
-            Piece piece = tent.GetComponent<Piece>();
+            Piece piece = ruinWall.GetComponent<Piece>();
             if (piece != null)
             {
                 UnityEngine.Object.DestroyImmediate(piece); // render-only, never an interactable build piece
             }
-            ZNetView zv = tent.GetComponent<ZNetView>();
+            ZNetView zv = ruinWall.GetComponent<ZNetView>();
             if (zv != null)
             {
                 zv.m_persistent = true;
             }
-            PrefabManager.Instance.AddPrefab(new CustomPrefab(tent, false));
+            PrefabManager.Instance.AddPrefab(new CustomPrefab(ruinWall, false));
         }
         catch (Exception ex)
         {

@@ -94,7 +94,7 @@ namespace MistsofAvalor
 
         void BuildEmitter(Material mat, Vector3 grip, Vector3 span, float width)
         {
-            float springLen = span.magnitude * 0.68f;
+            float boxLen = span.magnitude * 0.68f;
             Vector3 dir = span.normalized;
             GameObject go = new GameObject("AvalorBladeRunes");
             go.layer = gameObject.layer;
@@ -102,7 +102,7 @@ namespace MistsofAvalor
             // The emitter sits at 66% of the span and its box is 68% long, so glyphs cover 32% to
             // 100%. For a 1m span that is 0.32m to 1.0m from the grip.
             go.transform.localPosition = grip + span * 0.66f;
-            // Turning local up onto the blade lays the box's Y side (springLen) along it.
+            // Turning local up onto the blade lays the box's Y side (boxLen) along it.
             go.transform.localRotation = Quaternion.FromToRotation(Vector3.up, dir);
 
             ParticleSystem ps = go.AddComponent<ParticleSystem>();
@@ -134,7 +134,7 @@ namespace MistsofAvalor
             var shape = ps.shape;
             shape.enabled = true;
             shape.shapeType = ParticleSystemShapeType.Box;
-            shape.scale = new Vector3(width * 0.55f, springLen, width * 0.55f);
+            shape.scale = new Vector3(width * 0.55f, boxLen, width * 0.55f);
 
             var col = ps.colorOverLifetime;
             col.enabled = true;

@@ -58,7 +58,7 @@ namespace MistsofAvalor
             if (ZNet.instance != null && !ZNet.instance.IsServer())
             {
                 player.Message(MessageHud.MessageType.Center, "Entering the Mists of Avalor...");
-                ZRoutedRpc.instance?.InvokeRoutedRPC("weldevex.mistsofavalor.EnsureMaze");
+                ZRoutedRpc.instance?.InvokeRoutedRPC(AvalorNet.EnsureMazeRPC);
                 yield return new WaitForSeconds(1.5f); // wait for maze to replicate locally
                 // compute the spawn cell locally
                 Vector3 target = AvalorMazeGenerator.ComputeStartLocation();
@@ -89,8 +89,8 @@ namespace MistsofAvalor
             Vector3 start = AvalorMazeGenerator.StartLocation != Vector3.zero ? AvalorMazeGenerator.StartLocation : AvalorMazeGenerator.ComputeStartLocation();
             // footing at the drop
             AvalorSafePlatform.Drop(start, 8f, 12f);
-            bool arrived = player.TeleportTo(start, player.transform.rotation, true);
-            AvalorArrivalWatch.Begin(player, start, "labyrinth entrance", arrived);
+            bool started = player.TeleportTo(start, player.transform.rotation, true);
+            AvalorArrivalWatch.Begin(player, start, "labyrinth entrance", started);
         }
     }
 }

@@ -28,12 +28,11 @@ namespace MistsofAvalor
         private void LateUpdate()
         {
             if (Player.m_localPlayer == null) return;
-            // The second transform is the same object, so this is simply the player's position.
-            Vector3 playerPos = Player.m_localPlayer.transform.transform.position;
+            Vector3 playerPos = Player.m_localPlayer.transform.position;
 
             // Beyond x 25000 the player is already in the Sky Maze, which has its
             // own look.
-            if (playerPos.x > 25000f) return;
+            if (playerPos.x > AvalorRegion.SkyRegionX) return;
 
             float dist = Vector3.Distance(playerPos, transform.position);
             // InverseLerp from outer to inner: 0 at 32 m or beyond, 1 at 14 m or closer; e.g. 23 m

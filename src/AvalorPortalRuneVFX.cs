@@ -31,15 +31,13 @@ namespace MistsofAvalor
             // through the material.
             if (_atlasTex == null) _atlasTex = AvalorRuneTexture.GenerateRuneAtlas(Color.white);
             if (_softTex == null)  _softTex  = AvalorRuneTexture.GenerateSoftTrail(Color.white);
-            var atlas = _atlasTex;
-            var soft  = _softTex;
-            var lineMat = AvalorRuneMaterial.GetOrCreateRuneMaterial(atlas, Colour);
-            var puffMat = AvalorRuneMaterial.GetOrCreateRuneMaterial(soft,  Colour);
+            var runeMat = AvalorRuneMaterial.GetOrCreateRuneMaterial(_atlasTex, Colour);
+            var glowMat = AvalorRuneMaterial.GetOrCreateRuneMaterial(_softTex,  Colour);
 
             // If either material is missing, nothing below is built and the component is disabled,
             // so Update never runs. Discharge can still be called; its null checks reduce it to
             // setting Charge.
-            if (lineMat == null || puffMat == null)
+            if (runeMat == null || glowMat == null)
             {
                 // No usable particle shader -> keep the vanilla portal only.
                 Jotunn.Logger.LogWarning("[Avalor] rune VFX: no usable particle shader - portal keeps vanilla effects only.");
@@ -47,10 +45,10 @@ namespace MistsofAvalor
                 return;
             }
 
-            BuildVeil(lineMat);
-            BuildRings(puffMat);
-            BuildSigil(puffMat, lineMat);
-            BuildMotes(lineMat);
+            BuildVeil(runeMat);
+            BuildRings(glowMat);
+            BuildSigil(glowMat, runeMat);
+            BuildMotes(runeMat);
         }
 
         // The living veil: a box of rising, drifting, fading glows behind the skin.

@@ -64,7 +64,7 @@ namespace MistsofAvalor
                 try
                 {
                     PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
-                    if (profile != null) ZRoutedRpc.instance.InvokeRoutedRPC("weldevex.mistsofavalor.StatsClear", profile.GetPlayerID(), profile.GetName());
+                    if (profile != null) ZRoutedRpc.instance.InvokeRoutedRPC(AvalorNet.StatsClearRPC, profile.GetPlayerID(), profile.GetName());
                 }
                 catch (System.Exception ex)
                 {

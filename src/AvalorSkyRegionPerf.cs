@@ -22,7 +22,7 @@ namespace MistsofAvalor
         public static bool Prefix(Vector3 zoneCenterPos)
         {
             // Anything further out in x is the sky region, where there is no terrain to grow anything on.
-            if (zoneCenterPos.x <= 25000f) return true;
+            if (zoneCenterPos.x <= AvalorRegion.SkyRegionX) return true;
             // _skipped only advances while debug logging is on. The line prints at skips 1, 26,
             // 51, and so on.
             if (MistsofAvalorPlugin.DebugLogging != null && MistsofAvalorPlugin.DebugLogging.Value &&

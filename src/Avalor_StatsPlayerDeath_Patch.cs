@@ -57,7 +57,7 @@ namespace MistsofAvalor
                 // The argument order is id, name, killer, and it has to match the parameter list
                 // of the handler registered for this RPC name.
                 ZRoutedRpc.instance.InvokeRoutedRPC(
-                    "weldevex.mistsofavalor.StatsDeath",
+                    AvalorNet.StatsDeathRPC,
                     profile.GetPlayerID(),
                     profile.GetName(),
                     killer);

@@ -94,7 +94,7 @@ namespace MistsofAvalor
             // as overworld.
             Vector3 cur = znv.GetZDO().GetPosition();
             // Overworld deaths stay where they fell.
-            if (cur.x <= 25000f)
+            if (cur.x <= AvalorRegion.SkyRegionX)
             {
                 if (Dbg) Jotunn.Logger.LogInfo($"[Avalor] grave relocation: death at {cur:F0} is in the overworld (x<=25000) - left in place.");
                 yield break;
@@ -107,7 +107,7 @@ namespace MistsofAvalor
                 yield break;
             }
             // Only the ZDO id is sent; the server looks the grave up in its own ZDO table.
-            ZRoutedRpc.instance.InvokeRoutedRPC("weldevex.mistsofavalor.RelocateGrave", znv.GetZDO().m_uid);
+            ZRoutedRpc.instance.InvokeRoutedRPC(AvalorNet.RelocateGraveRPC, znv.GetZDO().m_uid);
             if (Dbg) Jotunn.Logger.LogInfo($"[Avalor] maze grave at {cur:F0} - asked the server to relocate it to the graveyard.");
         }
 
@@ -167,7 +167,7 @@ namespace MistsofAvalor
                 Vector3 cur = zdo.GetPosition();
                 // Checked again on the server, so a repeated request for a grave already moved out
                 // of the maze does nothing.
-                if (cur.x <= 25000f)
+                if (cur.x <= AvalorRegion.SkyRegionX)
                 {
                     if (Dbg) Jotunn.Logger.LogInfo($"[Avalor] grave relocation: {graveId} is already in the overworld at {cur:F0} - nothing to do (asked by {sender}).");
                     return;
@@ -242,12 +242,12 @@ namespace MistsofAvalor
             }
             for (int i = 0; i < GravePlotCount; i++)
             {
-                bool negRow = (i % 2 == 0);
+                bool positiveSide = (i % 2 == 0);
                 int rank = i / 2;
                 // Even i goes to +perp, odd i to -perp. Ranks 0-3 use 7m and ranks 4-7 use 9m at
                 // the same four depths. Example: i = 5 gives rank 2, lateral -7m, depth 8 + 2*3.5
                 // = 15m; i = 13 gives rank 6, lateral -9m, depth 15m.
-                float lat = (rank < GravePlotRows ? GravePlotInnerLateral : GravePlotOuterLateral) * (negRow ? 1f : -1f);
+                float lat = (rank < GravePlotRows ? GravePlotInnerLateral : GravePlotOuterLateral) * (positiveSide ? 1f : -1f);
                 float fwd = 8f + (rank % GravePlotRows) * 3.5f;
                 // Subtracting forward puts plots on the temple side of the portal.
                 Vector3 cand = center + perp * lat - forward * fwd;
@@ -334,7 +334,7 @@ namespace MistsofAvalor
                 if (z == null || !hashes.Contains(z.GetPrefab())) continue;
                 Vector3 p = z.GetPosition();
                 // Maze objects are excluded, so only the overworld site counts.
-                if (p.x >= 25000f) continue;
+                if (p.x >= AvalorRegion.SkyRegionX) continue;
                 float dx = p.x - center.x, dz = p.z - center.z;
                 if (dx * dx + dz * dz > r2) continue;
                 pts.Add(p);
@@ -386,7 +386,7 @@ namespace MistsofAvalor
         // whose position is rescanned at most every 30s.
         private static bool IsProtected(Vector3 pos)
         {
-            if (pos.x > 25000f) return true;
+            if (pos.x > AvalorRegion.SkyRegionX) return true;
             if (Time.time - s_lastScan > 30f)
             {
                 s_lastScan = Time.time;
@@ -409,7 +409,7 @@ namespace MistsofAvalor
                 Vector3 p = z.GetPosition();
                 // The first overworld portal in dictionary order wins. With several, which one is
                 // returned is not fixed.
-                if (p.x < 25000f) { pos = p; return true; }
+                if (p.x < AvalorRegion.SkyRegionX) { pos = p; return true; }
             }
             return false;
         }

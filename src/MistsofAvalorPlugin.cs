@@ -10,11 +10,7 @@ using UnityEngine;
 
 namespace MistsofAvalor
 {
-    /// <summary>
-    /// The GUID, name and version here are literals that duplicate PluginGUID, PluginName and
-    /// PluginVersion, so both must be changed together.
-    /// </summary>
-    [BepInPlugin("weldevex.mistsofavalor", "Mists of Avalor", "1.0.5")]
+    [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
     [BepInDependency(Jotunn.Main.ModGuid)] // "com.jotunn.jotunn"
     // Version-strict handshake. Client and server must run the same mod version.
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
@@ -324,7 +320,7 @@ namespace MistsofAvalor
                 // and blind to taming, so any non-player creature that far east gets it. Only the
                 // owner writes, so one peer buffs and the result travels in the synced health.
                 // Example: a 500 max-health creature becomes 600 and starts at 600.
-                if (__instance.transform.position.x > 25000f && _znv.IsOwner() &&
+                if (__instance.transform.position.x > AvalorRegion.SkyRegionX && _znv.IsOwner() &&
                     _zdo.GetInt(HPBuffAppliedZDOKey, 0) == 0)
                 {
                     // The flag is written before health changes, so a later Awake of the same ZDO
