@@ -1,4 +1,4 @@
-// Job 11: the look of the labyrinth - crypt fog and light, props, portal glow and runes, exit compass,
+// The look of the labyrinth - crypt fog and light, props, portal glow and runes, exit compass,
 // avalor_illuminate and avalor_open.
 using System;
 using System.IO;

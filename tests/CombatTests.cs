@@ -1,4 +1,4 @@
-// Job 8: combat rules - EnemyDamageScale and MaxHitFraction on a maze creature's hit, the Greatsword's
+// Combat rules - EnemyDamageScale and MaxHitFraction on a maze creature's hit, the Greatsword's
 // +100 health and stamina, the blade recipes kept off the crafting list.
 using System.Linq;
 using UnityEngine;

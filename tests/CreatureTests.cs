@@ -1,4 +1,4 @@
-// Job 6: the labyrinth's creatures (director, buff, names, sub-bosses, Warden and leash, hunting, boss bar, grace).
+// The labyrinth's creatures (director, buff, names, sub-bosses, Warden and leash, hunting, boss bar, grace).
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Job 4: the gate site at the Start Temple - the automatic site, avalor_spawn_portal, avalor_fix_stones,
+// The gate site at the Start Temple - the automatic site, avalor_spawn_portal, avalor_fix_stones,
 // the no-build zone, the terrain arrays and the re-write after a replaced terrain compiler.
 using System;
 using System.Collections.Generic;

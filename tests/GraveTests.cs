@@ -1,4 +1,4 @@
-// Job 9: graves. A maze death's tombstone is sent to the graveyard by the overworld gate; lost graves are
+// Graves. A maze death's tombstone is sent to the graveyard by the overworld gate; lost graves are
 // recovered by the sweep; avalor_gather_graves and avalor_tp_grave.
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Job 7: loot, keys, vaults and traps - chest rolls by tier, depth and the Loot settings, key drops and
+// Loot, keys, vaults and traps - chest rolls by tier, depth and the Loot settings, key drops and
 // AntiFarm, the vault gate and its key, the spike and poison pressure plates.
 using System;
 using System.Collections.Generic;

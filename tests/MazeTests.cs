@@ -1,4 +1,4 @@
-// Jobs 2 and 3: the labyrinth is generated, reset and rebuilt; the wipe, the evacuation and the timed reset.
+// The labyrinth is generated, reset and rebuilt; the wipe, the evacuation and the timed reset.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

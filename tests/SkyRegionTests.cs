@@ -1,4 +1,4 @@
-// Job 12: the sky-region patches (vegetation, biome, off-grid sectors) and the diagnostics.
+// The sky-region patches (vegetation, biome, off-grid sectors) and the diagnostics.
 using System;
 using System.Collections.Generic;
 using System.IO;

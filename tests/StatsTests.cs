@@ -1,4 +1,4 @@
-// Job 10: the stats ledger. Maze deaths (with their killer), clears and the store file, read back through the
+// The stats ledger. Maze deaths (with their killer), clears and the store file, read back through the
 // JSON export under <config path>/MistsofAvalor/.
 using System.IO;
 using System.Linq;

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MistsofAvalor.Tests
 {
-    // Job 5: travel in and out of the labyrinth (gates, avalor_tp, avalor_tp_end, arrival watch, Recall Rune).
+    // Travel in and out of the labyrinth (gates, avalor_tp, avalor_tp_end, arrival watch, Recall Rune).
     public class TravelTests : IDisposable
     {
         private static Player Me => Player.m_localPlayer;
